@@ -1,0 +1,303 @@
+#region
+
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using CordonelPreadjustmentUi.Processes.Itinerary;
+using Logic.ProductionToProductMapper;
+using Jaltelio.Common.Hardware.WaterMeter.Genesis.DataPackages.MeasurementRecords;
+using Jaltelio.Common.Hardware.WaterMeter.Genesis.Protocols.StreamingProtocol;
+using Jaltelio.Common.Hardware.WaterMeter.Genesis.Registers;
+using Jaltelio.Common.Ui.CordonelPreadjustmentUi;
+using Jaltelio.Common.Ui.CordonelPreadjustmentUi.Helper.Extensions;
+using Timer = System.Timers.Timer;
+
+#endregion
+
+namespace CordonelPreadjustmentUi.Processes.Actions
+{
+    /// <summary>
+    /// Calibrates each enabled meter's temperature sensor against a reference temperature taken
+    /// from the temperature flanges or entered by hand, then checks the meter's own reading against
+    /// that reference.
+    /// </summary>
+    public class SPTemperatureCalibrationProcess : BaseProcess
+    {
+        public SPTemperatureCalibrationProcess(string processName, PreAdjustmentControl.StatusPanelItems panelState, 
+            string performMessage, string failedMessage, int? expectedTimeS)
+            : base(processName, panelState, performMessage, failedMessage, expectedTimeS)
+        {
+        }
+
+
+        public override List<Task> StartWork()
+        {
+            return doWorkProcess(CurrentProcessProgress);
+        }
+        /// <summary>
+        /// The settling countdown and the temperature setup run on the calling thread before any
+        /// task exists. The returned task is not started here, so the caller must start it.
+        /// </summary>
+        private List<Task> doWorkProcess(CordonelPreadjustmentUi.Processes.Itinerary.ProcessProgress pp)
+        {
+            // Wait some seconds
+
+
+            
+            for (var i = pp.Setting.OffsetTestSettlingTime; i >= 0; i--)
+            {
+                // Counts down from the setting to 0 inclusive, so it waits one second longer than
+                // the configured value.
+                pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.ZeroflowOffsetWaitForSettling(pp.Setting.Culture) + i.ToString(pp.Setting.Culture);
+                Thread.Sleep(1000);
+
+            }
+
+
+            var MetersToProcess = MeterStateCtls.Where(e => e.IsEnabled).ToList();
+            var lstTempResults = new List<Task>();
+
+            pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilTemperatureAcquisitionFinished(pp.Setting.Culture);
+            
+#region Read Temp from Flange
+            var tempOkFromFlange = false;
+            // Flanges are read if the setting asks for them or if any flange slot is enabled.
+            if (pp.Setting.GetTempUseTempFlansh() || TempMeterStateCtls.Any(a => a.IsEnabled))
+            {
+                tempOkFromFlange = false;
+                decimal acc = 0;
+                int ctr = 0;
+                var flange1 = TempMeterStateCtls.Where(a => a.IsEnabled).ToList();
+                foreach (var t in flange1)
+                {
+                    var x = t.GetTemperature();
+                    // A reading of 5 or below, or exactly 25, is not counted, so one bad flange
+                    // does not stop the others from being averaged.
+                    if (x > 5 && x != 25)
+                    {
+                        acc += t.GetTemperature();
+                        ctr++;
+                        tempOkFromFlange = true;
+                    }
+                }
+                if (ctr == 0)
+                {
+                    MessageBox.Show("Fehler beim auslesen der TemperaturFlansche. Bitte per Hand eingeben");
+                    tempOkFromFlange = false;
+                    pp.RequestTempretureSelection(); // Set Preset Value from Request Dialog
+                }
+                else
+                {
+                    // Example: flange readings of 20.0 and 21.0 give 20.5, which is set on every
+                    // meter being processed.
+                    acc = acc / ctr;
+                    foreach (var m in MetersToProcess)
+                    {
+                        m.SetTemperature(acc, true);
+                    }
+                }
+            }
+#endregion
+
+
+            if (tempOkFromFlange == false)
+            {
+                foreach (var m in MetersToProcess)
+                {
+                    // Zero is rejected later in the per-meter check, so a meter that never gets a
+                    // temperature fails instead of being calibrated with 0.
+                    m.SetTemperature(0, true);
+                }
+                pp.RequestTemperatur(); // Set Preset Value
+                foreach (var tempMeterStateCtl in TempMeterStateCtls)
+                {
+                    tempMeterStateCtl.SetTemperature(0, true);
+                    tempMeterStateCtl.OnTempretureChangedHandler += new EventHandler<EventArgsDecimal>((sender, d) =>
+                    {
+
+                        decimal acc = 0;
+                        // Averages every flange control, enabled or not. The count cannot be zero
+                        // here because this handler is only attached inside the loop over these
+                        // controls.
+                        foreach (var tempMeterStateCtl2 in TempMeterStateCtls)
+                        {
+                            acc += tempMeterStateCtl2.GetTemperature();
+                        }
+                        acc = acc / TempMeterStateCtls.Count;
+                        foreach (var m in MetersToProcess)
+                        {
+                            m.SetTemperature(acc, true);
+                        }
+                    }
+                        );
+                }
+            }
+
+            pp.DebugMessage(@"Performing " + ProcessName + @" procedure");
+            // Task for read Temperature sensors
+            lstTempResults.Add(new Task<bool>((() =>
+            {
+                pp.RequestTempretureSelection(); // Wait for Request Dialog
+                while (!pp.TempretureSelected)
+                {
+                    Thread.Sleep(100);
+                }
+
+
+                // With this setting on, a pushed test-bench temperature overrides both the flange
+                // and the hand-entered values. It is applied only after the selection dialog has
+                // been confirmed.
+                if (pp.Setting.GetTempUsePtOverSps() == true)
+                {
+                    if (pp.PushedTestBenchTemp != null)
+                    {
+                        foreach (MeterStateControl t in MetersToProcess)
+                        {
+                            t.SetTemperature(Convert.ToDecimal(pp.PushedTestBenchTemp.Value), true);
+                        }
+                    }
+                }
+
+                List<Task<bool>> lstTempResultsCalib = new List<Task<bool>>();
+                // Disable all input for temperature
+                foreach (var t in MetersToProcess)
+                {
+                    // Inputs are locked so the values that the calibration tasks read cannot
+                    // change while they run.
+                    t.DisableTemperatureinput(true);
+                }
+                foreach (var t in TempMeterStateCtls)
+                {
+                    t.DisableTemperatureinput(true);
+                }
+                
+                foreach(var putTempIntoMeter in MetersToProcess){
+                    lstTempResultsCalib.Add(new Task<bool>((() =>
+                    {
+                        // Read Temperature
+                        var userTempInput = putTempIntoMeter.GetTemperature();
+                        // These values count as "no real temperature entered", so the meter fails
+                        // without any register being written.
+                        if (userTempInput == 25 || userTempInput == 1.0m || userTempInput == 0)
+                        {
+                            //Fehler
+                            pp.DebugMessage(@"Temperature check failed - default", putTempIntoMeter.Meter.Slot, "APP", putTempIntoMeter.Meter.PcbId);
+                            return false;
+                        }
+                        // Reference scaled by 4096 before writing. Example: 21.5 °C gives 88064.
+                        uint calibTemp = (uint)((userTempInput * 4096));
+                        bool doTemperaturCalib = false;
+                        // Write to Register
+                        pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture);
+                        doTemperaturCalib = WriteRegisterSafe<uint>(putTempIntoMeter.Meter, "Temperature calibration", Register.Genesisflow.ToFTempCalibrate, calibTemp);
+                        if (CheckAbort(doTemperaturCalib, putTempIntoMeter))
+                        {
+                            return doTemperaturCalib;
+                        }
+
+                        putTempIntoMeter.Meter.calibrationResult.AddAdditionalLog("Temperature calibration Register", calibTemp.ToString());
+                        putTempIntoMeter.Meter.calibrationResult.AddAdditionalLog("Temperature calibration Origin", userTempInput.ToString());
+
+
+                        putTempIntoMeter.Meter.listOfTotalTimeOfFlightSPerPath.Update(null, new List<double>());
+
+                        // Records are cleared before the activity loop and again after it, so the
+                        // average below covers only the last one-second window.
+                        putTempIntoMeter.Meter.CurrentRecords.Clear();
+                        putTempIntoMeter.Meter.logAmpTest = true;    //Enable logging
+
+                        const int alwaysResting = 10;
+                        // About ten seconds of activity checks, one per second. Any failed check
+                        // ends this meter's task.
+                        for (var z = 0; z < alwaysResting; z++)
+                        {
+                            doTemperaturCalib = ActivityCheck(pp, putTempIntoMeter.Meter.listOfTotalTimeOfFlightSPerPath, z);
+                            if (CheckAbort(doTemperaturCalib, putTempIntoMeter))
+                            {
+                                pp.DebugMessage("Activity check failed", putTempIntoMeter.Meter.Slot, "DC", putTempIntoMeter.Meter.PcbId);
+                                return doTemperaturCalib;
+                            }
+
+                            pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitSeconds(z, pp.Setting.Culture) ?? "";
+                            Thread.Sleep(1000); // wait a second
+                        }
+                        putTempIntoMeter.Meter.CurrentRecords.Clear();
+                        putTempIntoMeter.Meter.logAmpTest = true;    //Enable logging   
+                        System.Threading.Thread.Sleep(1000);
+
+                        List<CalibrationRecord> rec = putTempIntoMeter.Meter.CurrentRecords.ToList();
+                        if (rec.Any())
+                        {
+                            // Example: reference 21.50 and meter 21.90 differ by 0.40, so with a
+                            // limit of 0.3 the check fails.
+                            decimal meterTemp = (decimal)rec.Average(a => a.TemperatureDegC);
+                            System.Text.StringBuilder output = new System.Text.StringBuilder();
+
+                            output.AppendLine(string.Format("Ref. temp = {0}°C vs. Meter temp = {1}°C   at {2}", Math.Round(userTempInput, 2).ToString("00.00", pp.Setting.Culture), meterTemp, putTempIntoMeter.Meter.Slot));
+
+                            if (Math.Abs(userTempInput - meterTemp) > (decimal)pp.Setting.TempDeviationLimit)
+                            {
+                                // Temperature offset measurement failed
+                                // Offset is to big.
+                                pp.DebugMessage("Temperature check failed", putTempIntoMeter.Meter.Slot, "APP", putTempIntoMeter.Meter.PcbId);
+                                doTemperaturCalib = false;
+                            }
+                            if (CheckAbort(doTemperaturCalib, putTempIntoMeter))
+                            {
+                                return doTemperaturCalib;
+                            }
+
+                            pp.DebugMessage("Temperature check OK", putTempIntoMeter.Meter.Slot, "APP", putTempIntoMeter.Meter.PcbId);
+                            // Get new Temp3 Value
+                            byte[] Temp3 = null;
+                            doTemperaturCalib = ReadRegister(putTempIntoMeter.Meter, "TOF offset3", Register.Genesisflow.ToFTempOffset3, out Temp3);
+                            if (CheckAbort(doTemperaturCalib, putTempIntoMeter))
+                            {
+                                return doTemperaturCalib;
+                            }
+                            if (Temp3 != null)
+                            {
+                                int Offset3 = BitConverter.ToInt32(Temp3, 0);
+                            }
+                            // The temperature watch starts only after a passed check, using the
+                            // configured limits.
+                            putTempIntoMeter.SetWatcher((decimal)pp.Setting.LowerTempLimit, (decimal)pp.Setting.UpperTempLimit, (decimal)pp.Setting.TempDeviationLimit);
+                            putTempIntoMeter.StartTempWatch(MeterStateControl.TempMode.Hand);
+                            return true;
+                        }
+
+                        pp.DebugMessage("Temperature check failed - No Records", putTempIntoMeter.Meter.Slot, "APP", putTempIntoMeter.Meter.PcbId);
+                        return false;
+
+                    })));
+
+
+                }
+
+                // start it
+                lstTempResultsCalib.ForEach(t => t.Start());
+
+
+                // wait for all and only exit once all have completed
+                while (!lstTempResultsCalib.All(t => t.IsCompleted))
+                {
+                    Thread.Sleep(5);
+                }
+
+
+                // The outer result is always true. Each meter's outcome goes through CheckAbort
+                // and the debug log instead.
+                bool result = true;
+
+                return result;
+            })));
+
+            return lstTempResults;
+        }
+
+       
+    }
+}
