@@ -2,7 +2,7 @@ using System;
 
 using Logic.ProductionToProductMapper.Cordonel;
 
-namespace CordonelPreadjustmentUi.Parameters
+namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi.Parameters
 {
     /// <summary>
     /// Flush flow and duration for a meter size. Unknown sizes get the same values plus a warning.

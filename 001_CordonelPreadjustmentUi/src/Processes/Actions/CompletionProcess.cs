@@ -248,12 +248,12 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                             meterctl.Meter.SetProcessState(Jaltelio.Common.Hardware.WaterMeter.WaterMeterCore.Consts.DisplayCodes.EEPROM_ERROR);
                         }
 
-                        pp.DebugMessage(ProcessName + " procedure failed", meterctl.Slot, PCBId: meterctl.Meter.PcbId);
+                        pp.DebugMessage(ProcessName + " procedure failed", meterctl.Slot, PcbID: meterctl.Meter.PcbId);
                         pp.GenerateReturnNote(PreAdjustmentControl.PredefinedMessages.CompletionFailed(pp.Setting.Culture), meterctl);
                     }
                     else
                     {
-                        pp.DebugMessage(ProcessName + " procedure successful", slot: meterctl.Slot, PCBId: meterctl.Meter.PcbId);
+                        pp.DebugMessage(ProcessName + " procedure successful", slot: meterctl.Slot, PcbID: meterctl.Meter.PcbId);
                         if (!pp.IsAutomaticMode)
                         {
                             meterctl.Meter.SetProcessState(Jaltelio.Common.Hardware.WaterMeter.WaterMeterCore.Consts.DisplayCodes.OK);

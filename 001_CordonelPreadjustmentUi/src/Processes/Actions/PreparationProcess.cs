@@ -256,7 +256,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                 // Asks the final-check service for the register-name-to-value map
                                 // that belongs to this meter size.
                                 var resultJsonString = LocalWebRequest.GetRequest(
-                                    $"{global::Jaltelio.Common.CommonCore.Configuration.ServiceUrls.GenesisFinalCheckServiceUrl()}GetMetersizeProgrammingData?MeterSize={pp.Setting.MeterSize.GetHashCode()}",
+                                    $"{Jaltelio.Common.CommonCore.Configuration.ServiceUrls.GenesisFinalCheckServiceUrl()}GetMetersizeProgrammingData?MeterSize={pp.Setting.MeterSize.GetHashCode()}",
                                     2000,
                                     null,
                                     false);

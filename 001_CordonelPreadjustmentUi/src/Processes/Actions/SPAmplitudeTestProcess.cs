@@ -51,7 +51,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     MultiPathDataLogContainer<int> optimalPointPath = new MultiPathDataLogContainer<int>(pp.Setting.NumberOfPaths);
                     MultiPathDataLogContainer<List<double>> MeanMultipathList = new MultiPathDataLogContainer<List<double>>(pp.Setting.NumberOfPaths);
                     // Path 0 must hold a list before the sweep appends to it via Get(0).
-                    MeanMultipathList.Update(PathId: null, new List<double>());
+                    MeanMultipathList.Update(Path: null, new List<double>());
                     bool Ok = false;
 
 

@@ -1,5 +1,4 @@
 using CordonelPreadjustmentUi.Processes;
-using CordonelPreadjustmentUi.Processes.FlowElimination;
 using System;
 using System.Drawing;
 using System.Threading;

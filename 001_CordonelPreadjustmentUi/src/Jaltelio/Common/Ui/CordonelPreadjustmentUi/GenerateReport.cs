@@ -132,12 +132,12 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
             public const int Column4 = 3;
             public const int Column5 = 4;
 
-            public static readonly XFont font20 = new XFont("Eras Bold ITC ", 20, XFontStyle.Bold);
-            public static readonly XFont font14 = new XFont("Calibri", 14, XFontStyle.Bold);
-            public static readonly XFont font12 = new XFont("Calibri", 12, XFontStyle.BoldItalic);
-            public static readonly XFont fontStandard = new XFont("Calibri", 10, XFontStyle.Regular);
-            public static readonly XFont fontSmall = new XFont("Calibri", 9, XFontStyle.Regular);
-            public static readonly XFont fontVerySmall = new XFont("Calibri", 8, XFontStyle.Regular);
+            public static readonly XFont font20 = new XFont("Eras Bold ITC ", 20, XFontStyleEx.Bold);
+            public static readonly XFont font14 = new XFont("Calibri", 14, XFontStyleEx.Bold);
+            public static readonly XFont font12 = new XFont("Calibri", 12, XFontStyleEx.BoldItalic);
+            public static readonly XFont fontStandard = new XFont("Calibri", 10, XFontStyleEx.Regular);
+            public static readonly XFont fontSmall = new XFont("Calibri", 9, XFontStyleEx.Regular);
+            public static readonly XFont fontVerySmall = new XFont("Calibri", 8, XFontStyleEx.Regular);
         }
 
         public static class ReportPages

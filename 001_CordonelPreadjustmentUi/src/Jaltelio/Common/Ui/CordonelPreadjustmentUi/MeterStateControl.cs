@@ -353,7 +353,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                         Meter.WriteRegister(Register.Genesisflow.LedMode, 6);
                         Meter.WriteRegister(Register.Genesisflow.SampleRate, 10);
 
-                        var json = Jaltelio.Common.Logic.SoftwareAccessHelper.LocalWebRequest.GetRequest($"http://203.0.113.25/MeterProcessState/api/TempFlange/GetLut?PcbId={pcbId}", 50000, null, false);
+                        var json = Jaltelio.Common.Logic.SoftwareAccessHelper.LocalWebRequest.GetRequest($"{System.Configuration.ConfigurationManager.AppSettings["MeterProcessStateUrl"]}api/TempFlange/GetLut?PcbId={pcbId}", 50000, null, false);
 
                         List<CordonelTempLut> lutResult = Newtonsoft.Json.JsonConvert.DeserializeObject<List<CordonelTempLut>>(json);
 
