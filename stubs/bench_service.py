@@ -1,8 +1,8 @@
 #!/usr/bin/env python3
 """Stand-in for the bench's web services (final check, temperature-flange LUT, pressure sensor,
 calibration results) on this machine. Answers from the data files in service-data/ and keeps every
-posted body as a JSON file in the posted folder. Unknown sizes or PCB ids get 404, as the real
-services would answer."""
+posted body as a JSON file in the posted folder. Unknown sizes or PCB ids (meters.json lists the
+known ones) get 404, as the real services would answer."""
 import argparse
 import json
 import os
@@ -52,6 +52,8 @@ def main():
             query = {k: v[0] for k, v in parse_qs(url.query).items()}
             body = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))) or b"null")
             if url.path.endswith("/GenesisCalibrationResult"):
+                if query.get("PcbId") not in load("meters.json"):
+                    return self.answer(404)
                 name = "calibration_%s.json" % query.get("PcbId", "")
             elif url.path.endswith("/PressureSensor/Result"):
                 name = "pressure_%s_%d.json" % (body.get("pcbId"), time.time() * 1000)

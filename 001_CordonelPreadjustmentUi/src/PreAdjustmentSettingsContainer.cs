@@ -38,6 +38,8 @@ namespace CordonelPreadjustmentUi
 
         public bool TempOnly { get; internal set; } = false;
 
+        public bool TempMan { get; internal set; } = false;
+
         private bool tempUseManualInput;
         /// <summary>
         /// The three temperature flags are Get/Set methods, not properties. The reflection loop in

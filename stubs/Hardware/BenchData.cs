@@ -14,6 +14,9 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore.ReadData
     {
         public string DefaultPassword { get; set; }
         public int RecordIntervalMs { get; set; } = 20;
+        /// <summary>Registers and channels every meter has, unless its slot says otherwise.</summary>
+        public Dictionary<string, long> Registers { get; set; } = new Dictionary<string, long>();
+        public Dictionary<int, BenchChannel> Channels { get; set; } = new Dictionary<int, BenchChannel>();
         public Dictionary<int, BenchSlot> Slots { get; set; } = new Dictionary<int, BenchSlot>();
 
         public static string FilePath =>
@@ -21,7 +24,19 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore.ReadData
 
         public static BenchData Load() => JsonConvert.DeserializeObject<BenchData>(File.ReadAllText(FilePath));
 
-        public BenchSlot GetSlot(int slot) => Slots.TryGetValue(slot, out var data) ? data : new BenchSlot();
+        public BenchSlot GetSlot(int slot)
+        {
+            var data = Slots.TryGetValue(slot, out var found) ? found : new BenchSlot();
+            foreach (var register in Registers.Where(r => !data.Registers.ContainsKey(r.Key)))
+            {
+                data.Registers[register.Key] = register.Value;
+            }
+            foreach (var channel in Channels.Where(c => !data.Channels.ContainsKey(c.Key)))
+            {
+                data.Channels[channel.Key] = channel.Value;
+            }
+            return data;
+        }
     }
 
     public class BenchSlot

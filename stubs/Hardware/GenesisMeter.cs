@@ -184,7 +184,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
         public byte[] ReadRegister(string register, object readParameter = null, int retries = 4)
         {
             if (!_slotData.Present) throw new IOException("No meter answers on this port");
-            if (register == "METROLOGYASST_PressureMeasure" && _registers.ContainsKey(register))
+            if (register == "METROLOGYASST_PressureMeasure")
             {
                 return RegisterConverter.ValueToByteArray(_slotData.PressureMeasure);
             }

@@ -239,7 +239,7 @@ namespace CordonelPreadjustmentUi.Processes
 
                     allMeterSucessful = !MeterStateCtls.Any(m => m.IsEnabled && m.Failed);
                     // True when every enabled meter failed.
-                    allMeterFailed = !MeterStateCtls.Where(m => m.IsEnabled).All(m => !m.Failed);
+                    allMeterFailed = MeterStateCtls.Where(m => m.IsEnabled).All(m => m.Failed);
 
                     if (anyMeterEnabled)
                     {

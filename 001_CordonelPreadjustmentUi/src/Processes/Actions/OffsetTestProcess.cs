@@ -109,9 +109,12 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                   }
                   lineCounts.Update(new int?((int) path), lineCount);
                 }
-                // Reaching the timeout only writes a log entry; the loop itself keeps polling.
+                // Reaching the timeout ends collection with success false.
                 if (timeoutCounter <= 0)
+                {
                   pp.DebugMessage(string.Format("Fatal timeout while collecting data. Please check LED singnal. Has {0} from {1}", (object) records.Count, (object) (pp.Setting.OffsetTestNumberOfLines * 3)), new int?(meterctl.Slot), "DC", meterctl.Meter.PcbId);
+                  success = false;
+                }
                 if (this.CheckAbort(success, meterctl))
                   return success;
                 bool enoughLines = true;

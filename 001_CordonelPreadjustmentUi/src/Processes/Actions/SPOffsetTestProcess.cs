@@ -111,6 +111,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                             if (timeouts <= 0)
                             {
                                 pp.DebugMessage($"Fatal timeout while collecting data. Please check LED singnal. Has {measData.Count} from {pp.Setting.OffsetTestNumberOfLines * 3}", meterctl.Slot, "DC", meterctl.Meter.PcbId);
+                                success = false;
                             }
 
                             if (CheckAbort(success, meterctl))

@@ -41,7 +41,8 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                     filename = string.Format("Rückläuferschein_ZÄHLER{0}_{1}.pdf", meterIndex, n.ToString("yyyyMMdd_HHmmss", culture));
                 }
 
-                using (PdfDocument report = new PdfDocument())
+                // Not disposed here: SavePdf saves it on a background task after this returns.
+                PdfDocument report = new PdfDocument();
                 {
                     // The System.Drawing image is written to memory as PNG so PdfSharp can load it
                     // as an XImage. A null Logo throws here, and the catch below shows the failure

@@ -10,6 +10,7 @@ using CordonelPreadjustmentUi;
 using CordonelPreadjustmentUi.Processes;
 using CordonelPreadjustmentUi.Processes.Actions;
 using CordonelPreadjustmentUi.Processes.Itinerary;
+using Jaltelio.Common.Fonts;
 using Jaltelio.Common.Ui.CordonelPreadjustmentUi.Parameters;
 using Newtonsoft.Json.Linq;
 using PreAdjustmentControl;
@@ -37,6 +38,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
         internal MainForm(string settingsFile)
         {
             InitializeComponent();
+            WindowsFontsStandIn.Register();
             Setting = LoadSettings(settingsFile, out IsAutomaticMode);
             foreach (var slot in Setting.TempMeters)
             {
@@ -45,7 +47,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
             foreach (var slot in Setting.Meters)
             {
                 // The SP steps read path index 2, so a one-path meter keeps three path containers.
-                MeterCtls.Add(new MeterStateControl(slot) { Meter = new ZeroFlowGenesisMeter(slot, Math.Max(Setting.NumberOfPaths, 3)) });
+                MeterCtls.Add(new MeterStateControl(slot) { Meter = new ZeroFlowGenesisMeter(slot, Setting.NumberOfPaths == 1 ? 3 : Setting.NumberOfPaths) });
             }
             foreach (var ctl in TempMeterCtls.Concat(MeterCtls))
             {
@@ -127,10 +129,12 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
 
         /// <summary>
         /// Runs the steps one after the other until the end, an abort or a cancellation; a meter
-        /// that fails a step is taken out of the later ones. Each slot then shows its state.
+        /// that fails a step is taken out of the later ones and stays failed. Each slot then shows
+        /// its state.
         /// </summary>
         internal static bool RunSequence(ProcessProgress pp, List<MeterStateControl> meterCtls, List<MeterStateControl> tempMeterCtls)
         {
+            var failed = new List<MeterStateControl>();
             foreach (var step in Steps(pp.Setting))
             {
                 pp.IsBusy = true;
@@ -139,7 +143,8 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                 {
                     Thread.Sleep(50);
                 }
-                meterCtls.Where(c => c.IsEnabled && c.Failed).ToList().ForEach(c => c.SetChecked(false));
+                failed.AddRange(meterCtls.Where(c => c.IsEnabled && c.Failed));
+                failed.ForEach(c => c.SetChecked(false));
                 if (pp.CancellationSource.IsCancellationRequested || pp.Aborted)
                 {
                     pp.DebugMessage(step.FailedMessage);
@@ -149,6 +154,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
             }
             foreach (var ctl in meterCtls.Concat(tempMeterCtls))
             {
+                ctl.Failed |= failed.Contains(ctl);
                 ctl.Ok = ctl.IsEnabled && !ctl.Failed;
                 ctl.SetUi();
             }
