@@ -57,6 +57,21 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                 flp_Slots.Controls.Add(ctl);
             }
             Text += " - " + Setting.NumberOfPaths + " path(s)";
+            CreateHandles(this);
+        }
+
+        /// <summary>
+        /// The slot controls update themselves from worker threads through Invoke when
+        /// InvokeRequired. Under Mono a control without a handle answers false there, even when its
+        /// form lives on another thread, so every handle is made now, on this thread, parents first.
+        /// </summary>
+        private static void CreateHandles(Control control)
+        {
+            var handle = control.Handle;
+            foreach (Control child in control.Controls)
+            {
+                CreateHandles(child);
+            }
         }
 
         /// <summary>
