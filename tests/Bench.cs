@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
+using Jaltelio.Common.Ui.CordonelPreadjustmentUi;
 using Xunit;
 
 namespace CordonelPreadjustmentUi.Tests
@@ -53,6 +54,15 @@ namespace CordonelPreadjustmentUi.Tests
 
         /// <summary>Runs on the UI thread; controls made there live on its message loop.</summary>
         public T OnUi<T>(Func<T> create) => (T)_host.Invoke(create);
+
+        /// <summary>An enabled slot control with the stand-in meter of that slot, as MainForm makes it.</summary>
+        public MeterStateControl Slot(int slot, bool thermometer = false, int paths = 3)
+        {
+            var ctl = OnUi(() => thermometer ? new TempMeterStateControl(slot) : new MeterStateControl(slot));
+            ctl.Meter = new ZeroFlowGenesisMeter(slot, paths);
+            ctl.SetChecked(true);
+            return ctl;
+        }
 
         public void Dispose()
         {

@@ -152,12 +152,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
             var failed = new List<MeterStateControl>();
             foreach (var step in Steps(pp.Setting))
             {
-                pp.IsBusy = true;
-                step.StartProcess(pp, meterCtls, tempMeterCtls);
-                while (pp.IsBusy && !pp.CancellationSource.IsCancellationRequested)
-                {
-                    Thread.Sleep(50);
-                }
+                RunStep(step, pp, meterCtls, tempMeterCtls);
                 failed.AddRange(meterCtls.Where(c => c.IsEnabled && c.Failed));
                 failed.ForEach(c => c.SetChecked(false));
                 if (pp.CancellationSource.IsCancellationRequested || pp.Aborted)
@@ -175,6 +170,19 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
             }
             pp.StatusLabel = pp.Aborted ? "Sequence aborted" : "Sequence finished";
             return !pp.Aborted;
+        }
+
+        /// <summary>
+        /// Starts the step off this thread and waits until it is done or cancelled.
+        /// </summary>
+        internal static void RunStep(BaseProcess step, ProcessProgress pp, List<MeterStateControl> meterCtls, List<MeterStateControl> tempMeterCtls)
+        {
+            pp.IsBusy = true;
+            step.StartProcess(pp, meterCtls, tempMeterCtls);
+            while (pp.IsBusy && !pp.CancellationSource.IsCancellationRequested)
+            {
+                Thread.Sleep(50);
+            }
         }
 
         private void btn_Start_Click(object sender, EventArgs e)
