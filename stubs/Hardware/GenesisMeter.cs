@@ -23,7 +23,6 @@ namespace Jaltelio.Common.Hardware.Interfaces.Ports.PortCore
 {
     public class PortConfig
     {
-        public string PortName { get; set; }
     }
 
     /// <summary>A bench port: it opens only where the bench data file puts a meter.</summary>
