@@ -18,7 +18,7 @@ namespace CordonelPreadjustmentUi.Tests
             Assert.Equal(13, RegisterConverter.ByteArrayToValue<int>(meter.ReadRegister(Register.Genesisflow.FirstHitPercent1)));
             meter.logAmpTest = true;
             meter.StartRecordData();
-            Thread.Sleep(300);
+            for (var i = 0; i < 100 && meter.CurrentRecords.Count(r => r.Channel == 3) < 5; i++) Thread.Sleep(50);
             meter.StopRecordData();
 
             var records = meter.CurrentRecords.ToList();
