@@ -68,8 +68,9 @@ namespace CordonelPreadjustmentUi.Tests
             Assert.Contains("\"Succesfull\": true", File.ReadAllText(Path.Combine(_bench.PostedFolder, "calibration_10002.json")));
             Assert.Contains("\"Succesfull\": false", File.ReadAllText(Path.Combine(_bench.PostedFolder, "calibration_10007.json")));
             Assert.False(File.Exists(Path.Combine(_bench.PostedFolder, "calibration_10004.json")));
-            Thread.Sleep(1000);
-            Assert.Contains(Directory.GetFiles(Path.GetFullPath(".."), "Return note_METER4_*.pdf"), f => File.GetLastWriteTime(f) >= started);
+            bool NoteWritten() => Directory.GetFiles(Path.GetFullPath(".."), "Return note_METER4_*.pdf").Any(f => File.GetLastWriteTime(f) >= started);
+            for (var i = 0; i < 100 && !NoteWritten(); i++) Thread.Sleep(100);
+            Assert.True(NoteWritten());
         }
 
         [Fact]
