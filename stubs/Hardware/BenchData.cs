@@ -64,11 +64,15 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore.ReadData
         public double TotalTimeOfFlightAt(int firstHitPercent)
         {
             if (TotalTimeOfFlightS.Count == 0) return 0;
-            var lower = TotalTimeOfFlightS.LastOrDefault(p => p.Key <= firstHitPercent);
-            var upper = TotalTimeOfFlightS.FirstOrDefault(p => p.Key >= firstHitPercent);
-            if (lower.Key == 0 && lower.Value == 0) return upper.Value;
-            if (upper.Key == 0 && upper.Value == 0 || upper.Key == lower.Key) return lower.Value;
-            return lower.Value + (upper.Value - lower.Value) * (firstHitPercent - lower.Key) / (upper.Key - lower.Key);
+            var below = TotalTimeOfFlightS.Where(p => p.Key <= firstHitPercent).ToList();
+            var above = TotalTimeOfFlightS.Where(p => p.Key >= firstHitPercent).ToList();
+            if (below.Count == 0) return above.First().Value;
+            if (above.Count == 0) return below.Last().Value;
+            var lower = below.Last();
+            var upper = above.First();
+            return upper.Key == lower.Key
+                ? lower.Value
+                : lower.Value + (upper.Value - lower.Value) * (firstHitPercent - lower.Key) / (upper.Key - lower.Key);
         }
     }
 }

@@ -112,7 +112,6 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
         private Timer _streamTimer;
         private long _recordCount;
         private string _lastPassword;
-        private bool _logRawData;
 
         public GenesisConfiguration Configuration { get; } = new GenesisConfiguration();
         public int Slot { get; private set; }
@@ -141,7 +140,10 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.GenesisCore
             }
         }
 
-        public void LogRawData(bool log) => _logRawData = log;
+        /// <summary>The stand-in keeps no raw-data log; the records reach the streaming event only.</summary>
+        public void LogRawData(bool log)
+        {
+        }
 
         public string GetPcbId()
         {

@@ -69,9 +69,7 @@ namespace Jaltelio.Common.Hardware.WaterMeter.Genesis.Registers
             var raw = BitConverter.ToInt64(bytes, 0);
             switch (Type.GetTypeCode(typeof(T)))
             {
-                case TypeCode.Byte: return (T)(object)(byte)raw;
                 case TypeCode.UInt16: return (T)(object)(ushort)raw;
-                case TypeCode.Int16: return (T)(object)(short)raw;
                 case TypeCode.UInt32: return (T)(object)(uint)raw;
                 case TypeCode.Int32: return (T)(object)(int)raw;
                 default: return (T)Convert.ChangeType(raw, typeof(T));

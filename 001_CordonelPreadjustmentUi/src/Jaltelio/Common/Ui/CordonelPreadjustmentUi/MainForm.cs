@@ -28,7 +28,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
         internal readonly bool IsAutomaticMode;
         internal readonly List<MeterStateControl> MeterCtls = new List<MeterStateControl>();
         internal readonly List<MeterStateControl> TempMeterCtls = new List<MeterStateControl>();
-        internal ProcessProgress Progress;
+        private ProcessProgress Progress;
 
         public MainForm() : this(SettingsFile)
         {
@@ -152,8 +152,9 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
             foreach (var step in Steps(pp.Setting))
             {
                 RunStep(step, pp, meterCtls, tempMeterCtls);
-                failed.AddRange(meterCtls.Where(c => c.IsEnabled && c.Failed));
-                failed.ForEach(c => c.SetChecked(false));
+                var failedNow = meterCtls.Where(c => c.IsEnabled && c.Failed).ToList();
+                failedNow.ForEach(c => c.SetChecked(false));
+                failed.AddRange(failedNow);
                 if (pp.CancellationSource.IsCancellationRequested || pp.Aborted)
                 {
                     pp.DebugMessage(step.FailedMessage);
