@@ -51,7 +51,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
             foreach (var ctl in TempMeterCtls.Concat(MeterCtls))
             {
                 ctl.SetChecked(true);
-                ctl.OnRequestDetails += (s, e) => new MsgBox($"METER {ctl.Slot}", ctl.GetLog()).Show(this);
+                ctl.OnRequestDetails += (s, e) => Prompt($"METER {ctl.Slot}", ctl.GetLog());
                 ctl.OnWatcherFailed += (s, e) => AddLog($"Temperature watch failed on slot {ctl.Slot}");
                 flp_Slots.Controls.Add(ctl);
             }
@@ -144,7 +144,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
         /// <summary>
         /// Runs the steps one after the other until the end, an abort or a cancellation; a meter
         /// that fails a step is taken out of the later ones and stays failed. Each slot then shows
-        /// its state.
+        /// its state; after an abort none shows as passed.
         /// </summary>
         internal static bool RunSequence(ProcessProgress pp, List<MeterStateControl> meterCtls, List<MeterStateControl> tempMeterCtls)
         {
@@ -165,7 +165,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
             foreach (var ctl in meterCtls.Concat(tempMeterCtls))
             {
                 ctl.Failed |= failed.Contains(ctl);
-                ctl.Ok = ctl.IsEnabled && !ctl.Failed;
+                ctl.Ok = ctl.IsEnabled && !ctl.Failed && !pp.Aborted;
                 ctl.SetUi();
             }
             pp.StatusLabel = pp.Aborted ? "Sequence aborted" : "Sequence finished";
@@ -201,22 +201,30 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
             pp.OnDebugMessageChanged += (s, a) => AddLog(a.Slot == null ? a.Value : $"[{a.Source}] Slot {a.Slot} {a.PcbId}: {a.Value}");
             pp.OnStatusLabelChanged += (s, a) => UiInvoke(() => sl_Status.Text = a.Value);
             pp.OnBubblesChanged += (s, a) => UiInvoke(() => pb_Busy.Visible = a.Value);
-            pp.OnForceFailedMessage += (s, a) => UiInvoke(() => new MsgBox("Failed", "All meters failed, the sequence stops.").Show(this));
+            pp.OnForceFailedMessage += (s, a) => UiInvoke(() => Prompt("Failed", "All meters failed, the sequence stops."));
             pp.OnRequestFlush += (s, a) => UiInvoke(() =>
             {
                 var flush = new FlushParams((global::Logic.ProductionToProductMapper.Cordonel.MeterSize)(int)a.Value);
                 Prompt("Flush", flush.Message, "Flush done", () => pp.FlushDone = true);
             });
+            // The bench dialog ends the wait for a temperature only while no slot temperature
+            // prompt is open; an open prompt ends it on Confirm.
+            var selecting = false;
             pp.OnRequestTemperatur += (s, a) => UiInvoke(() =>
             {
                 var temperature = AskBenchTemperature();
                 pp.PushedTestBenchTemp = temperature;
-                pp.TempretureSelected = true;
+                pp.TempretureSelected |= !selecting;
             });
             pp.OnRequestTempretureSelection += (s, a) =>
             {
+                selecting = true;
                 pp.TempretureSelected = false;
-                UiInvoke(() => Prompt("Temperature", "Enter the water temperature on the slots, then confirm.", "Confirm", () => pp.TempretureSelected = true));
+                UiInvoke(() => Prompt("Temperature", "Enter the water temperature on the slots, then confirm.", "Confirm", () =>
+                {
+                    selecting = false;
+                    pp.TempretureSelected = true;
+                }));
             };
             Task.Run(() => RunSequence(pp, MeterCtls, TempMeterCtls)).ContinueWith(t => UiInvoke(() =>
             {
@@ -232,12 +240,12 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
             Progress?.CancellationSource.Cancel();
         }
 
-        private void Prompt(string title, string message, string button, Action confirmed)
+        private void Prompt(string title, string message, string button = "Ok", Action confirmed = null)
         {
             var box = new MsgBox(title, message, button);
             box.ButtonClicked += (s, e) =>
             {
-                confirmed();
+                confirmed?.Invoke();
                 box.Close();
             };
             box.Show(this);
