@@ -30,7 +30,8 @@ namespace CordonelPreadjustmentUi.Tests
             var ui = new Thread(() =>
             {
                 var host = new Form();
-                host.Load += (s, e) => ready.Set();
+                // Under Mono the form records its UI thread only after Load; a message posted from Load runs once the loop does.
+                host.Load += (s, e) => host.BeginInvoke(new Action(ready.Set));
                 Application.Run(host);
             });
             ui.SetApartmentState(ApartmentState.STA);
