@@ -45,9 +45,19 @@ namespace CordonelPreadjustmentUi.Tests
         [Fact]
         public void CounterRolloverBetweenRecordsIsAddedToTheVolume()
         {
-            var measurement = Measure(Record(9000, 0, SyncMarkRecord.StartRecord), Record(9900, 10), Record(500, 20, SyncMarkRecord.TargetReachedStopRecord));
+            var measurement = Measure(Record(9000, 0, SyncMarkRecord.StartRecord), Record(9900, 10), Record(500, 15), Record(800, 20, SyncMarkRecord.TargetReachedStopRecord));
 
-            Assert.Equal(1500, measurement.GetFinalMeasurementResult(1500, 20).DutVolumeCm, 6);
+            Assert.Equal(1800, measurement.GetFinalMeasurementResult(1800, 20).DutVolumeCm, 6);
+            Assert.Equal(300, measurement.GetShortTermMeasurementResult().DutVolumeCm, 6);
+            measurement.FlowDirectionforCalculatingVol = MeasurementDirection.TakeOnlyForward;
+            Assert.Equal(0, measurement.GetFinalMeasurementResult(1800, 20).DutVolumeCm, 6);
+
+            measurement.FlowDirectionforCalculatingVol = MeasurementDirection.TakeBoth;
+            measurement.StartMeasurement();
+            measurement.AddData(Record(1000, 0, SyncMarkRecord.StartRecord));
+            measurement.StopMeasurement();
+            measurement.AddData(Record(1500, 10, SyncMarkRecord.ManualStopRecord));
+            Assert.Equal(500, measurement.GetFinalMeasurementResult(500, 10).DutVolumeCm, 6);
         }
 
         [Fact]

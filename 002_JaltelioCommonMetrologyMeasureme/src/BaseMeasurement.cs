@@ -43,13 +43,12 @@ namespace Jaltelio.Common.Metrology.Measurements
 
 
         /// <summary>
-        /// The timer is never stopped or disposed here; it keeps firing for the object's lifetime
-        /// and each tick does nothing unless the state is IsRunning.
+        /// The timer fires until Dispose; each tick does nothing unless the state is IsRunning.
         /// </summary>
         public BaseMeasurement(int slot, Type measurementRecordType, int intermediateUpdateTimeS, int channel = 0 )
         {
             //auto update intermediate data
-            var timer = new System.Timers.Timer(intermediateUpdateTimeS * 1000);
+            var timer = this._timer = new System.Timers.Timer(intermediateUpdateTimeS * 1000);
             
             // Elapsed runs on a thread-pool thread, so state changes from ticks can interleave
             // with AddData calls from other threads.
@@ -91,31 +90,32 @@ namespace Jaltelio.Common.Metrology.Measurements
         public int GetChannel() => this._channel;
 
         /// <summary>
-        /// Overflow accumulators are not reset here; StartMeasurement calls this, so volume and
-        /// time rollover from an earlier run carry into the next results.
+        /// StartMeasurement calls this, so rollover from an earlier run stays out of the next results.
         /// </summary>
         public void Clear()
         {
             this.DutStartRecord = this.DutStopRecord = null;
             this.IntermediateRecord = this._lastIntermediateRecord = this._last2IntermediateRecord = null;
+            this._accuDutOverflowVolumeCm = this._accuDutOverflowTimeS = this._lastOverflowVolumeCm = this._lastOverflowTimeS = 0;
             this.MeasurementState = MeasurementStates.NotStarted;
         }
 
         public void Dispose()
         {
             this.Clear();
+            this._timer.Dispose();
         }
 
         /// <summary>
-        /// Rate over the last two intermediate records only. Right after the start record both are
-        /// the start record, so the time span is zero.
+        /// Rate over the last two intermediate records only, with the rollover between them. Right
+        /// after the start record both are the start record, so the time span is zero.
         /// </summary>
         public MeasurementResults GetShortTermMeasurementResult(double? refVolumeCm = null, double? refTimeS = null)
         {
             if (this._last2IntermediateRecord == null || this._lastIntermediateRecord == null)
                 throw new ApplicationException("Measurement records missing");
-            return new MeasurementResults(this._last2IntermediateRecord, this._lastIntermediateRecord, this._accuDutOverflowVolumeCm,
-                this._accuDutOverflowTimeS, refVolumeCm, refTimeS, this._channel, MeasurementDirection.TakeBoth);
+            return new MeasurementResults(this._last2IntermediateRecord, this._lastIntermediateRecord, this._lastOverflowVolumeCm,
+                this._lastOverflowTimeS, refVolumeCm, refTimeS, this._channel, MeasurementDirection.TakeBoth);
         }
 
         public MeasurementResults GetIntermediateMeasurementResult(double? refVolumeCm = null, double? refTimeS = null)
@@ -143,6 +143,8 @@ namespace Jaltelio.Common.Metrology.Measurements
         {
             if (this.IntermediateRecord == null || this._lastIntermediateRecord == null)
                 return;
+            var accuVolumeCmBefore = this._accuDutOverflowVolumeCm;
+            var accuTimeSBefore = this._accuDutOverflowTimeS;
             var overflowVolumeCm = this.IntermediateRecord.GetOverflowVolumeCm();
             var currentVolumeCm = this.IntermediateRecord.GetVolumeCm();
             var lastVolumeCm = this._lastIntermediateRecord.GetVolumeCm();
@@ -180,6 +182,8 @@ namespace Jaltelio.Common.Metrology.Measurements
             // always spans the last two accepted records.
             this._last2IntermediateRecord = this._lastIntermediateRecord;
             this._lastIntermediateRecord = this.IntermediateRecord;
+            this._lastOverflowVolumeCm = this._accuDutOverflowVolumeCm - accuVolumeCmBefore;
+            this._lastOverflowTimeS = this._accuDutOverflowTimeS - accuTimeSBefore;
     }
 
         public MeasurementStates GetMeasurementState()
@@ -257,6 +261,9 @@ namespace Jaltelio.Common.Metrology.Measurements
         public IMeasurementRecord IntermediateRecord;
         double _accuDutOverflowVolumeCm;
         double _accuDutOverflowTimeS;
+        double _lastOverflowVolumeCm;
+        double _lastOverflowTimeS;
+        readonly Timer _timer;
         public readonly NLog.ILogger LoggerMeasurement;
         public readonly int Slot;
         readonly int _channel;

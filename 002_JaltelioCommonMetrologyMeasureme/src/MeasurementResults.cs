@@ -46,15 +46,15 @@ namespace Jaltelio.Common.Metrology.Measurements
             switch (takeDirections)
             {
                 case MeasurementDirection.TakeBoth:
-                    // The same overflow sum is added in every direction mode, even though it was
-                    // measured on the total volume counter.
+                    // The overflow sum is measured on the total volume counter, so only its
+                    // difference takes it.
                     this.DutVolumeCm = DutStopRecord.GetVolumeCm() + accuDutOverflowVolumeCm - DutStartRecord.GetVolumeCm();
                     break;
                 case MeasurementDirection.TakeOnlyForward:
-                    this.DutVolumeCm = DutStopRecord.GetForwardVolumeCm() + accuDutOverflowVolumeCm - DutStartRecord.GetForwardVolumeCm();
+                    this.DutVolumeCm = DutStopRecord.GetForwardVolumeCm() - DutStartRecord.GetForwardVolumeCm();
                     break;
                 case MeasurementDirection.TakeOnlyBackward:
-                    this.DutVolumeCm = DutStopRecord.GetNegativeReserveVolumeCm() + accuDutOverflowVolumeCm - DutStartRecord.GetNegativeReserveVolumeCm();
+                    this.DutVolumeCm = DutStopRecord.GetNegativeReserveVolumeCm() - DutStartRecord.GetNegativeReserveVolumeCm();
                     break;
                 default:
                     this.DutVolumeCm = DutStopRecord.GetVolumeCm() + accuDutOverflowVolumeCm - DutStartRecord.GetVolumeCm();
