@@ -80,6 +80,24 @@ namespace CordonelPreadjustmentUi.Tests
             Assert.DoesNotContain(meters[1].Meter.GetRegistersDic(), r => r.Key.RegisterName == "GENESISFLOW_DelayedLedOff");
         }
 
+        [Fact]
+        public void TheOffsetTestFailsTooManyBadRecordsAndOffsetsBeyondTheLimitInPicoseconds()
+        {
+            var setting = new PreAdjustmentSettingsContainer(offsetTestSettlingTime: 0, offsetTestZeroflowOffsetTestNumberOfLines: 50, offsetTestOffsetLimitPS: 2, offsetTestBadDataLimit: 1000);
+            var meters = new[] { 2, 11 }.Select(s => _bench.Slot(s)).ToList();
+            meters.ForEach(m => { m.Meter.Login(); m.Meter.StartRecordData(); });
+            var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
+
+            Run(new OffsetTestProcess("OffsetTest", StatusPanelItems.ZeroFlowOffset, "", "", 1), setting, meters, new List<MeterStateControl>(),
+                p => p.OnDebugMessageChanged += (s, e) => log.Enqueue($"{e.Slot} {e.Value}"));
+
+            meters.ForEach(m => m.Meter.StopRecordData());
+            Assert.Contains(log, l => l.StartsWith("2 Average delta time of flight valuePATH2:") && l.EndsWith("in picoseconds= 003.00"));
+            Assert.Contains("2 Delta time of flight check failed", log);
+            Assert.Contains(log, l => l.Contains("To many bad data Packages 11;"));
+            Assert.All(meters, m => Assert.True(m.Failed));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -116,27 +134,34 @@ namespace CordonelPreadjustmentUi.Tests
         public void TheTemperatureWatchShowsTheTemperatureAndFailsOutsideItsLimits()
         {
             var meter = _bench.Slot(9);
+            var hot = _bench.Slot(12);
             var flange = _bench.Slot(1, thermometer: true);
+            var noLut = _bench.Slot(7, thermometer: true);
             meter.Meter.Login();
+            hot.Meter.Login();
             var failures = 0;
             meter.OnWatcherFailed += (s, e) => failures++;
             flange.OnWatcherFailed += (s, e) => failures += 100;
-            foreach (var ctl in new[] { meter, flange })
+            noLut.OnWatcherFailed += (s, e) => failures += 100;
+            foreach (var ctl in new[] { meter, hot, flange, noLut })
             {
                 ctl.Meter.StartRecordData();
                 ctl.SetWatcher(15, ctl == meter ? 22 : 35, 1);
             }
 
             meter.StartTempWatch(MeterStateControl.TempMode.Hand);
+            hot.StartTempWatch(MeterStateControl.TempMode.Hand);
             flange.StartTempWatch(MeterStateControl.TempMode.CalcTof);
-            for (var i = 0; i < 130 && (failures == 0 || flange.GetTemperature() == 25); i++) Thread.Sleep(100);
+            noLut.StartTempWatch(MeterStateControl.TempMode.CalcTof);
+            for (var i = 0; i < 130 && (failures == 0 || !hot.Failed || flange.GetTemperature() == 25 || !noLut.GetLog().Contains("temp  NA")); i++) Thread.Sleep(100);
 
-            meter.Meter.StopRecordData();
-            flange.Meter.StopRecordData();
+            foreach (var ctl in new[] { meter, hot, flange, noLut }) ctl.Meter.StopRecordData();
             Assert.Equal(23.5M, meter.GetTemperature());
             Assert.True(failures >= 1 && failures < 100);
             Assert.True(meter.Failed);
+            Assert.True(hot.Failed);
             Assert.Equal(20.0, (double)flange.GetTemperature(), 1);
+            Assert.Contains("temp  NA", noLut.GetLog());
         }
 
         [Fact]

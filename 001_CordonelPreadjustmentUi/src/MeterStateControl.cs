@@ -139,6 +139,8 @@ namespace CordonelPreadjustmentUi
                         // that arrived since this one; direct meter mode keeps the list and reads
                         // its last entry.
                         Meter.CurrentRecords.Clear();
+                        // 1 is interPol's mark for a time of flight outside the table.
+                        if (tempC == 1) throw new InvalidOperationException("no temperature in the LUT for " + avgTof);
                     }
                     else
                         tempC = (decimal)cRecords.Last().TemperatureDegC;
@@ -154,11 +156,6 @@ namespace CordonelPreadjustmentUi
                     {
                         maxTemp = currentTemp;
                     }
-
-                    // Passes setControls false so a watched reading updates the value without
-                    // making the input visible; the update still raises ValueChanged and so
-                    // OnTempretureChangedHandler.
-                    SetTemperature(currentTemp.Value, false);
 
                     // minTemp and maxTemp are running extremes since the control was created and
                     // are never reset here, so one out-of-range reading keeps failing every later
@@ -178,6 +175,11 @@ namespace CordonelPreadjustmentUi
                     {
                         watcherIsFailed();
                     }
+
+                    // Passes setControls false so a watched reading updates the value without
+                    // making the input visible; the update still raises ValueChanged and so
+                    // OnTempretureChangedHandler.
+                    SetTemperature(currentTemp.Value, false);
                 }
                 else
                 {
@@ -203,11 +205,10 @@ namespace CordonelPreadjustmentUi
 
                 foreach (var item in points)
                 {
-                    if (points[i].Item1 <= x)
+                    if (i > 0 && points[i].Item1 <= x)
                     {
-                        // When x equals points[0].Item1 this branch fires at i = 0 and indexes
-                        // points[-1], which throws; the caller's catch then logs the temperature
-                        // as unavailable.
+                        // i = 0 is skipped, so x equal to points[0].Item1 brackets between entries
+                        // 0 and 1 instead of indexing points[-1].
                         x1 = points[i - 1].Item1;
                         y1 = points[i - 1].Item2;
                         x2 = points[i].Item1;
@@ -440,8 +441,8 @@ namespace CordonelPreadjustmentUi
                     }
                 }
                 // NumericUpDown throws if temp is outside 0..50 set in the designer; in
-                // RunWatchActions that exception lands in its catch and the limit checks below are
-                // skipped for that tick.
+                // RunWatchActions that exception lands in its catch after the limit checks have
+                // run for that tick.
                 nUD_TempField_Celsius.Value = temp;
             }
         }
@@ -490,7 +491,7 @@ namespace CordonelPreadjustmentUi
         {
             // Every line is kept in memory for GetLog and also forwarded to the meter log when a
             // meter is attached.
-            logSb?.AppendLine(v);
+            lock (logSb) { logSb?.AppendLine(v); }
             this.Meter?.WriteLog(v);
 
         }

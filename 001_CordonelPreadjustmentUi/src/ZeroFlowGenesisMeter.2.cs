@@ -243,16 +243,16 @@ namespace CordonelPreadjustmentUi
 						var datestr = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:ff ");
 						DataLog(datestr+" "+args.RawData+"\n");
 					}
-					CurrentRecords.Enqueue(calibData);
                     
 
                     // Converts seconds to microseconds. For example, 0.000012 s becomes 12 µs.
                     double totalTimeOfFlightUs = calibData.TotalTimeOfFlightS * 1000 * 1000;
                     double deltaTimeOfFlightUs = calibData.DeltaTimeOfFlightS;
-                    // Amplitudes are scaled from volts to millivolts on the record already queued
-                    // in CurrentRecords, so queue readers also see millivolts.
+                    // Amplitudes are scaled from volts to millivolts before the record is queued
+                    // in CurrentRecords, so queue readers only see millivolts.
                     calibData.AmplitudeUpV = calibData.AmplitudeUpV * 1000;
                     calibData.AmplitudeDownV = calibData.AmplitudeDownV * 1000;
+                    CurrentRecords.Enqueue(calibData);
 
                     if (logZeroFlow || logAmpTest)
                     {
@@ -315,9 +315,9 @@ namespace CordonelPreadjustmentUi
                     Decoded.Update((ushort)path, calibData);
                 }
             }
-			catch (Exception)
+			catch (Exception ex)
 			{
-				DataLog(string.Format("Exception occur {0}\n", e));
+				DataLog(string.Format("Exception occur {0} {1}\n", e, ex));
 			}
 		}
 

@@ -86,13 +86,14 @@ namespace CordonelPreadjustmentUi.Processes
                 pp.DebugMessage(ProcessName + " procedure started", null, "APP");
                 try
                 {
-                    // If StartWork throws, the empty list is kept, so the waiting task finds
-                    // nothing to wait for and goes straight to the summary.
+                    // If StartWork throws, the empty list is kept and every enabled control is
+                    // marked failed, so the waiting task goes straight to a failed summary.
                     listOfProcessTasks = StartWork(); // Hier wird die Start Work gestartet
                 }
                 catch (Exception ex)
                 {
                     pp.DebugMessage(string.Format("Error on Start Work ex:{0}", ex));
+                    CheckAbort(false);
                 }
 
                 // This works and starts the process
@@ -246,12 +247,26 @@ namespace CordonelPreadjustmentUi.Processes
                 }
             }
 
+            foreach (var meter in this.TempMeterStateCtls)
+            {
+                if (meter.IsEnabled && !meter.Failed)
+                {
+                    tempOk = string.Format("{0} Thermometer {1} {2}", tempOk, meter.Slot, Environment.NewLine);
+                }
+                if (meter.IsEnabled && meter.Failed)
+                {
+                    tempFailed = string.Format("{0} Thermometer {1} {2}", tempFailed, meter.Slot, Environment.NewLine);
+                }
+            }
+
             // Despite its name, this is true when no enabled meter failed, which is why the branch
             // below logs "successful at all".
             failedAtatSomeMeter = !MeterStateCtls.Any(m => m.IsEnabled && m.Failed);
             // True when every enabled meter failed. With two meters, one OK and one failed, both
             // flags are false and the mixed per-slot summary runs.
             failedAtatAllMeter = !MeterStateCtls.Where(m => m.IsEnabled).All(m => !m.Failed);
+            // Likewise true when no enabled thermometer failed.
+            failedAtatSomeTemp = !TempMeterStateCtls.Any(m => m.IsEnabled && m.Failed);
 
             if (hasEnabledMeters)
             {
@@ -264,7 +279,7 @@ namespace CordonelPreadjustmentUi.Processes
                 if (failedAtatSomeMeter)
                 {
                     CurrentProcessProgress.DebugMessage("SUMMARY: ");
-                    CurrentProcessProgress.DebugMessage(string.Format("{0} {1} successful at all {2} Meters", name, name, MeterStateCtls.Count(a => a.IsEnabled)));
+                    CurrentProcessProgress.DebugMessage(string.Format("{0} successful at all {1} Meters", name, MeterStateCtls.Count(a => a.IsEnabled)));
                 }
 
                 if(!failedAtatSomeMeter && !failedAtatAllMeter)
@@ -292,8 +307,6 @@ namespace CordonelPreadjustmentUi.Processes
                 }
             }
 
-            // tempOk and tempFailed are never filled, so the mixed thermometer summary always
-            // prints "None".
             if (hasEnabledTemps)
             {
                 CurrentProcessProgress.DebugMessage("SUMMARY: ");

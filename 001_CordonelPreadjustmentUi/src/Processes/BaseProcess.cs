@@ -89,9 +89,10 @@ namespace CordonelPreadjustmentUi.Processes
                 }
                 catch (Exception ex)
                 {
-                    // A StartWork failure is only logged. The run goes on with an empty task list,
-                    // so the summary follows right away.
+                    // A StartWork failure fails every enabled slot. The run goes on with an empty
+                    // task list, so the summary follows right away.
                     pp.DebugMessage(string.Format("Error on Start Work ex:{0}", ex));
+                    CheckAbort(false);
                 }
 
                 // Tasks start only after the controls and progress are assigned, so the work sees
@@ -236,8 +237,20 @@ namespace CordonelPreadjustmentUi.Processes
                             enabledAndFailedSlots = string.Format("{0} Meter {1} {2}", enabledAndFailedSlots, ctl.Slot, Environment.NewLine);
                         }
                     }
+                    foreach (Jaltelio.Common.Ui.CordonelPreadjustmentUi.MeterStateControl ctl in TempMeterStateCtls)
+                    {
+                        if (ctl.IsEnabled & !ctl.Failed)
+                        {
+                            enabledAndSucessThermoSlots = string.Format("{0} Thermometer {1} {2}", enabledAndSucessThermoSlots, ctl.Slot, Environment.NewLine);
+                        }
+                        if (ctl.IsEnabled & ctl.Failed)
+                        {
+                            enabledAndFailedThermoSlots = string.Format("{0} Thermometer {1} {2}", enabledAndFailedThermoSlots, ctl.Slot, Environment.NewLine);
+                        }
+                    }
 
                     allMeterSucessful = !MeterStateCtls.Any(m => m.IsEnabled && m.Failed);
+                    allThermometerSucessfull = !TempMeterStateCtls.Any(m => m.IsEnabled && m.Failed);
                     // True when every enabled meter failed.
                     allMeterFailed = MeterStateCtls.Where(m => m.IsEnabled).All(m => m.Failed);
 
@@ -253,7 +266,7 @@ namespace CordonelPreadjustmentUi.Processes
                         if (allMeterSucessful)
                         {
                             CurrentProcessProgress.DebugMessage("SUMMARY: ");
-                            CurrentProcessProgress.DebugMessage(string.Format("{0} {1} successful at all {2} Meters", name, name, MeterStateCtls.Count(a => a.IsEnabled)));
+                            CurrentProcessProgress.DebugMessage(string.Format("{0} successful at all {1} Meters", name, MeterStateCtls.Count(a => a.IsEnabled)));
                         }
 
                         if (!allMeterSucessful && !allMeterFailed)

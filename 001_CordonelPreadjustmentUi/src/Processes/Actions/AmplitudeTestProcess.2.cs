@@ -146,7 +146,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                        + " " + i.ToString(pp.Setting.Culture) + "/" + pp.Setting.AmpTestPercentageStop.ToString(pp.Setting.Culture) + "; 0s";
 
                         // Tofs are appended per path to the main project. Calculate mean and fill list of mean values per path.
-                        Ok = true;
+                        if (CheckAbort(Ok, meterctl)) return Ok;
                         for (ushort path = 0; path < meterctl.Meter.listOfTotalTimeOfFlightSPerPath.GetPathCount(); path++)
                         {
                             double meanValue = meterctl.Meter.listOfTotalTimeOfFlightSPerPath.Get(path).ToList().Mean();
@@ -385,9 +385,9 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     if (distanceAll.ElementAt(i) > nextBiggerValue)
                     {
                         nextBiggerValue = distanceAll.ElementAt(i);
-                        // Converts the list index back to a level by adding the sweep start, so
-                        // the written value is a percentage, not an index.
-                        xAtOptimalPoint = i + pp.Setting.AmpTestPercentageStart;
+                        // Converts the list index back to a level by adding PropMin, the level of
+                        // entry 0, so the written value is a percentage, not an index.
+                        xAtOptimalPoint = i + pp.Setting.AmpTestFirstHitLevelPropMin;
                         failed = false;
                     }
                 }
@@ -417,10 +417,10 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
                 for (int j = i; j <= pp.Setting.AmpTestFirstHitLevelPropMax; j++)
                 {
-                    // Index j - PropMin assumes TofAvg element 0 belongs to level PropMin, but
-                    // TofAvg is filled from AmpTestPercentageStart; both settings must match, and
-                    // PropMax - PropMin must stay below the sweep length or ElementAt throws.
-                    if (TofAvg.ElementAt(j - pp.Setting.AmpTestFirstHitLevelPropMin) - TofAvg.ElementAt(i - pp.Setting.AmpTestFirstHitLevelPropMin) > pp.Setting.AmpTestTriggerValue)
+                    // Index j - PercentageStart finds level j in TofAvg, which is filled from
+                    // AmpTestPercentageStart; PropMin..PropMax must lie inside the sweep or
+                    // ElementAt throws.
+                    if (TofAvg.ElementAt(j - pp.Setting.AmpTestPercentageStart) - TofAvg.ElementAt(i - pp.Setting.AmpTestPercentageStart) > pp.Setting.AmpTestTriggerValue)
                     {
                         // Distance is the number of levels from i up to the first level whose mean
                         // exceeds the mean at i by more than AmpTestTriggerValue. Example: means
@@ -474,7 +474,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                 {
                     // Mirror of the left search: looks downward for a mean that is lower by more
                     // than AmpTestTriggerValue.
-                    if (TofAvg.ElementAt(j - pp.Setting.AmpTestFirstHitLevelPropMin) - TofAvg.ElementAt(i - pp.Setting.AmpTestFirstHitLevelPropMin) < -1 * pp.Setting.AmpTestTriggerValue)
+                    if (TofAvg.ElementAt(j - pp.Setting.AmpTestPercentageStart) - TofAvg.ElementAt(i - pp.Setting.AmpTestPercentageStart) < -1 * pp.Setting.AmpTestTriggerValue)
                     {
                         distRightFirstCurrent = i - j;
                         distRightFirstContinue = true;
@@ -514,8 +514,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
             bool failed = true;
             debugMessage = string.Format("Optimal point check successful at {0}", Slot);
 
-            // The chosen level must lie inside [PropMin, PropMax]; an index skewed by a mismatched
-            // sweep start lands here.
+            // The chosen level must lie inside [PropMin, PropMax].
             if (optimalPoint > pp.Setting.AmpTestFirstHitLevelPropMax)
             {
 

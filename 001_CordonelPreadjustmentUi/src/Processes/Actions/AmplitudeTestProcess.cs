@@ -73,17 +73,20 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         return Ok;
 
                     pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture);
-                    // The next write overwrites the results of the TriggerIdle and FirstHitShift
-                    // writes. Only the TriggerActive result reaches the CheckAbort at the start of
-                    // the sweep. Each write is followed by a 150 ms pause.
+                    // Each write is followed by a 150 ms pause; the TriggerActive result reaches the
+                    // CheckAbort at the start of the sweep.
                     Ok = WriteRegisterSafe(meterctl.Meter, "WorkAround TriggerIdle", Register.Genesisflow.TriggerIdle, 1, false);
                     Thread.Sleep(150);
+                    if (CheckAbort(Ok, meterctl))
+                        return Ok;
 
                     pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture);
 
                     Ok = false;
                     Ok = WriteRegisterSafe(meterctl.Meter, "first hit shift", Register.Genesisflow.FirstHitShift, 4, true);
                     Thread.Sleep(150);
+                    if (CheckAbort(Ok, meterctl))
+                        return Ok;
                     pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture);
 
                     Ok = false;
@@ -146,10 +149,9 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
                         // Calc mean
                         pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilPercentageSweepFinished(pp.Setting.Culture) + " " + x.ToString(pp.Setting.Culture) + "/" + pp.Setting.AmpTestPercentageStop.ToString(pp.Setting.Culture) + "; 0s";
-                        // Ok is reset here, so a failed recording or activity check does not stop
-                        // the sweep. Within this step, only a zero mean on some path reaches an
-                        // abort.
-                        Ok = true;
+                        // A failed activity check, or a zero mean on some path, aborts.
+                        if (CheckAbort(Ok, meterctl))
+                            return Ok;
                         for (ushort i = 0; i < meterctl.Meter.listOfTotalTimeOfFlightSPerPath.GetPathCount(); i++)
                         {
                             double TofMeankk = meterctl.Meter.listOfTotalTimeOfFlightSPerPath.Get(i).ToList().Mean();
@@ -282,15 +284,18 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     // Restore settings
                     pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture);
                     Ok = false;
-                    // Same idle, shift, active sequence as before the sweep. Only the final
-                    // TriggerActive result is checked and returned.
+                    // Same idle, shift, active sequence as before the sweep.
                     Ok = WriteRegisterSafe(meterctl.Meter, "WorkAround TriggerIdle", Register.Genesisflow.TriggerIdle, 1, false);
                     Thread.Sleep(150);
+                    if (CheckAbort(Ok, meterctl))
+                        return Ok;
 
                     pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture);
                     Ok = false;
                     Ok = WriteRegisterSafe(meterctl.Meter, "first hit shift", Register.Genesisflow.FirstHitShift, 4, true);
                     Thread.Sleep(150);
+                    if (CheckAbort(Ok, meterctl))
+                        return Ok;
 
                     pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture);
                     Ok = false;
@@ -352,9 +357,9 @@ namespace CordonelPreadjustmentUi.Processes.Actions
             left = 0;
             right = 0;
 
-            // TofAvg index k is read as level AmpTestFirstHitLevelPropMin + k. So TofAvg must hold
-            // at least PropMax - PropMin + 1 means, or ElementAt throws. The sweep supplies
-            // PercentageStop - PercentageStart + 1 of them.
+            // TofAvg index k holds level AmpTestPercentageStart + k, one mean per sweep step, so
+            // PropMin..PropMax must lie inside the sweep or ElementAt throws. The distance lists
+            // hold level PropMin + k at index k.
             nearestDistanceLeftValues = CalculateNearestDistanceLeft(pp, TofAvg, out left);
             nearestDistanceRightValues = CalculateNearestDistanceRight(pp, TofAvg, out right);
 
@@ -377,12 +382,11 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     if (overAllDistanceResult.ElementAt(i) > HighestValue)
                     {
                         HighestValue = overAllDistanceResult.ElementAt(i);
-                        // The winning index becomes a level by adding AmpTestPercentageStart. Take
-                        // PropMin 0, PropMax 4, trigger 0.5 and means 10, 10.1, 10.2, 11, 11.1.
+                        // The winning index becomes a level by adding AmpTestFirstHitLevelPropMin.
+                        // Take PropMin 0, PropMax 4, trigger 0.5 and means 10, 10.1, 10.2, 11, 11.1.
                         // Left gives 3, 2, 1, 1, 0 and right gives 0, 1, 2, 1, 2. The minima are
-                        // 0, 1, 1, 1, 0, so index 1 wins and the level is AmpTestPercentageStart +
-                        // 1.
-                        xAtOptimalPoint = i + pp.Setting.AmpTestPercentageStart;
+                        // 0, 1, 1, 1, 0, so index 1 wins and the level is PropMin + 1.
+                        xAtOptimalPoint = i + pp.Setting.AmpTestFirstHitLevelPropMin;
                         Ok = false;
                     }
                 }
@@ -405,7 +409,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
                 for (int j = i; j <= pp.Setting.AmpTestFirstHitLevelPropMax; j++)
                 {
-                    if (((TofAvg.ElementAt(j - pp.Setting.AmpTestFirstHitLevelPropMin)) - (TofAvg.ElementAt(i - pp.Setting.AmpTestFirstHitLevelPropMin)) > pp.Setting.AmpTestTriggerValue))
+                    if (((TofAvg.ElementAt(j - pp.Setting.AmpTestPercentageStart)) - (TofAvg.ElementAt(i - pp.Setting.AmpTestPercentageStart)) > pp.Setting.AmpTestTriggerValue))
                     {
                         StoreVal = j - i;
                         NoNextValue = true;
@@ -442,7 +446,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
                 for (int j = i; j >= pp.Setting.AmpTestFirstHitLevelPropMin; j--)
                 {
-                    if (((TofAvg.ElementAt(j - pp.Setting.AmpTestFirstHitLevelPropMin)) - (TofAvg.ElementAt(i - pp.Setting.AmpTestFirstHitLevelPropMin)) < -pp.Setting.AmpTestTriggerValue))
+                    if (((TofAvg.ElementAt(j - pp.Setting.AmpTestPercentageStart)) - (TofAvg.ElementAt(i - pp.Setting.AmpTestPercentageStart)) < -pp.Setting.AmpTestTriggerValue))
                     {
                         StoreVal = i - j;
                         NoNextValue = true;

@@ -62,12 +62,13 @@ namespace CordonelPreadjustmentUi.Processes.Actions
             int delay = 1000;
             foreach (var meterctl in activeCtls)
             {
+                int order = listOfLoginTask.Count;
                 listOfLoginTask.Add(new Task<bool>(() =>
                 {
-                    // The list count is read when the task runs, not when it is created, so every
-                    // login task waits for the full list length. For example, 2 temperature meters
-                    // and 3 meters give 5 tasks, so each waits 5000 ms.
-                    System.Threading.Thread.Sleep(delay * listOfLoginTask.Count);
+                    // The list count is taken when the task is created, so the logins are
+                    // staggered. For example, 2 temperature meters and 3 meters wait 2000, 3000
+                    // and 4000 ms.
+                    System.Threading.Thread.Sleep(delay * order);
 
                     bool res = false;
                     // Up to three attempts. A failed result waits 100 ms before retrying; an
@@ -104,7 +105,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
                     if (res == false)
                     {
-                        pp.DebugMessage(ProcessName + " procedure failed", meterctl.Slot, "APP", meterctl.Meter.PcbId);
+                        pp.DebugMessage(ProcessName + " procedure failed", meterctl.Slot, "APP", meterctl.Meter?.PcbId);
                     }
                     else
                     {

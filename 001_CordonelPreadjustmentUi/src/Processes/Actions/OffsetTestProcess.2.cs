@@ -141,7 +141,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                                             PreAdjustmentControl.PredefinedMessages
                                                                 .ZeroflowOffsetAqqFinished(pp.Setting.Culture),
                                                             psadckdata.Count,
-                                                            pp.Setting.OffsetTestNumberOfLines * 3);
+                                                            pp.Setting.OffsetTestNumberOfLines * pp.Setting.NumberOfPaths);
 
                                                     // Pause between polls. It sets the rate at which new
                                                     // lines are expected and how fast the timeout budget
@@ -229,6 +229,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                                                 "DC",
                                                                 "");
                                                             result = false;
+                                                            fullfiled = false;
                                                             break;
                                                         }
 
@@ -242,8 +243,8 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                                         }
                                                     }
 
-                                                    // break loop when to much bad packages are received
-                                                    // or all packages counted
+                                                    // end loop when all packages counted; to much bad
+                                                    // packages leave result false for CheckAbort below
                                                     if (fullfiled == true)
                                                     {
                                                         result = true;
@@ -314,7 +315,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                                 {
                                                     // If a path has no valid records, Count is zero and
                                                     // the double division yields NaN. The zero test
-                                                    // below does not catch NaN.
+                                                    // below catches that through the Count check.
                                                     double amplitudeMeanP =
                                                         offsetGoodData.Get(Path).Sum(ad => ad.AmplitudeUpV)
                                                         / offsetGoodData.Get(Path).Count;
@@ -329,7 +330,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                                     // warn if somethink went wrong and mean values are zero because
                                                     // div/0!
                                                     if (((amplitudeMeanP == 0) || (amplitudeMeanN == 0))
-                                                        || (deltaTimeOfFlightMean == 0))
+                                                        || (deltaTimeOfFlightMean == 0) || offsetGoodData.Get(Path).Count == 0)
                                                     {
                                                         pp.DebugMessage(
                                                             string.Format(
@@ -443,8 +444,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                                             i + 1,
                                                             avgOffsetDeltaTimeS.Get(i),
                                                             Math.Round(
-                                                                avgOffsetDeltaTimeS.Get(i)
-                                                                / (Math.Pow(2, 38) * Math.Pow(10, 12)),
+                                                                avgOffsetDeltaTimeS.Get(i) * Math.Pow(10, 12),
                                                                 2).ToString("000.00")),
                                                         meterstatectl.Meter.Slot,
                                                         "APP",
@@ -461,17 +461,16 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                                             "Offset Average delta time of flight value PATH {0} picoseconds ",
                                                             i + 1),
                                                         (Math.Round(
-                                                             avgOffsetDeltaTimeS.Get(i)
-                                                             / (Math.Pow(2, 38) * Math.Pow(10, 12)),
+                                                             avgOffsetDeltaTimeS.Get(i) * Math.Pow(10, 12),
                                                          2).ToString("000.00") ?? ""));
 
                                                     // The limit named in picoseconds is compared
-                                                    // directly against the raw mean delta time, not
-                                                    // against the scaled value that is logged.
+                                                    // against the mean delta time scaled from
+                                                    // seconds to picoseconds, as logged.
                                                     if (
-                                                        avgOffsetDeltaTimeS.Get(i)
+                                                        avgOffsetDeltaTimeS.Get(i) * Math.Pow(10, 12)
                                                         > pp.Setting.OffsetTestOffsetLimitPS
-                                                        || (avgOffsetDeltaTimeS.Get(i)
+                                                        || (avgOffsetDeltaTimeS.Get(i) * Math.Pow(10, 12)
                                                             < -pp.Setting.OffsetTestOffsetLimitPS))
                                                     {
                                                         pp.DebugMessage(

@@ -124,12 +124,12 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                 {
                   pathRecords = records.Where<CalibrationRecord>((Func<CalibrationRecord, bool>) (c => c.Channel == (int) pathIndex + 1)).ToList<CalibrationRecord>();
                   // With OffsetTestNumberOfLines = 200, more than 20 invalid records on one path
-                  // fails it. The break skips the line-count check for this path and all later
-                  // paths.
+                  // fails it and ends the line-count check.
                   if (pathRecords.Count<CalibrationRecord>((Func<CalibrationRecord, bool>) (v => !v.IsValid)) > (double) pp.Setting.OffsetTestNumberOfLines * 0.1)
                   {
                     pp.DebugMessage(string.Format(" To many bad data Packages {0}; PATH {1}; Linecounter = {2}", (object) meterctl.Meter.Slot, (object) ((uint) pathIndex + 1U), (object) pathRecords.Count), new int?(), "DC", "");
                     success = false;
+                    enoughLines = false;
                     break;
                   }
                   // Collection ends only when every path holds at least OffsetTestNumberOfLines
@@ -166,12 +166,11 @@ namespace CordonelPreadjustmentUi.Processes.Actions
               MultiPathDataLogContainer<double> meanDeltaTimeOfFlight = new MultiPathDataLogContainer<double>(pp.Setting.NumberOfPaths);
               for (ushort meanPath = 0; (int) meanPath < validRecords.GetPathCount(); ++meanPath)
               {
-                // A path with no valid records divides 0 by 0, which gives NaN rather than zero,
-                // so the zero check below does not catch it.
+                // A path with no valid records divides 0 by 0, which gives NaN; it counts as a zero mean.
                 double meanUp = ((IEnumerable<CalibrationRecord>) validRecords.Get((int) meanPath)).Sum<CalibrationRecord>((Func<CalibrationRecord, double>) (ad => ad.AmplitudeUpV)) / (double) validRecords.Get((int) meanPath).Count;
                 double meanDown = ((IEnumerable<CalibrationRecord>) validRecords.Get((int) meanPath)).Sum<CalibrationRecord>((Func<CalibrationRecord, double>) (ad => ad.AmplitudeDownV)) / (double) validRecords.Get((int) meanPath).Count;
                 double meanDelta = ((IEnumerable<CalibrationRecord>) validRecords.Get((int) meanPath)).Sum<CalibrationRecord>((Func<CalibrationRecord, double>) (ad => ad.DeltaTimeOfFlightS)) / (double) validRecords.Get((int) meanPath).Count;
-                if (meanUp == 0.0 || meanDown == 0.0 || meanDelta == 0.0)
+                if (meanUp == 0.0 || meanDown == 0.0 || meanDelta == 0.0 || validRecords.Get((int) meanPath).Count == 0)
                 {
                   pp.DebugMessage(string.Format("Mean value is zero at {0}; PATH{1}", (object) meterctl.Meter.Slot, (object) (meanPath + 1)), new int?(meterctl.Meter.Slot), "DC", meterctl.Meter.PcbId);
                   // On single-path meters a zero mean is only logged and does not fail the meter.
@@ -209,12 +208,12 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                   amplitudeOk = false;
                   pp.DebugMessage("Amplitude check failed!", new int?(meterctl.Meter.Slot), "APP", meterctl.Meter.PcbId);
                 }
-                pp.DebugMessage(string.Format("Average delta time of flight valuePATH{0}:  Raw{1} -> in picoseconds= {2}", (object) (path + 1), (object) meanDeltaTimeOfFlight.Get((int) path), (object) Math.Round(meanDeltaTimeOfFlight.Get((int) path) / (Math.Pow(2.0, 38.0) * Math.Pow(10.0, 12.0)), 2).ToString("000.00")), new int?(meterctl.Meter.Slot), "APP", meterctl.Meter.PcbId);
+                pp.DebugMessage(string.Format("Average delta time of flight valuePATH{0}:  Raw{1} -> in picoseconds= {2}", (object) (path + 1), (object) meanDeltaTimeOfFlight.Get((int) path), (object) Math.Round(meanDeltaTimeOfFlight.Get((int) path) * Math.Pow(10.0, 12.0), 2).ToString("000.00")), new int?(meterctl.Meter.Slot), "APP", meterctl.Meter.PcbId);
                 meterctl.Meter.calibrationResult.AddAdditionalLog(string.Format("Offset Average delta time of flight value PATH {0} RAW ", (object) (path + 1)), string.Format("{0}", (object) meanDeltaTimeOfFlight.Get((int) path)));
-                meterctl.Meter.calibrationResult.AddAdditionalLog(string.Format("Offset Average delta time of flight value PATH {0} picoseconds ", (object) (path + 1)), Math.Round(meanDeltaTimeOfFlight.Get((int) path) / (Math.Pow(2.0, 38.0) * Math.Pow(10.0, 12.0)), 2).ToString("000.00") ?? "");
-                // The limit is applied to the raw mean, not the picosecond figure logged above. A
-                // limit L accepts values from -L to L inclusive.
-                if (meanDeltaTimeOfFlight.Get((int) path) > (double) pp.Setting.OffsetTestOffsetLimitPS || meanDeltaTimeOfFlight.Get((int) path) < -(double) pp.Setting.OffsetTestOffsetLimitPS)
+                meterctl.Meter.calibrationResult.AddAdditionalLog(string.Format("Offset Average delta time of flight value PATH {0} picoseconds ", (object) (path + 1)), Math.Round(meanDeltaTimeOfFlight.Get((int) path) * Math.Pow(10.0, 12.0), 2).ToString("000.00") ?? "");
+                // The limit is applied to the picosecond figure logged above. A limit L accepts
+                // values from -L to L inclusive.
+                if (meanDeltaTimeOfFlight.Get((int) path) * Math.Pow(10.0, 12.0) > (double) pp.Setting.OffsetTestOffsetLimitPS || meanDeltaTimeOfFlight.Get((int) path) * Math.Pow(10.0, 12.0) < -(double) pp.Setting.OffsetTestOffsetLimitPS)
                 {
                   pp.DebugMessage("Delta time of flight check failed", new int?(meterctl.Meter.Slot), "APP", meterctl.Meter.PcbId);
                   deltaTimeOk = false;

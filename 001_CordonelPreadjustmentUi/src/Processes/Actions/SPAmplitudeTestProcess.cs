@@ -75,11 +75,13 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     Ok = false;
                     Ok = WriteRegisterSafe<int>(meterctl.Meter, "WorkAround TriggerIdle", Register.Genesisflow.TriggerIdle, 1, false);
                     Thread.Sleep(150);
+                    if (CheckAbort(Ok, meterctl)) { return Ok; }
                     //FirstHitShift
                     pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture);
                     Ok = false;
                     Ok = WriteRegisterSafe<int>(meterctl.Meter, "first hit shift", Register.Genesisflow.FirstHitShift, 4);
                     Thread.Sleep(150);
+                    if (CheckAbort(Ok, meterctl)) { return Ok; }
                     //TriggerActive WorkAround
                     pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture);
                     Ok = false;
@@ -87,7 +89,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     Thread.Sleep(150);
                     // The sweep runs from AmpTestPercentageStart to AmpTestPercentageStop
                     // inclusive, one mean per step; for example, 20..40 gives 21 means. It must
-                    // yield at least PropMax - PropMin + 1 means for the optimal point search.
+                    // cover PropMin..PropMax for the optimal point search.
                     pp.DebugMessage("Start first hit level percentage sweep ", meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
                     // perform a percentage sweep
                     for (int FirstHitLevelPercentage = pp.Setting.AmpTestPercentageStart; FirstHitLevelPercentage <= pp.Setting.AmpTestPercentageStop; FirstHitLevelPercentage++)
@@ -124,7 +126,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilPercentageSweepFinished(pp.Setting.Culture) + " " + FirstHitLevelPercentage.ToString(pp.Setting.Culture) + "/" + pp.Setting.AmpTestPercentageStop.ToString(pp.Setting.Culture) + "; 0s";
 
                         //calc MeanValue
-                        Ok = true;
+                        if (CheckAbort(Ok, meterctl)) { return Ok; }
                         ushort PathID = 2;
                         double MeanVal = meterctl.Meter.listOfTotalTimeOfFlightSPerPath.Get(PathID).ToList().Mean();
                         pp.DebugMessage(string.Format("Calculate mean value {0} at {1}; PATH{2}", MeanVal, meterctl.Meter.Slot, (PathID + 1).ToString(pp.Setting.Culture)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
@@ -239,11 +241,13 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     Ok = false;
                     Ok = WriteRegisterSafe<int>(meterctl.Meter, "WorkAround TriggerIdle", Register.Genesisflow.TriggerIdle, 1, false);
                     Thread.Sleep(150);
+                    if (CheckAbort(Ok, meterctl)) { return Ok; }
                     //FirstHitShift
                     pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture);
                     Ok = false;
                     Ok = WriteRegisterSafe<int>(meterctl.Meter, "first hit shift", Register.Genesisflow.FirstHitShift, 4);
                     Thread.Sleep(150);
+                    if (CheckAbort(Ok, meterctl)) { return Ok; }
                     //TriggerActive WorkAround
 
                     pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture);
@@ -303,7 +307,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
             right = 0.0;
 
             // Both lists cover AmpTestFirstHitLevelPropMin..PropMax with index 0 at PropMin, so
-            // they pair up element by element below.
+            // they pair up element by element below. TofAvg index 0 is AmpTestPercentageStart.
             lt = CalculateNearestDistanceLeft(pp, TofAvg, out left);
             rt = CalculateNearestDistanceRight(pp, TofAvg, out right);
 
@@ -331,9 +335,9 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     if (resultList.ElementAt(vl) > val)
                     {
                         val = resultList.ElementAt(vl);
-                        // Maps the index back to a percentage. For example, AmpTestPercentageStart
+                        // Maps the index back to a percentage. For example, AmpTestFirstHitLevelPropMin
                         // 20 and index 5 give 25.
-                        xAtOptimalPoint = vl + pp.Setting.AmpTestPercentageStart;
+                        xAtOptimalPoint = vl + pp.Setting.AmpTestFirstHitLevelPropMin;
                         erg = false;
                     }
                 }
@@ -343,8 +347,8 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
         /// <summary>
         /// For each level from PropMin to PropMax, counts the steps up to the first level whose
-        /// mean exceeds this level's mean by more than AmpTestTriggerValue. TofAvg must hold at
-        /// least PropMax - PropMin + 1 entries, or ElementAt throws.
+        /// mean exceeds this level's mean by more than AmpTestTriggerValue. TofAvg starts at
+        /// AmpTestPercentageStart and must reach PropMax, or ElementAt throws.
         /// </summary>
         private List<double> CalculateNearestDistanceLeft(ProcessProgress pp, List<double> TofAvg, out double left)
         {
@@ -360,7 +364,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     {
                         // For example, with PropMin 10 and trigger 0.5, level 12 at 30.0 and the
                         // first higher level 15 at 30.6 give distance 3.
-                        if (TofAvg.ElementAt(xSample - pp.Setting.AmpTestFirstHitLevelPropMin) - TofAvg.ElementAt(sampleLevel - pp.Setting.AmpTestFirstHitLevelPropMin) > pp.Setting.AmpTestTriggerValue)
+                        if (TofAvg.ElementAt(xSample - pp.Setting.AmpTestPercentageStart) - TofAvg.ElementAt(sampleLevel - pp.Setting.AmpTestPercentageStart) > pp.Setting.AmpTestTriggerValue)
                         {
                             tmpDistanceSample = xSample - sampleLevel;
                             match = true;
@@ -403,7 +407,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                 for (int xSample = sampleLevel; xSample >= pp.Setting.AmpTestFirstHitLevelPropMin; xSample--)
                 {
                     {
-                        if (TofAvg.ElementAt(xSample - pp.Setting.AmpTestFirstHitLevelPropMin) - TofAvg.ElementAt(sampleLevel - pp.Setting.AmpTestFirstHitLevelPropMin) < -pp.Setting.AmpTestTriggerValue)
+                        if (TofAvg.ElementAt(xSample - pp.Setting.AmpTestPercentageStart) - TofAvg.ElementAt(sampleLevel - pp.Setting.AmpTestPercentageStart) < -pp.Setting.AmpTestTriggerValue)
                         {
                             tmpDistanceSample = sampleLevel - xSample;
                             match = true;

@@ -64,8 +64,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         bool tryCollectData = true;
                         MultiPathDataLogContainer<int> lastCount = new MultiPathDataLogContainer<int>(pp.Setting.NumberOfPaths);
                         // Each pass with at most one new line uses up one of these. At about 1.8 s
-                        // per pass, 300 passes is roughly nine minutes. Running out only logs a
-                        // message; the loop keeps going.
+                        // per pass, 300 passes is roughly nine minutes. Running out fails the meter.
                         int timeouts = 300;
                         lastCount.Update(null, -1);
                         Thread.Sleep(1800);
@@ -170,9 +169,9 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         double averageAplitudesNegative = goodData.Get(Path).Sum(ad => ad.AmplitudeDownV) / goodData.Get(Path).Count;
                         double deltaTimeOfFlight = goodData.Get(Path).Sum(ad => ad.DeltaTimeOfFlightS) / goodData.Get(Path).Count;
 
-                        // A zero mean fails only meters with more than one path. Single-path
-                        // meters carry on to the offset write.
-                        if (averageAplitudesPositive == 0 || averageAplitudesNegative == 0 || deltaTimeOfFlight == 0)
+                        // A zero mean, or none for want of valid lines, fails only meters with more
+                        // than one path. Single-path meters carry on to the offset write.
+                        if (averageAplitudesPositive == 0 || averageAplitudesNegative == 0 || deltaTimeOfFlight == 0 || goodData.Get(Path).Count == 0)
                         {
                             pp.DebugMessage($"Mean value is zero at {meterctl.Meter.Slot}; PATH{Path + 1}", meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
                             if (pp.Setting.NumberOfPaths != 1)
@@ -212,14 +211,12 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                             fluctustionsTestoK = false;
                             pp.DebugMessage($"Amplitude check failed!", meterctl.Meter.Slot, "APP", meterctl.Meter.PcbId);
                         }
-                        // The picosecond figure divides the raw mean by 2^38 · 10^12 and is used
-                        // for display and logging only.
-                        pp.DebugMessage($"Average delta time of flight valuePATH{Path + 1}:  Raw{meanDeltaTimeOfFlight.Get(Path)} -> in picoseconds= {Math.Round(meanDeltaTimeOfFlight.Get(Path) / (Math.Pow(2, 38) * Math.Pow(10, 12)), 2).ToString("000.00")}", meterctl.Meter.Slot, "APP", meterctl.Meter.PcbId);                            
+                        // The raw mean is in seconds; the picosecond figure multiplies it by 10^12.
+                        pp.DebugMessage($"Average delta time of flight valuePATH{Path + 1}:  Raw{meanDeltaTimeOfFlight.Get(Path)} -> in picoseconds= {Math.Round(meanDeltaTimeOfFlight.Get(Path) * Math.Pow(10, 12), 2).ToString("000.00")}", meterctl.Meter.Slot, "APP", meterctl.Meter.PcbId);                            
                         meterctl.Meter.calibrationResult.AddAdditionalLog($"Offset Average delta time of flight value PATH {Path + 1} RAW ", $"{meanDeltaTimeOfFlight.Get(Path)}");
-                        meterctl.Meter.calibrationResult.AddAdditionalLog($"Offset Average delta time of flight value PATH {Path + 1} picoseconds ", $"{Math.Round(meanDeltaTimeOfFlight.Get(Path) / (Math.Pow(2, 38) * Math.Pow(10, 12)), 2).ToString("000.00")}");
-                        // The ±OffsetTestOffsetLimitPS window is applied to the raw mean, as
-                        // logged under the RAW label.
-                        if (meanDeltaTimeOfFlight.Get(Path) > pp.Setting.OffsetTestOffsetLimitPS || meanDeltaTimeOfFlight.Get(Path) < -pp.Setting.OffsetTestOffsetLimitPS)
+                        meterctl.Meter.calibrationResult.AddAdditionalLog($"Offset Average delta time of flight value PATH {Path + 1} picoseconds ", $"{Math.Round(meanDeltaTimeOfFlight.Get(Path) * Math.Pow(10, 12), 2).ToString("000.00")}");
+                        // The ±OffsetTestOffsetLimitPS window is applied to the picosecond figure.
+                        if (meanDeltaTimeOfFlight.Get(Path) * Math.Pow(10, 12) > pp.Setting.OffsetTestOffsetLimitPS || meanDeltaTimeOfFlight.Get(Path) * Math.Pow(10, 12) < -pp.Setting.OffsetTestOffsetLimitPS)
                         {
                             pp.DebugMessage($"Delta time of flight check failed", meterctl.Meter.Slot, "APP", meterctl.Meter.PcbId);
                             deltaTofTestoK = false;

@@ -60,12 +60,13 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
 
             // Averages the enabled probes when temperature is not manual or when at least one
-            // probe is enabled. With no probe enabled, Count is zero and the decimal division
-            // throws DivideByZeroException.
+            // probe is enabled. With no probe enabled, every enabled control is marked failed
+            // and no task is returned, as there is nothing to average.
             if (!pp.Setting.TempMan || TempMeterStateCtls.Any(a => a.IsEnabled))
             {
                 decimal average = 0.0M;
                 var tempmeters = TempMeterStateCtls.Where(a => a.IsEnabled).ToList();
+                if (tempmeters.Count == 0) { CheckAbort(false); return returnTasks; }
                 foreach (var itm in tempmeters)
                 {
                     average += itm.GetTemperature();

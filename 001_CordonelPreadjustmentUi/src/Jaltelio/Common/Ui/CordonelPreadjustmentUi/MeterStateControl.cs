@@ -144,6 +144,10 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                         // gathered since the previous tick. Meter mode keeps the list and reads
                         // its last entry.
                         Meter.CurrentRecords.Clear();
+                        // 1 and 2 are interPol's marks for a time of flight outside the table and
+                        // for a failed lookup; the catch below logs "temp NA".
+                        if (temperature == 1 || temperature == 2)
+                            throw new InvalidOperationException("no temperature in the LUT for " + avgTof);
                     }
                     else
                     {
@@ -161,12 +165,6 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                     if (maxTemp == null || currentTemp > maxTemp)
                         maxTemp = currentTemp;
 
-                    // The control's Maximum is 50 and its Minimum 0, so a reading outside 0..50
-                    // throws here. The catch below then logs "temp NA" and the limit checks for
-                    // this tick are skipped. Passing false keeps a hidden input hidden. Setting
-                    // Value also raises OnTempretureChangedHandler.
-                    this.SetTemperature(currentTemp.Value, false);
-
                     if (watcherMinTemp != null && minTemp < watcherMinTemp)
                         watcherIsFailed();
 
@@ -175,6 +173,12 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
 
                     if (watcherMaxDeviation != null && Math.Abs(maxTemp.Value - minTemp.Value) > watcherMaxDeviation.Value)
                         watcherIsFailed();
+
+                    // The control's Maximum is 50 and its Minimum 0, so a reading outside 0..50
+                    // throws here, after the limit checks. The catch below then logs "temp NA".
+                    // Passing false keeps a hidden input hidden. Setting Value also raises
+                    // OnTempretureChangedHandler.
+                    this.SetTemperature(currentTemp.Value, false);
                 }
                 else
                 {
@@ -205,10 +209,9 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                     int i = 0;
                     foreach (var item in points)
                     {
-                        // Finds the first entry whose Tof is at or below x, bracketing x with the
-                        // entry before it. If x equals the first Tof, i is 0 and points[-1]
-                        // throws, so the catch returns 2.
-                        if (points[i].Item1 <= x)
+                        // Finds the first entry after the first whose Tof is at or below x,
+                        // bracketing x with the entry before it.
+                        if (i > 0 && points[i].Item1 <= x)
                         {
                             x1 = points[i - 1].Item1;
                             y1 = points[i - 1].Item2;
@@ -345,7 +348,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                     }
 
                     // If login, the register writes or the LUT fetch fails, the table stays empty.
-                    // The watch below still starts in CalcTof mode, and interPol then returns 2.
+                    // The watch below still starts in CalcTof mode, and each tick logs "temp NA".
                     try
                     {
                         Meter.Login();
@@ -469,7 +472,8 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
         {
             // The builder keeps every line for the control's lifetime. Meter may still be null
             // before it is assigned, hence the null-conditional.
-            this.logSb?.AppendLine(v);
+            lock (this.logSb)
+                this.logSb.AppendLine(v);
             this.Meter?.WriteLog(v);
         }
 
@@ -478,7 +482,8 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
             if (this.logSb == null)
                 return "";
 
-            return logSb.ToString();
+            lock (this.logSb)
+                return logSb.ToString();
         }
 
 
@@ -595,6 +600,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
             if (IsDisabeldForRetry)
             {
                 this.IsEnabled = true;
+                this.IsDisabeldForRetry = false;
             }
         }
 
