@@ -61,6 +61,10 @@ namespace CordonelPreadjustmentUi.Tests
             Assert.Equal(5, GenerateReport.ReportPages.DecodedData(5, new[] { "t", "1", "2", "3" }, true, false, false, false, report, logo, null));
             Assert.Equal(6, GenerateReport.ReportPages.DecodedData(5, new[] { "t", "1", "2", "3" }, true, true, false, true, report, logo, null));
             Assert.Equal(6, report.PageCount);
+            var saved = new MemoryStream();
+            report.Save(saved, false);
+            var logPage = PdfSharp.Pdf.IO.PdfReader.Open(saved, PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import).Pages[0];
+            Assert.Equal(60, PdfSharp.Pdf.Content.ContentReader.ReadContent(logPage).OfType<PdfSharp.Pdf.Content.Objects.COperator>().Count(o => o.OpCode.Name == "Tj"));
         }
     }
 }

@@ -259,17 +259,16 @@ namespace CordonelPreadjustmentUi
                     }
 
 
-                    CurrentRecords.Enqueue(r);
-
                     // Converts seconds to microseconds: 4.5e-5 s becomes 45.0. The delta stays in
                     // seconds.
                     double time_sum = (double)r.TotalTimeOfFlightS * 1000000;
                     double deltaTime_sum = r.DeltaTimeOfFlightS;
 
-                    // From here on r holds mV, e.g. 0.35 V becomes 350. The record stored in
-                    // Decoded below carries these values.
+                    // From here on r holds mV, e.g. 0.35 V becomes 350. The record is queued and
+                    // stored in Decoded below with these values.
                     r.AmplitudeUpV = r.AmplitudeUpV * 1000; //Convert to mV
                     r.AmplitudeDownV = r.AmplitudeDownV * 1000; //Convert to mV
+                    CurrentRecords.Enqueue(r);
                     if (logZeroFlow ||logAmpTest)
                     {
                         string time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:ff ");

@@ -165,7 +165,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         results.Add(ReadRegisterRetry(meterctl.Meter, "ToFTempOffset2", Register.Genesisflow.ToFTempOffset2, out registerBytes));
                         meterctl.Meter.calibrationResult.ToFTempOffset2 = RegisterConverter.ByteArrayToValue<Int32>(registerBytes);
 
-                        results.Add(ReadRegister(meterctl.Meter, "ToFTempOffset3", Register.Genesisflow.ToFTempOffset3, out registerBytes));
+                        results.Add(ReadRegisterRetry(meterctl.Meter, "ToFTempOffset3", Register.Genesisflow.ToFTempOffset3, out registerBytes));
                         meterctl.Meter.calibrationResult.ToFTempOffset3 = RegisterConverter.ByteArrayToValue<Int32>(registerBytes);
 
                         // A single failed read turns the whole read-out into a failure for
@@ -237,8 +237,8 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         pp.DebugMessage(ex.Message ?? "");
                     }
 
-                    // Failed is overwritten from this task's outcome.
-                    meterctl.Failed = !ret;
+                    // A failed task fails the meter; a meter that failed earlier stays failed.
+                    meterctl.Failed |= !ret;
                     if (!ret)
                     {
                         // On failure, the EEPROM_ERROR code is shown only in automatic mode. On

@@ -65,10 +65,10 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                             // An empty or null override password uses the meter's default login.
                             bool loginsuccess = string.IsNullOrEmpty(tempmeterctl.OverridePassword) ? tempmeterctl.Meter.Login() : tempmeterctl.Meter.Login(tempmeterctl.OverridePassword);
 
-                            // A failed first attempt gets one more try with the override password.
-                            // A second failure sets Aborted but does not return, so the register
-                            // writes and temperature setup below still run.
-                            if (!loginsuccess&&!tempmeterctl.Meter.Login(tempmeterctl.OverridePassword))
+                            // A failed first attempt gets one more try the same way. A second
+                            // failure sets Aborted but does not return, so the register writes and
+                            // temperature setup below still run.
+                            if (!loginsuccess&&!(string.IsNullOrEmpty(tempmeterctl.OverridePassword) ? tempmeterctl.Meter.Login() : tempmeterctl.Meter.Login(tempmeterctl.OverridePassword)))
                             {
                                 pp.DebugMessage("Login to Flansch failed");
                                 pp.Aborted = true;
@@ -111,12 +111,12 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                 while (enumerator.MoveNext())
                 {
                     MeterStateControl meterctl = enumerator.Current;
+                    // Each meter waits delay times the number of tasks created before its own,
+                    // so the logins are staggered.
+                    int order = listOfLoginTask.Count;
                     listOfLoginTask.Add(new Task<bool>(() =>
                     {
-                        // Count is read when the task runs, not when it was created. If the tasks
-                        // are started after this method returns, every meter waits delay times the
-                        // total task count, e.g. 6 tasks give 6000 ms.
-                        Thread.Sleep(delay * listOfLoginTask.Count);
+                        Thread.Sleep(delay * order);
                         bool success = false;
                         // At most three attempts. An exception uses up an attempt with no 100 ms
                         // pause after it.
@@ -148,7 +148,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         meterctl.Failed = !success;
                         if (!success)
                         {
-                            pp.DebugMessage(ProcessName + " procedure failed", new int?(meterctl.Slot), "APP", meterctl.Meter.PcbId);
+                            pp.DebugMessage(ProcessName + " procedure failed", new int?(meterctl.Slot), "APP", meterctl.Meter?.PcbId);
                         }
                         else
                         {

@@ -55,12 +55,12 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                 {
                     wasSpecLoaded = true;
                     pressureTestSpecification = LoadPressureTestSpecification();
+                }
 
-                    if (pressureTestSpecification == null)
-                    {
-                        pp.DebugMessage("Test specification could not be loaded properly!", meterStateControl.Slot, "DC", meter.PcbId);
-                        continue;
-                    }
+                if (pressureTestSpecification == null)
+                {
+                    pp.DebugMessage("Test specification could not be loaded properly!", meterStateControl.Slot, "DC", meter.PcbId);
+                    continue;
                 }
 
 

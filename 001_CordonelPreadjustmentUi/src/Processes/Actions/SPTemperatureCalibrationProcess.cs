@@ -119,14 +119,18 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     {
 
                         decimal acc = 0;
-                        // Averages every flange control, enabled or not. The count cannot be zero
+                        // Averages the enabled flange controls; a disabled one keeps its 0. With
+                        // none enabled, every flange control counts. The count cannot be zero
                         // here because this handler is only attached inside the loop over these
                         // controls.
-                        foreach (var tempMeterStateCtl2 in TempMeterStateCtls)
+                        var flanges = TempMeterStateCtls.Where(a => a.IsEnabled).ToList();
+                        if (flanges.Count == 0)
+                            flanges = TempMeterStateCtls;
+                        foreach (var tempMeterStateCtl2 in flanges)
                         {
                             acc += tempMeterStateCtl2.GetTemperature();
                         }
-                        acc = acc / TempMeterStateCtls.Count;
+                        acc = acc / flanges.Count;
                         foreach (var m in MetersToProcess)
                         {
                             m.SetTemperature(acc, true);
@@ -288,8 +292,13 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                 }
 
 
-                // The outer result is always true. Each meter's outcome goes through CheckAbort
-                // and the debug log instead.
+                // The outer result is always true. A task that returned false or threw fails its
+                // meter.
+                for (int i = 0; i < lstTempResultsCalib.Count; i++)
+                {
+                    if (lstTempResultsCalib[i].IsFaulted || !lstTempResultsCalib[i].Result)
+                        CheckAbort(false, MetersToProcess[i]);
+                }
                 bool result = true;
 
                 return result;

@@ -457,8 +457,13 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                 Thread.Sleep(5);
                             }
 
-                            // The outer task returns true whatever the sub-tasks returned. Their
-                            // results are not read here.
+                            // A sub-task that returned false or threw fails its meter; the outer
+                            // task returns true.
+                            for (var i = 0; i < putTempSubTasks.Count; i++)
+                            {
+                                if (putTempSubTasks[i].IsFaulted || !putTempSubTasks[i].Result)
+                                    this.CheckAbort(false, MetersToProcess[i]);
+                            }
                             var abort = true;
                             return abort;
                         },

@@ -41,7 +41,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                     filename = string.Format("Rückläuferschein_ZÄHLER{0}_{1}.pdf", meterIndex, n.ToString("yyyyMMdd_HHmmss", culture));
                 }
 
-                // Not disposed here: SavePdf saves it on a background task after this returns.
+                // Not disposed here; SavePdf saves it.
                 PdfDocument report = new PdfDocument();
                 {
                     // The System.Drawing image is written to memory as PNG so PdfSharp can load it
@@ -56,7 +56,8 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                     // The path is relative to the process's current directory, so the note lands
                     // in its parent folder. The name follows the pattern "Return
                     // note_METER2_yyyyMMdd_HHmmss.pdf".
-                    SavePdf(report, "..\\" + filename, culture);
+                    if (!SavePdf(report, "..\\" + filename, culture))
+                        MessageBox.Show("Return note generation failed", "Form closing", MessageBoxButtons.OK, MessageBoxIcon.Hand);
                 }
             }
             catch (Exception)
@@ -66,9 +67,8 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
         }
 
         /// <summary>
-        /// Save and open run on a background task, so this returns true as soon as the task is
-        /// queued. An exception thrown by Save or Process.Start inside the task does not reach this
-        /// catch.
+        /// Saves, then opens the file on a background task, so this returns false when the save
+        /// fails. An exception thrown by Process.Start inside the task does not reach this catch.
         /// </summary>
         public static bool SavePdf(PdfDocument document, string fullpath, CultureInfo culture)
         {
@@ -77,9 +77,9 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
             {
                 // Process.Start on a .pdf path opens it with whatever program Windows has
                 // associated with PDF files.
+                document.Save(fullpath);
                 Task.Factory.StartNew(() =>
                 {
-                    document.Save(fullpath);
                     Process.Start(fullpath);
                 });
                 ret = true;
@@ -175,7 +175,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                     XRect rect = new XRect(1, 1, 1, 1);
                     gfx.DrawImage(logo, new XRect(GenerateReport.ReportParams.LogoXPos, GenerateReport.ReportParams.LogoYPos, GenerateReport.ReportParams.LogoXSize, GenerateReport.ReportParams.LogoYSize));
                     // The text box starts at y = 128 - 58 = 70.
-                    tf.DrawString(temp[i], GenerateReport.ReportParams.fontSmall, XBrushes.Black, new XRect(50, GenerateReport.ReportParams.StandardTextXPos - 58, 600, 20), XStringFormats.TopLeft);
+                    tf.DrawString(temp[i], GenerateReport.ReportParams.fontSmall, XBrushes.Black, new XRect(50, GenerateReport.ReportParams.StandardTextXPos - 58, 600, page.Height.Point - 10), XStringFormats.TopLeft);
                 }
             }
 
