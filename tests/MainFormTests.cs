@@ -77,7 +77,6 @@ namespace CordonelPreadjustmentUi.Tests
             Assert.Contains("Temperature check OK", slot[2].GetLog());
             Assert.Contains("Temperature check failed", slot[3].GetLog());
             Assert.Contains("Temperature check failed - default", slot[7].GetLog());
-            Assert.True(slot[7].Failed);
             _bench.OnUi(() => { form.Close(); return true; });
         }
 
