@@ -66,7 +66,7 @@ namespace Jaltelio.Common.Metrology.Measurements
 
             var absoluteCorrectedDutVolumeCm = Math.Abs(this.CorrectedDutVolumeCm);
 
-            this.DutTimeS = DutStopRecord.GetTimeS() + accuDutOverflowTimeS - DutStartRecord.GetTimeS(); ;
+            this.DutTimeS = DutStopRecord.GetTimeS() + accuDutOverflowTimeS - DutStartRecord.GetTimeS();
             // The time is computed first, so DutTimeS stays set even when the state is invalid.
             if (accuDutOverflowTimeS < 0.0)
             {

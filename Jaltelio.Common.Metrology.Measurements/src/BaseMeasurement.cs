@@ -48,12 +48,12 @@ namespace Jaltelio.Common.Metrology.Measurements
         public BaseMeasurement(int slot, Type measurementRecordType, int intermediateUpdateTimeS, int channel = 0 )
         {
             //auto update intermediate data
-            var timer = this._timer = new System.Timers.Timer(intermediateUpdateTimeS * 1000);
+            this._timer = new Timer(intermediateUpdateTimeS * 1000);
             
             // Elapsed runs on a thread-pool thread, so state changes from ticks can interleave
             // with AddData calls from other threads.
-            timer.Start();
-            timer.Elapsed += this.RequestIntermediateRecordByTimer;
+            this._timer.Start();
+            this._timer.Elapsed += this.RequestIntermediateRecordByTimer;
 
             this.Slot = slot;
             this._channel = channel;
