@@ -118,13 +118,10 @@ namespace CordonelPreadjustmentUi
 
                         foreach (var item in cRecords.Where(c => c.Channel == 2))
                         {
-                            if (item.Channel == 2)
-                            {
-                                Log("TotalTimeOfFlightS;" + (item.TotalTimeOfFlightS * 1000).ToString());
-                                Log($"RAWTEMP;{interPol(TempFromTofLUT, item.TotalTimeOfFlightS * 1000)}");
-                                sumTofC = item.TotalTimeOfFlightS * 1000 + sumTofC;
-                                sumTofCUsed++;
-                            }
+                            Log("TotalTimeOfFlightS;" + (item.TotalTimeOfFlightS * 1000).ToString());
+                            Log($"RAWTEMP;{interPol(TempFromTofLUT, item.TotalTimeOfFlightS * 1000)}");
+                            sumTofC = item.TotalTimeOfFlightS * 1000 + sumTofC;
+                            sumTofCUsed++;
                         }
                         // The average is formed in milliseconds and divided back to seconds before
                         // interpolation, while the per-record RAWTEMP log interpolates the
@@ -420,9 +417,9 @@ namespace CordonelPreadjustmentUi
             var t = new Task(() => { RunWatchActions(); });
             t.Start();
         }
-        internal void DisableTemperatureinput(bool v)
+        internal void DisableTemperatureinput(bool disable)
         {
-            UpdateEnableControl(nUD_TempField_Celsius, !v);
+            UpdateEnableControl(nUD_TempField_Celsius, !disable);
         }
 
         public void SetTemperature(decimal temp, bool setControls = true)
@@ -462,14 +459,14 @@ namespace CordonelPreadjustmentUi
                 lbl.Text = text;
         }
 
-        private void UpdateVisControl(Control lbl, bool vis)
+        private void UpdateVisControl(Control ctl, bool vis)
         {
-            if (lbl.InvokeRequired)
+            if (ctl.InvokeRequired)
             {
-                Invoke(new Action<Control, bool>(UpdateVisControl), new object[] { lbl, vis });
+                Invoke(new Action<Control, bool>(UpdateVisControl), new object[] { ctl, vis });
             }
             else
-                lbl.Visible = vis;
+                ctl.Visible = vis;
         }
 
         private void UpdateEnableControl(Control ctl, bool enab)
@@ -487,12 +484,12 @@ namespace CordonelPreadjustmentUi
             }
         }
 
-        internal void Log(string v)
+        internal void Log(string message)
         {
             // Every line is kept in memory for GetLog and also forwarded to the meter log when a
             // meter is attached.
-            lock (logSb) { logSb?.AppendLine(v); }
-            this.Meter?.WriteLog(v);
+            lock (logSb) { logSb?.AppendLine(message); }
+            this.Meter?.WriteLog(message);
 
         }
 
@@ -509,14 +506,14 @@ namespace CordonelPreadjustmentUi
             IsEnabled = ((CheckBox)sender).Checked;
         }
 
-        internal void SetChecked(bool v)
+        internal void SetChecked(bool isChecked)
         {
             if (cB_ZeroFlowCal_EnableMeter.InvokeRequired)
             {
-                Invoke(new Action<bool>(SetChecked), new object[] { v });
+                Invoke(new Action<bool>(SetChecked), new object[] { isChecked });
             }
             else
-                cB_ZeroFlowCal_EnableMeter.Checked = v;
+                cB_ZeroFlowCal_EnableMeter.Checked = isChecked;
         }
 
         internal void SetUi(bool v = false)
@@ -598,9 +595,9 @@ namespace CordonelPreadjustmentUi
                 IsEnabled = true;
         }
 
-        internal void EnabeldBoxEnabel(bool v)
+        internal void EnabeldBoxEnabel(bool enable)
         {
-            UpdateEnableControl(cB_ZeroFlowCal_EnableMeter, v);
+            UpdateEnableControl(cB_ZeroFlowCal_EnableMeter, enable);
         }
 
         private void pB_Meter_Click(object sender, EventArgs e)

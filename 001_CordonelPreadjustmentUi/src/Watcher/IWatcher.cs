@@ -14,6 +14,6 @@ namespace CordonelPreadjustmentUi.Watcher
 
     public interface IWatcherNeedCalibrationData
     {
-        void SetData(List<CalibrationRecord> l);
+        void SetData(List<CalibrationRecord> records);
     }
 }

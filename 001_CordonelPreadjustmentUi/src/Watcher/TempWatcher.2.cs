@@ -15,7 +15,7 @@ namespace CordonelPreadjustmentUi.Watcher
     {
         public event EventHandler OnWatcherFailed;
 
-        private List<CalibrationRecord> cRecords;
+        private List<CalibrationRecord> calibrationRecords;
         private decimal? minTemp = null;
         private decimal? maxTemp = null;
         private decimal? currentTemp = null;
@@ -37,11 +37,11 @@ namespace CordonelPreadjustmentUi.Watcher
             });
             return task;
         }
-        public void SetData(List<CalibrationRecord> l)
+        public void SetData(List<CalibrationRecord> records)
         {
              // Copies the list, so later changes to the caller's list are not seen. A null
              // argument throws here.
-             cRecords = l.ToList();
+             calibrationRecords = records.ToList();
         }
     }
 }

@@ -9,7 +9,7 @@ namespace CordonelPreadjustmentUi.Watcher
 {
     public class TempWatcher : IWatcher, IWatcherNeedCalibrationData
     {
-        private List<CalibrationRecord> cRecords;
+        private List<CalibrationRecord> calibrationRecords;
 
         public event EventHandler OnWatcherFailed;
 
@@ -23,24 +23,23 @@ namespace CordonelPreadjustmentUi.Watcher
         /// </summary>
         public Task<Boolean> RunWatch()
         {
-            var task = new Task<Boolean>(() =>
+            return new Task<Boolean>(() =>
             {
-                var res = false;
-                if (res)
+                var failedFound = false;
+                if (failedFound)
                 {
                     OnWatcherFailed(this, EventArgs.Empty);
                 }
-                return res;
+                return failedFound;
             });
-            return task;
         }
 
         /// <summary>
         /// Keeps a copy, so later changes to the caller's list are not seen. A null list throws.
         /// </summary>
-        public void SetData(List<CalibrationRecord> l)
+        public void SetData(List<CalibrationRecord> records)
         {
-            cRecords = l.ToList();
+            calibrationRecords = records.ToList();
         }
     }
 }

@@ -17,8 +17,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
         public static void GenerateReturnNote(int meterIndex, string pcbID, string reason, string logData, CultureInfo culture, System.Drawing.Image Logo)
         {
             string UserName = Environment.UserName;     //Username of PC
-            DateTime n = DateTime.Now;
-            string GeneratedOn = string.Empty;
+            DateTime now = DateTime.Now;
             string reportInfo = string.Empty;
             string filename = string.Empty;
             string title = String.Empty;
@@ -29,16 +28,16 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                 if (culture == null || culture.Name != "de-DE")
                 {
                     title = "Return note";
-                    reportInfo = string.Format("METER{0} failed." + "\n" + "PCB-ID\t{1}" + "\n" + "Reason:\t{2}" + "\n" + "Date:\t{3}" + "\n" + "User name:\t{4}" + "\n", meterIndex, pcbID, reason, n.ToString("yyyy-MM-dd HH:mm:ss"), UserName);
+                    reportInfo = string.Format("METER{0} failed." + "\n" + "PCB-ID\t{1}" + "\n" + "Reason:\t{2}" + "\n" + "Date:\t{3}" + "\n" + "User name:\t{4}" + "\n", meterIndex, pcbID, reason, now.ToString("yyyy-MM-dd HH:mm:ss"), UserName);
                     // If culture is null, the timestamp in the file name is formatted with the
                     // thread's current culture.
-                    filename = string.Format("Return note_METER{0}_{1}.pdf", meterIndex, n.ToString("yyyyMMdd_HHmmss", culture));
+                    filename = string.Format("Return note_METER{0}_{1}.pdf", meterIndex, now.ToString("yyyyMMdd_HHmmss", culture));
                 }
                 else
                 {
                     title = "Rückläuferschein";
-                    reportInfo = string.Format("ZÄHLER{0} fehlgeschlagen." + "\n" + "Leiterplattennummer:\t{1}" + "\n" + "Grund:\t{2}" + "\n" + "Datum:\t{3}" + "\n" + "Benutzername:\t{4}" + "\n", meterIndex, pcbID, reason, n.ToString("yyyy-MM-dd HH:mm:ss"), UserName);
-                    filename = string.Format("Rückläuferschein_ZÄHLER{0}_{1}.pdf", meterIndex, n.ToString("yyyyMMdd_HHmmss", culture));
+                    reportInfo = string.Format("ZÄHLER{0} fehlgeschlagen." + "\n" + "Leiterplattennummer:\t{1}" + "\n" + "Grund:\t{2}" + "\n" + "Datum:\t{3}" + "\n" + "Benutzername:\t{4}" + "\n", meterIndex, pcbID, reason, now.ToString("yyyy-MM-dd HH:mm:ss"), UserName);
+                    filename = string.Format("Rückläuferschein_ZÄHLER{0}_{1}.pdf", meterIndex, now.ToString("yyyyMMdd_HHmmss", culture));
                 }
 
                 // Not disposed here; SavePdf saves it.
@@ -72,7 +71,6 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
         /// </summary>
         public static bool SavePdf(PdfDocument document, string fullpath, CultureInfo culture)
         {
-            bool ret = false;
             try
             {
                 // Process.Start on a .pdf path opens it with whatever program Windows has
@@ -82,13 +80,12 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                 {
                     Process.Start(fullpath);
                 });
-                ret = true;
+                return true;
             }
             catch (Exception)
             {
+                return false;
             }
-
-            return ret;
         }
 
         private static class ReportParams
@@ -153,17 +150,17 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                 // Lines are grouped 60 per page. For example, 130 lines give ceil(130 / 60) = 3
                 // pages holding 60, 60 and 10 lines. An empty text still splits into one empty
                 // line, so one page is added.
-                string[] splitArray = text.Split('\n');
-                double totalCount = splitArray.Count();
-                double pageCount = (double)totalCount / 60;
+                string[] lines = text.Split('\n');
+                double totalCount = lines.Count();
+                double pageCount = totalCount / 60;
                 int count = (int)Math.Ceiling(pageCount);
-                string[] temp = new string[count];
+                string[] pageTexts = new string[count];
 
 
                 for (int x = 0; x < totalCount; ++x)
                 {
-                    int index = (int)Math.Floor((double)x / 60.0);
-                    temp[index] = temp[index] + splitArray[x] + "\n";
+                    int index = (int)Math.Floor(x / 60.0);
+                    pageTexts[index] = pageTexts[index] + lines[x] + "\n";
                 }
 
 
@@ -172,10 +169,9 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                     PdfPage page = report.AddPage();
                     XGraphics gfx = XGraphics.FromPdfPage(page);
                     XTextFormatter tf = new XTextFormatter(gfx);
-                    XRect rect = new XRect(1, 1, 1, 1);
                     gfx.DrawImage(logo, new XRect(GenerateReport.ReportParams.LogoXPos, GenerateReport.ReportParams.LogoYPos, GenerateReport.ReportParams.LogoXSize, GenerateReport.ReportParams.LogoYSize));
                     // The text box starts at y = 128 - 58 = 70.
-                    tf.DrawString(temp[i], GenerateReport.ReportParams.fontSmall, XBrushes.Black, new XRect(50, GenerateReport.ReportParams.StandardTextXPos - 58, 600, page.Height.Point - 10), XStringFormats.TopLeft);
+                    tf.DrawString(pageTexts[i], GenerateReport.ReportParams.fontSmall, XBrushes.Black, new XRect(50, GenerateReport.ReportParams.StandardTextXPos - 58, 600, page.Height.Point - 10), XStringFormats.TopLeft);
                 }
             }
 
@@ -200,7 +196,6 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                     PdfPage page = report.AddPage();
                     XGraphics gfx = XGraphics.FromPdfPage(page);
                     XTextFormatter tf = new XTextFormatter(gfx);
-                    XRect rect = new XRect(1, 1, 1, 1);
                     gfx.DrawImage(logo, new XRect(GenerateReport.ReportParams.LogoXPos, GenerateReport.ReportParams.LogoYPos, GenerateReport.ReportParams.LogoXSize, GenerateReport.ReportParams.LogoYSize));
                     // Each line is centred in a full-page rect moved up by a fixed amount. The
                     // title is centred 200 points above the page middle, the date 100 above, "by"
@@ -228,17 +223,17 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                 // Lines are grouped 70 per page. The first page carries the headline at (250, 20)
                 // and starts the text at y = 50. Later pages have no headline and start at y = 113
                 // - 43 = 70.
-                string[] splitArray = text.Split('\n');
-                double totalCount = splitArray.Count();
-                double pageCount = (double)totalCount / 70;
+                string[] lines = text.Split('\n');
+                double totalCount = lines.Count();
+                double pageCount = totalCount / 70;
                 int count = (int)Math.Ceiling(pageCount);
-                string[] temp = new string[count];
+                string[] pageTexts = new string[count];
 
 
                 for (int x = 0; x < totalCount; ++x)
                 {
-                    int index = (int)Math.Floor((double)x / 70.0);
-                    temp[index] = temp[index] + splitArray[x] + "\n";
+                    int index = (int)Math.Floor(x / 70.0);
+                    pageTexts[index] = pageTexts[index] + lines[x] + "\n";
                 }
 
 
@@ -247,16 +242,15 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                     PdfPage page = report.AddPage();
                     XGraphics gfx = XGraphics.FromPdfPage(page);
                     XTextFormatter tf = new XTextFormatter(gfx);
-                    XRect rect = new XRect(1, 1, 1, 1);
                     gfx.DrawImage(logo, new XRect(GenerateReport.ReportParams.LogoXPos, GenerateReport.ReportParams.LogoYPos, GenerateReport.ReportParams.LogoXSize, GenerateReport.ReportParams.LogoYSize));
                     if (i == 0)
                     {
                         tf.DrawString(headline, GenerateReport.ReportParams.font20, XBrushes.Black, new XRect(250, 50 - 30, 600, 20), XStringFormats.TopLeft);
-                        tf.DrawString(temp[i], GenerateReport.ReportParams.fontVerySmall, XBrushes.Black, new XRect(60, GenerateReport.ReportParams.HeadlineYPos, 600, page.Height.Point - 30), XStringFormats.TopLeft);
+                        tf.DrawString(pageTexts[i], GenerateReport.ReportParams.fontVerySmall, XBrushes.Black, new XRect(60, GenerateReport.ReportParams.HeadlineYPos, 600, page.Height.Point - 30), XStringFormats.TopLeft);
                     }
                     else
                     {
-                        tf.DrawString(temp[i], GenerateReport.ReportParams.fontVerySmall, XBrushes.Black, new XRect(50, GenerateReport.ReportParams.Headline2YPos - 43, 600, page.Height.Point - 10), XStringFormats.TopLeft);
+                        tf.DrawString(pageTexts[i], GenerateReport.ReportParams.fontVerySmall, XBrushes.Black, new XRect(50, GenerateReport.ReportParams.Headline2YPos - 43, 600, page.Height.Point - 10), XStringFormats.TopLeft);
                     }
                 }
             }
@@ -283,7 +277,6 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                     PdfPage page = report.AddPage();
                     XGraphics gfx = XGraphics.FromPdfPage(page);
                     XTextFormatter tf2 = new XTextFormatter(gfx);
-                    XRect rect = new XRect(1, 1, 1, 1);
                     gfx.DrawImage(logo, new XRect(GenerateReport.ReportParams.LogoXPos, GenerateReport.ReportParams.LogoYPos, GenerateReport.ReportParams.LogoXSize, GenerateReport.ReportParams.LogoYSize));
 
                     gfx.DrawString("Settings", GenerateReport.ReportParams.font20, XBrushes.Black, new XRect(GenerateReport.ReportParams.HeadlineXPos, GenerateReport.ReportParams.HeadlineYPos, page.Width.Point, page.Height.Point), XStringFormats.TopCenter);
@@ -301,7 +294,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                         tf.DrawString(columns[GenerateReport.ReportParams.Column3], GenerateReport.ReportParams.fontStandard, XBrushes.Black, new XRect(GenerateReport.ReportParams.StandardTextXPos + 190, GenerateReport.ReportParams.StandardTextYPos + 150, 400, 200), XStringFormats.TopLeft);
                     }
 
-                    gfx.DrawString("Page " + pagecounter.ToString(culture), GenerateReport.ReportParams.font12, XBrushes.Black, new XRect(GenerateReport.ReportParams.PageNumberXPosition, -20, page.Width.Point, page.Height.Point), XStringFormats.BottomCenter);
+                    gfx.DrawString("Page " + pagecounter.ToString(culture), GenerateReport.ReportParams.font12, XBrushes.Black, new XRect(GenerateReport.ReportParams.PageNumberXPosition, GenerateReport.ReportParams.PageNumberYPosition, page.Width.Point, page.Height.Point), XStringFormats.BottomCenter);
                 }
                 catch (Exception)
                 {
@@ -345,7 +338,6 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                         PdfPage page = report.AddPage();
                         XGraphics gfx = XGraphics.FromPdfPage(page);
                         XTextFormatter tf = new XTextFormatter(gfx);
-                        XRect rect = new XRect(1, 1, 1, 1);
                         // Column1 starts further right for each hidden path column, by 40 per
                         // column. All three shown puts it at x = 128 - 20 = 108. One hidden puts
                         // it at 148.

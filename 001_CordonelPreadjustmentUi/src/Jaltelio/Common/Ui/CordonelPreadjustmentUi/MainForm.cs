@@ -66,7 +66,7 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
         /// </summary>
         private static void CreateHandles(Control control)
         {
-            var handle = control.Handle;
+            _ = control.Handle;
             foreach (Control child in control.Controls)
             {
                 CreateHandles(child);

@@ -123,22 +123,19 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                     if (MeterTempMode == TempMode.CalcTof)
                     {
                         var total = 0.0;
-                        var total_c = 0;
+                        var tofCount = 0;
                         foreach (var item in cRecords.Where(c => c.Channel == 2))
                         {
-                            if (item.Channel == 2)
-                            {
-                                Log("TotalTimeOfFlightS;" + (item.TotalTimeOfFlightS * 1000).ToString());
-                                Log($"RAWTEMP;{interPol(TempFromTofLUT, item.TotalTimeOfFlightS * 1000)}");
-                                total += (item.TotalTimeOfFlightS * 1000);
-                                total_c++;
-                            }
+                            Log("TotalTimeOfFlightS;" + (item.TotalTimeOfFlightS * 1000).ToString());
+                            Log($"RAWTEMP;{interPol(TempFromTofLUT, item.TotalTimeOfFlightS * 1000)}");
+                            total += (item.TotalTimeOfFlightS * 1000);
+                            tofCount++;
                         }
                         // Tof values were summed in thousandths, so dividing by 1000 returns the
                         // average to the unit of TotalTimeOfFlightS. With no channel 2 record
-                        // total_c is 0, the result is NaN, and interPol returns 1.
-                        var avgTof = ((total / total_c) / 1000);
-                        Log($"avgTof;{avgTof}({total}/{total_c})");
+                        // tofCount is 0, the result is NaN, and interPol returns 1.
+                        var avgTof = ((total / tofCount) / 1000);
+                        Log($"avgTof;{avgTof}({total}/{tofCount})");
                         temperature = interPol(TempFromTofLUT, avgTof);
                         // Clearing only in this mode means each tick averages just the records
                         // gathered since the previous tick. Meter mode keeps the list and reads
@@ -364,22 +361,22 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
 
                         // Sorting by RefTempC fixes the order interPol relies on. Tuples hold
                         // (AvgTof, RefTempC).
-                        foreach (var item in lutResult.OrderBy((a)=>a.RefTempC))
+                        foreach (var item in lutResult.OrderBy(entry => entry.RefTempC))
                         {
                             TempFromTofLUT.Add(new Tuple<double, double>(item.AvgTof, item.RefTempC));
                         }
 
-                        var tstr = new StringBuilder();
+                        var lutText = new StringBuilder();
 
                         foreach (var item in TempFromTofLUT)
                         {
-                            tstr.Append("Tof:");
-                            tstr.Append(item.Item1);
-                            tstr.Append("=Temp:");
-                            tstr.Append(item.Item2);
-                            tstr.Append(",");
+                            lutText.Append("Tof:");
+                            lutText.Append(item.Item1);
+                            lutText.Append("=Temp:");
+                            lutText.Append(item.Item2);
+                            lutText.Append(",");
                         }
-                        Meter.WriteLog($"Load LUT {tstr.ToString()} for meter {pcbId}");
+                        Meter.WriteLog($"Load LUT {lutText.ToString()} for meter {pcbId}");
                     }
                     catch (Exception e)
                     {
@@ -400,9 +397,9 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
         {
         }
 
-        internal void DisableTemperatureinput(bool v)
+        internal void DisableTemperatureinput(bool disable)
         {
-            UpdateEnableControl(this.nUD_TempField_Celsius, !v);
+            UpdateEnableControl(this.nUD_TempField_Celsius, !disable);
         }
 
         public void SetTemperature(decimal temp, bool setControls = true)
@@ -439,14 +436,14 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
             else
                 lbl.Text = text;
         }
-        private void UpdateVisControl(Control lbl, bool vis)
+        private void UpdateVisControl(Control ctl, bool vis)
         {
-            if (lbl.InvokeRequired)
+            if (ctl.InvokeRequired)
             {
-                this.Invoke(new Action<Control, bool>(UpdateVisControl), lbl, vis);
+                this.Invoke(new Action<Control, bool>(UpdateVisControl), ctl, vis);
             }
             else
-                lbl.Visible = vis;
+                ctl.Visible = vis;
         }
         
         private void UpdateEnableControl(Control ctl, bool enab)
@@ -468,13 +465,13 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                 
         }
 
-        internal void Log(string v)
+        internal void Log(string message)
         {
             // The builder keeps every line for the control's lifetime. Meter may still be null
             // before it is assigned, hence the null-conditional.
             lock (this.logSb)
-                this.logSb.AppendLine(v);
-            this.Meter?.WriteLog(v);
+                this.logSb.AppendLine(message);
+            this.Meter?.WriteLog(message);
         }
 
         public string GetLog()
@@ -497,14 +494,14 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
         }
         #endregion
 
-        internal void SetChecked(bool v)
+        internal void SetChecked(bool isChecked)
         {
             if (cB_ZeroFlowCal_EnableMeter.InvokeRequired)
             {
-                this.Invoke(new Action<bool>(SetChecked), v);
+                this.Invoke(new Action<bool>(SetChecked), isChecked);
             }
             else
-                cB_ZeroFlowCal_EnableMeter.Checked = v;
+                cB_ZeroFlowCal_EnableMeter.Checked = isChecked;
         }
 
         internal void SetUi(bool v = false)
@@ -553,11 +550,10 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                 {
                     // The meter reads run on a pool thread so the UI thread is not blocked. The UI
                     // updates inside go through Invoke.
-                    var mt = new Task(() =>
+                    new Task(() =>
                     {
                         this.RunWatchActions();
-                    });
-                    mt.Start();
+                    }).Start();
 
                     // This reads the flag before the task just started has finished, so a failure
                     // found on this tick starts blinking on the next one. Each swap trades the
@@ -565,9 +561,9 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
                     // previous colour every 5000 ms.
                     if (watcherFailed)
                     {
-                        Color tempColor = this.p_ZeroFlowCal_Meter.BackColor;
+                        Color previousColor = this.p_ZeroFlowCal_Meter.BackColor;
                         this.p_ZeroFlowCal_Meter.BackColor = this.failedBackgroundColor;
-                        this.failedBackgroundColor = tempColor;
+                        this.failedBackgroundColor = previousColor;
                     }
                 }
                 else
@@ -604,9 +600,9 @@ namespace Jaltelio.Common.Ui.CordonelPreadjustmentUi
             }
         }
 
-        internal void EnabeldBoxEnabel(bool v)
+        internal void EnabeldBoxEnabel(bool enable)
         {
-            UpdateEnableControl(cB_ZeroFlowCal_EnableMeter, v);
+            UpdateEnableControl(cB_ZeroFlowCal_EnableMeter, enable);
         }
 
         private void pB_Meter_Click(object sender, EventArgs e)
