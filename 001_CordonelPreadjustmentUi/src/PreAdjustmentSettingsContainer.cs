@@ -240,8 +240,7 @@ namespace CordonelPreadjustmentUi
             builder.Append("GetTempUseTempFlansh()=" + GetTempUseTempFlansh().ToString());
             builder.Append("GetTempUseManualInput()=" + GetTempUseManualInput().ToString());
 
-            var res = builder.ToString();
-            return res;
+            return builder.ToString();
         }
     }
 }

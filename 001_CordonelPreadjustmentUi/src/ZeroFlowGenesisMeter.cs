@@ -245,50 +245,48 @@ namespace CordonelPreadjustmentUi
             {
                 if (e is CalibDataEventArgs)
                 {
-                    CalibDataEventArgs single = (CalibDataEventArgs)e;
+                    CalibDataEventArgs calibArgs = (CalibDataEventArgs)e;
 
 
-                    CalibrationRecord r = single.CalibChl;
+                    CalibrationRecord record = calibArgs.CalibChl;
 
                     // Raw data for channel 2 on slot 10 is always logged, whatever logZeroFlow and
                     // logAmpTest say.
-                    if (Slot == 10 && r.Channel == 2)
+                    if (Slot == 10 && record.Channel == 2)
                     {
                         string time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:ff ");
-                        DataLog(time + " " + single.RawData + "\n");
+                        DataLog(time + " " + calibArgs.RawData + "\n");
                     }
 
 
-                    // Converts seconds to microseconds: 4.5e-5 s becomes 45.0. The delta stays in
-                    // seconds.
-                    double time_sum = (double)r.TotalTimeOfFlightS * 1000000;
-                    double deltaTime_sum = r.DeltaTimeOfFlightS;
+                    // Converts seconds to microseconds: 4.5e-5 s becomes 45.0.
+                    double totalTimeOfFlightUs = record.TotalTimeOfFlightS * 1000000;
 
-                    // From here on r holds mV, e.g. 0.35 V becomes 350. The record is queued and
+                    // From here on record holds mV, e.g. 0.35 V becomes 350. The record is queued and
                     // stored in Decoded below with these values.
-                    r.AmplitudeUpV = r.AmplitudeUpV * 1000; //Convert to mV
-                    r.AmplitudeDownV = r.AmplitudeDownV * 1000; //Convert to mV
-                    CurrentRecords.Enqueue(r);
+                    record.AmplitudeUpV = record.AmplitudeUpV * 1000; //Convert to mV
+                    record.AmplitudeDownV = record.AmplitudeDownV * 1000; //Convert to mV
+                    CurrentRecords.Enqueue(record);
                     if (logZeroFlow ||logAmpTest)
                     {
                         string time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:ff ");
-                        DataLog(time + " " + single.RawData + "\n");
+                        DataLog(time + " " + calibArgs.RawData + "\n");
                     }
 
                     // Channels are 1-based: channel 1 maps to path 0.
-                    ushort index = (ushort)(single.CalibChl.Channel - 1);
-                    if (single.CalibChl.IsValid)
+                    ushort index = (ushort)(calibArgs.CalibChl.Channel - 1);
+                    if (calibArgs.CalibChl.IsValid)
                     {
                         // Counts every IsValid record, whether or not a test is collecting.
                         this.linesRecived.Update(index, this.linesRecived.Get(index) + 1);
 
                         if (logAmpTest)
                         {
-                            DataLog(String.Format("Add {0} for chnl {1}\n", time_sum, index));
+                            DataLog(String.Format("Add {0} for chnl {1}\n", totalTimeOfFlightUs, index));
                             // The list is copied, extended and stored back through Update, so a
                             // caller holding the previous list never sees it change.
                             var times = this.listOfTotalTimeOfFlightSPerPath.Get(index).ToList();
-                            times.Add(time_sum);
+                            times.Add(totalTimeOfFlightUs);
                             this.listOfTotalTimeOfFlightSPerPath.Update(index, times);
                         }
 
@@ -312,11 +310,11 @@ namespace CordonelPreadjustmentUi
                         if (this.CalculationIndicatorZeroFlowTest)
                         {
                             //Count only valid records
-                            if (single.CalibChl.Validation == 0)
+                            if (calibArgs.CalibChl.Validation == 0)
                             {
-                                AmplitudeValuesUp.Get(index).Add(single.CalibChl.AmplitudeUpV);
-                                AmplitudeValuesDown.Get(index).Add(single.CalibChl.AmplitudeDownV);
-                                DeltaTimeOfFlightAverage.Get(index).Add(single.CalibChl.DeltaTimeOfFlightS);
+                                AmplitudeValuesUp.Get(index).Add(calibArgs.CalibChl.AmplitudeUpV);
+                                AmplitudeValuesDown.Get(index).Add(calibArgs.CalibChl.AmplitudeDownV);
+                                DeltaTimeOfFlightAverage.Get(index).Add(calibArgs.CalibChl.DeltaTimeOfFlightS);
 
                                 this.LineCounterZeroFlowTest.Update(index, this.LineCounterZeroFlowTest.Get(index) + 1);
                             }
@@ -328,7 +326,7 @@ namespace CordonelPreadjustmentUi
                         }
                     }
                     // Keeps the latest record per path, including records that failed IsValid.
-                    Decoded.Update(index, r);
+                    Decoded.Update(index, record);
                 }
             }
             catch (Exception ex)
@@ -373,8 +371,7 @@ namespace CordonelPreadjustmentUi
             {
                 try
                 {
-                    var ret = base.WriteRegister<T>(reg, value, true, false, 4);
-                    if (ret) return ret;
+                    if (base.WriteRegister<T>(reg, value, true, false, 4)) return true;
                     Thread.Sleep(4 * 375);
                 }
                 catch (Exception e)
@@ -397,8 +394,7 @@ namespace CordonelPreadjustmentUi
             {
                 try
                 {
-                    var ret = base.WriteRegister<T>(reg, value, true, true, 4);
-                    if (ret) return ret;
+                    if (base.WriteRegister<T>(reg, value, true, true, 4)) return true;
                     Thread.Sleep(4 * 375);
                 }
                 catch (Exception e)
@@ -418,14 +414,12 @@ namespace CordonelPreadjustmentUi
         public byte[] ReadRegister(string reg)
         {
             int retrys = 8;
-            byte[] value;
             Exception exception = null;
             while (retrys >= 0)
             {
                 try
                 {
-                    value = base.ReadRegister(reg, null, 4);
-                    return value;
+                    return base.ReadRegister(reg, null, 4);
                 }
                 catch (Exception e)
                 {

@@ -9,8 +9,6 @@ namespace CordonelPreadjustmentUi.Helper
     /// </summary>
     public class ActivityCheckMultiPathDataLogContainer<T>  : MultiPathDataLogContainer<T>
     {
-        ConcurrentDictionary<int, T> PathValueDic = new ConcurrentDictionary<int, T>();
-
         DateTimeOffset? LastUpdate = null;
  
 

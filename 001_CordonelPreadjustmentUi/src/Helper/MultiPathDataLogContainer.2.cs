@@ -19,7 +19,7 @@ namespace CordonelPreadjustmentUi.Helper
             // initialize
             for (int i = 0; i < NumberOfPaths; i++)
             {
-                PathValueDic.AddOrUpdate(i, default(T), (oldP, oldLineCont) => default(T));
+                PathValueDic.AddOrUpdate(i, default(T), (key, oldValue) => default(T));
             }
         }
 
@@ -27,7 +27,7 @@ namespace CordonelPreadjustmentUi.Helper
         {
             for (int i = 0; i < NumberOfPaths; i++)
             {
-                PathValueDic.AddOrUpdate(i, defaultVal, (oldP, oldLineCont) => defaultVal);
+                PathValueDic.AddOrUpdate(i, defaultVal, (key, oldValue) => defaultVal);
             }
         }
 
@@ -50,19 +50,11 @@ namespace CordonelPreadjustmentUi.Helper
         }
 
         /// <summary>
-        /// Both branches do the same lookup. An unknown path makes First() throw
-        /// InvalidOperationException.
+        /// An unknown path makes First() throw InvalidOperationException.
         /// </summary>
         public T Get(int Path)
         {
-            if (PathValueDic.ContainsKey(Path))
-            {
-                return PathValueDic.Where(f => f.Key == Path).First().Value;
-            }
-            else
-            {
-                return PathValueDic.Where(f => f.Key == Path).First().Value;
-            }
+            return PathValueDic.Where(f => f.Key == Path).First().Value;
         }
 
         public int GetPathCount()
@@ -81,7 +73,7 @@ namespace CordonelPreadjustmentUi.Helper
             PathValueDic.Clear();
             for (int i = 0; i < count; i++)
             {
-                PathValueDic.AddOrUpdate(i, default(T), (oldP, oldLineCont) => default(T));
+                PathValueDic.AddOrUpdate(i, default(T), (key, oldValue) => default(T));
             }
         }
     }

@@ -11,8 +11,6 @@ namespace CordonelPreadjustmentUi.Helper
         /// </summary>
         public class MultiPathDataLogContainer<T> 
     {
-        int numberOfPaths;
-
         ConcurrentDictionary<int, T> PathValueDic = new ConcurrentDictionary<int, T>();
 
         public MultiPathDataLogContainer(int NumberOfPaths)
@@ -20,7 +18,7 @@ namespace CordonelPreadjustmentUi.Helper
 
             for (int i = 0; i < NumberOfPaths; i++)
             {
-                PathValueDic.AddOrUpdate(i, default(T), (oldP, oldLineCont) => default(T));
+                PathValueDic.AddOrUpdate(i, default(T), (key, oldValue) => default(T));
             }
         }
 
@@ -29,7 +27,7 @@ namespace CordonelPreadjustmentUi.Helper
 
             for (int i = 0; i < NumberOfPaths; i++)
             {
-                PathValueDic.AddOrUpdate(i, defaultVal, (oldP, oldLineCont) => defaultVal);
+                PathValueDic.AddOrUpdate(i, defaultVal, (key, oldValue) => defaultVal);
             }
         }
 
@@ -58,15 +56,7 @@ namespace CordonelPreadjustmentUi.Helper
         /// </summary>
         public T Get(Int32 Path)
         {
-
-            if (PathValueDic.ContainsKey(Path))
-            {
-                return PathValueDic.First(f => f.Key == Path).Value;
-            }
-            else
-            {
-                return PathValueDic.First(f => f.Key == Path).Value;
-            }
+            return PathValueDic.First(f => f.Key == Path).Value;
         }
 
         public int GetPathCount()
@@ -80,12 +70,12 @@ namespace CordonelPreadjustmentUi.Helper
         /// </summary>
         internal void Clear()
         {
-            int counter = GetPathCount();
+            int pathCount = GetPathCount();
             PathValueDic.Clear();
 
-            for (int i = 0; i < counter; i++)
+            for (int i = 0; i < pathCount; i++)
             {
-                PathValueDic.AddOrUpdate(i, default(T), (oldP, oldLineCont) => default(T));
+                PathValueDic.AddOrUpdate(i, default(T), (key, oldValue) => default(T));
             }
         }
     }

@@ -163,11 +163,11 @@ namespace CordonelPreadjustmentUi.Processes
             bool anyMeterEnabled = false;
             bool anyThermoMeterEnabeld = false;
 
-            bool anyMeterSucessfull = true;
+            bool allEnabledMetersFailed = true;
             bool allMeterSucessful = true;
             bool allMeterFailed = true;
 
-            bool anyThermoMeterSucessfull = true;
+            bool allEnabledThermometersFailed = true;
             bool allThermometerSucessfull = true;
 
             String enabledAndSucessSlots = string.Empty;
@@ -177,17 +177,15 @@ namespace CordonelPreadjustmentUi.Processes
 
             noMeterEnabled = !MeterStateCtls.Any(m => m.IsEnabled);
             anyMeterEnabled = MeterStateCtls.Any(m => m.IsEnabled);
-            // Go by the expression, not the name: this is true when every enabled control, meter
-            // or thermometer, has failed. It is also true when none is enabled, because All on an
-            // empty set is true.
-            anyMeterSucessfull = AllMeterStateCtrls().Where(e => e.Enabled).All(f => f.Failed);
-            allMeterSucessful = !anyMeterSucessfull;
+            // True when every enabled control, meter or thermometer, has failed. It is also true
+            // when none is enabled, because All on an empty set is true.
+            allEnabledMetersFailed = AllMeterStateCtrls().Where(e => e.Enabled).All(f => f.Failed);
+            allMeterSucessful = !allEnabledMetersFailed;
             allMeterFailed = MeterStateCtls.Where(e => e.Enabled).All(f => f.Failed);
 
-            // Likewise, this is true when every enabled thermometer failed.
-            anyThermoMeterSucessfull = TempMeterStateCtls.Where(e => e.Enabled).All(f => f.Failed);
+            allEnabledThermometersFailed = TempMeterStateCtls.Where(e => e.Enabled).All(f => f.Failed);
             anyThermoMeterEnabeld = TempMeterStateCtls.Any(e => e.Enabled);
-            allThermometerSucessfull = !anyThermoMeterSucessfull;
+            allThermometerSucessfull = !allEnabledThermometersFailed;
 
             if (noMeterEnabled)
             {
@@ -203,9 +201,9 @@ namespace CordonelPreadjustmentUi.Processes
                 {
                     // Only meters count here. If all enabled meters failed, the method reports and
                     // returns before the slot lists and the thermometer summary.
-                    anyMeterSucessfull = MeterStateCtls.Where(m => m.IsEnabled).All(m => m.Failed);
+                    allEnabledMetersFailed = MeterStateCtls.Where(m => m.IsEnabled).All(m => m.Failed);
                     //Abort handling caused by failing METERs
-                    if (anyMeterSucessfull)
+                    if (allEnabledMetersFailed)
                     {
                         CurrentProcessProgress.Aborted = true;
 
@@ -293,8 +291,7 @@ namespace CordonelPreadjustmentUi.Processes
                     if (anyThermoMeterEnabeld)
                     {
                         CurrentProcessProgress.DebugMessage("SUMMARY: ");
-                        // True here means every enabled thermometer failed.
-                        if (anyThermoMeterSucessfull)
+                        if (allEnabledThermometersFailed)
                         {
                             CurrentProcessProgress.Aborted = true;
                             CurrentProcessProgress.DebugMessage(name + " failed at all THERMOMETERS");
@@ -305,7 +302,7 @@ namespace CordonelPreadjustmentUi.Processes
                             CurrentProcessProgress.DebugMessage(name + " successful at all THERMOMETERS");
                         }
 
-                        if (!allThermometerSucessfull && !anyThermoMeterSucessfull)
+                        if (!allThermometerSucessfull && !allEnabledThermometersFailed)
                         {
                             if (anyThermoMeterEnabeld)
                             {
@@ -360,12 +357,12 @@ namespace CordonelPreadjustmentUi.Processes
         /// </summary>
         public bool ReadRegisterRetry(ZeroFlowGenesisMeter m, string displayName, string registerName, out byte[] ret)
         {
-            var lR = ReadRegister(m, displayName, registerName, out ret);
-            if (!lR)
+            var readOk = ReadRegister(m, displayName, registerName, out ret);
+            if (!readOk)
             {
-                lR = ReadRegister(m, displayName, registerName, out ret);
+                readOk = ReadRegister(m, displayName, registerName, out ret);
             }
-            return lR;
+            return readOk;
         }
 
         /// <summary>

@@ -25,13 +25,13 @@ namespace CordonelPreadjustmentUi.Helper.Extensions
             if (values == null)
                 return 0;
 
-            double mean = 0;
+            double sum = 0;
 
             for (int i = start; i < end; i++)
             {
-                mean += values[i];
+                sum += values[i];
             }
-            return mean / (end - start);
+            return sum / (end - start);
         }
 
         /// <summary>
@@ -65,18 +65,18 @@ namespace CordonelPreadjustmentUi.Helper.Extensions
             if (values == null)
                 return 0;
 
-            double variance = 0;
+            double sumOfSquares = 0;
 
 
             for (int i = start; i < end; i++)
             {
-                variance += (double)System.Math.Pow(values[i] - mean, 2);
+                sumOfSquares += System.Math.Pow(values[i] - mean, 2);
             }
-            var end_start = (end - start);
+            var divisor = (end - start);
 
-            if (start > 0) end_start--;
+            if (start > 0) divisor--;
 
-            return variance / end_start;
+            return sumOfSquares / divisor;
         }
 
         public static double StandardDeviation(this List<double> values)
@@ -97,7 +97,7 @@ namespace CordonelPreadjustmentUi.Helper.Extensions
         {
             var mean = Mean(values, start, end);
             var variance = Variance(values, mean, start, end);
-            return (double)System.Math.Sqrt(variance);
+            return System.Math.Sqrt(variance);
         }
     }
 }

@@ -17,10 +17,10 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
         /// <summary>
         /// Konstuktor mit sofortiger zuweisung des übertragenen Wertes
         /// </summary>
-        /// <param name="v"></param>
-        public EventArgsMeterSuccsessfull(List<int> v)
+        /// <param name="value"></param>
+        public EventArgsMeterSuccsessfull(List<int> value)
         {
-            this.Value = v;
+            this.Value = value;
         }
     }
 
@@ -34,10 +34,10 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
         /// <summary>
         /// Konstuktor mit sofortiger zuweisung des übertragenen Wertes
         /// </summary>
-        /// <param name="v"></param>
-        public EventArgsFlushRequest(FlushParams v)
+        /// <param name="value"></param>
+        public EventArgsFlushRequest(FlushParams value)
         {
-            this.Value = v;
+            this.Value = value;
         }
     }
 
@@ -52,8 +52,8 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
         /// <summary>
         /// Konstuktor mit sofortiger zuweisung des übertragenen Wertes
         /// </summary>
-        /// <param name="v"></param>
-        public EventArgsDecimal(decimal v) { this.Value = v; }
+        /// <param name="value"></param>
+        public EventArgsDecimal(decimal value) { this.Value = value; }
     }
 
     public class EventArgsBool : EventArgs
@@ -66,8 +66,8 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
         /// <summary>
         /// Konstuktor mit sofortiger zuweisung des übertragenen Wertes
         /// </summary>
-        /// <param name="v"></param>
-        public EventArgsBool(bool v) { this.Value = v; }
+        /// <param name="value"></param>
+        public EventArgsBool(bool value) { this.Value = value; }
     }
 
     public class EventArgsMeterSize : EventArgs
@@ -80,8 +80,8 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
         /// <summary>
         /// Konstuktor mit sofortiger zuweisung des übertragenen Wertes
         /// </summary>
-        /// <param name="v"></param>
-        public EventArgsMeterSize(MeterSize v) { this.Value = v; }
+        /// <param name="value"></param>
+        public EventArgsMeterSize(MeterSize value) { this.Value = value; }
     }
 
     
@@ -96,8 +96,8 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
         /// <summary>
         /// Konstuktor mit sofortiger zuweisung des übertragenen Wertes
         /// </summary>
-        /// <param name="v"></param>
-        public EventArgsString(string v) { this.Value = v; }
+        /// <param name="value"></param>
+        public EventArgsString(string value) { this.Value = value; }
     }
 
     public class EventArgsDebug : EventArgs
@@ -117,10 +117,10 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
         /// <summary>
         /// Konstuktor mit sofortiger zuweisung des übertragenen Wertes
         /// </summary>
-        /// <param name="v"></param>
-        public EventArgsDebug(string v, string source="", int? slot= null, string pcbID="")
+        /// <param name="value"></param>
+        public EventArgsDebug(string value, string source="", int? slot= null, string pcbID="")
         {
-            Value = v;
+            Value = value;
             Slot = slot;
             Source = source;
             PcbId = pcbID;
@@ -241,9 +241,9 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
         public event EventHandler OnForceFailedMessage;
         public double? PushedTestBenchTemp { 
             
-            get => bv; 
+            get => pushedTestBenchTemp; 
             
-            internal set { bv = value; } 
+            internal set { pushedTestBenchTemp = value; } 
         }
 
         public void ForceFailedMessage()
@@ -263,7 +263,7 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
         }
         
         public event EventHandler<EventArgs> OnRequestTemperatur;
-        private double? bv = null;
+        private double? pushedTestBenchTemp = null;
 
         public void RequestTemperatur()
         {
@@ -273,9 +273,9 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
         /// <summary>
         /// meterctl.Meter must be set, and Setting must be assigned, before this is called.
         /// </summary>
-        internal void GenerateReturnNote(string v, MeterStateControl meterctl)
+        internal void GenerateReturnNote(string reason, MeterStateControl meterctl)
         {
-            GenerateReport.GenerateReturnNote(meterctl.Slot, meterctl.Meter.PcbId, v, meterctl.GetLog(), this.Setting.Culture, Logo);
+            GenerateReport.GenerateReturnNote(meterctl.Slot, meterctl.Meter.PcbId, reason, meterctl.GetLog(), this.Setting.Culture, Logo);
         }
 
         /// <summary>

@@ -10,9 +10,9 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
     {
         public readonly System.Collections.Generic.List<int> Value;
 
-        public EventArgsMeterSuccsessfull(System.Collections.Generic.List<int> v)
+        public EventArgsMeterSuccsessfull(System.Collections.Generic.List<int> value)
         {
-            this.Value = v;
+            this.Value = value;
         }
     }
 
@@ -20,9 +20,9 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
     {
         public readonly Jaltelio.Common.Ui.CordonelPreadjustmentUi.Parameters.FlushParams Value;
 
-        public EventArgsFlushRequest(Jaltelio.Common.Ui.CordonelPreadjustmentUi.Parameters.FlushParams v)
+        public EventArgsFlushRequest(Jaltelio.Common.Ui.CordonelPreadjustmentUi.Parameters.FlushParams value)
         {
-            this.Value = v;
+            this.Value = value;
         }
     }
 
@@ -30,9 +30,9 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
     {
         public readonly decimal Value;
 
-        public EventArgsDecimal(decimal v)
+        public EventArgsDecimal(decimal value)
         {
-            this.Value = v;
+            this.Value = value;
         }
     }
 
@@ -40,9 +40,9 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
     {
         public readonly bool Value;
 
-        public EventArgsBool(bool v)
+        public EventArgsBool(bool value)
         {
-            this.Value = v;
+            this.Value = value;
         }
     }
 
@@ -50,9 +50,9 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
     {
         public readonly MeterSize Value;
 
-        public EventArgsMeterSize(MeterSize v)
+        public EventArgsMeterSize(MeterSize value)
         {
-            this.Value = v;
+            this.Value = value;
         }
     }
 
@@ -60,9 +60,9 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
     {
         public readonly string Value;
 
-        public EventArgsString(string v)
+        public EventArgsString(string value)
         {
-            this.Value = v;
+            this.Value = value;
         }
     }
 
@@ -79,9 +79,9 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
         /// <summary>
         /// Source defaults to empty here, but DebugMessage passes "APP" unless told otherwise.
         /// </summary>
-        public EventArgsDebug(string v, string source = "", int? slot = null, string pcbID = "")
+        public EventArgsDebug(string value, string source = "", int? slot = null, string pcbID = "")
         {
-            this.Value = v;
+            this.Value = value;
             this.Slot = slot;
             this.Source = source;
             this.PcbId = pcbID;
@@ -187,9 +187,9 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
         public bool FlushDone { get; internal set; }
 
         [System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
-        private double? ct = null;
+        private double? pushedTestBenchTemp = null;
 
-        public double? PushedTestBenchTemp { get => ct; internal set => ct = value; }
+        public double? PushedTestBenchTemp { get => pushedTestBenchTemp; internal set => pushedTestBenchTemp = value; }
 
         public bool IsAutomaticMode { get; internal set; }
 
@@ -226,10 +226,10 @@ namespace CordonelPreadjustmentUi.Processes.Itinerary
         /// </summary>
         public CancellationTokenSource CancellationSource = new CancellationTokenSource();
 
-        internal void GenerateReturnNote(string v, Jaltelio.Common.Ui.CordonelPreadjustmentUi.MeterStateControl meterctl)
+        internal void GenerateReturnNote(string reason, Jaltelio.Common.Ui.CordonelPreadjustmentUi.MeterStateControl meterctl)
         {
             // Requires meterctl.Meter and Setting to be set.
-            Jaltelio.Common.Ui.CordonelPreadjustmentUi.GenerateReport.GenerateReturnNote(meterctl.Slot, meterctl.Meter.PcbId, v, meterctl.GetLog(), Setting.Culture, Logo);
+            Jaltelio.Common.Ui.CordonelPreadjustmentUi.GenerateReport.GenerateReturnNote(meterctl.Slot, meterctl.Meter.PcbId, reason, meterctl.GetLog(), Setting.Culture, Logo);
         }
 
         public void DebugMessage(string msg, int? slot = null, string source = "APP", string PcbID = "")
