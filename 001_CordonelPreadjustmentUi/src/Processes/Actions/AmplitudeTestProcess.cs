@@ -41,10 +41,9 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                 res.Add(new Task<bool>(() =>
                 {
                     pp.DebugMessage("Performing " + ProcessName + " procedure", null, "CC", "");
-                    string DebugMessage = string.Empty;
+                    string checkMessage = string.Empty;
 
-                    MultiPathDataLogContainer<double> PostitionLeft = new MultiPathDataLogContainer<double>(pp.Setting.NumberOfPaths);
-                    MultiPathDataLogContainer<int> XValue = new MultiPathDataLogContainer<int>(pp.Setting.NumberOfPaths);
+                    MultiPathDataLogContainer<int> optimalPoints = new MultiPathDataLogContainer<int>(pp.Setting.NumberOfPaths);
                     MultiPathDataLogContainer<List<double>> TofMean = new MultiPathDataLogContainer<List<double>>(pp.Setting.NumberOfPaths);
                     TofMean.Update(null, new List<double>());
 
@@ -52,12 +51,12 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
                     if (pp.Setting.AmpTestGenerateLogfiles == true)
                     {
-                        string Now = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-                        string str = string.Format(
+                        string timestamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+                        string logHeader = string.Format(
                             "Genesis ZeroFlowOffsetCalibration {0}; PCB ID = {1}; Date = {2}; Operator = {3}\n",
-                            meterctl.Meter.Slot, meterctl.Meter.PcbId, Now, Environment.UserName
+                            meterctl.Meter.Slot, meterctl.Meter.PcbId, timestamp, Environment.UserName
                         );
-                        meterctl.Meter.DataLog(str);
+                        meterctl.Meter.DataLog(logHeader);
                         // RecordData also sets this flag on every call, whatever
                         // AmpTestGenerateLogfiles says.
                         meterctl.Meter.logAmpTest = true;
@@ -94,31 +93,31 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     Thread.Sleep(150);
                     pp.DebugMessage("Start first hit level percentage sweep ", meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
 
-                    for (int x = pp.Setting.AmpTestPercentageStart; x <= pp.Setting.AmpTestPercentageStop; x++)
+                    for (int percentage = pp.Setting.AmpTestPercentageStart; percentage <= pp.Setting.AmpTestPercentageStop; percentage++)
                     {
                         // Abort Test
                         if (CheckAbort(Ok, meterctl))
                             return Ok;
 
-                        pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilPercentageSweepFinished(pp.Setting.Culture) + " " + x.ToString(pp.Setting.Culture) + "/" + pp.Setting.AmpTestPercentageStop.ToString(pp.Setting.Culture);
+                        pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilPercentageSweepFinished(pp.Setting.Culture) + " " + percentage.ToString(pp.Setting.Culture) + "/" + pp.Setting.AmpTestPercentageStop.ToString(pp.Setting.Culture);
                         Ok = false;
 
                         // Set new percentage value
-                        Ok = WriteRegisterSafe(meterctl.Meter, "Percentage", Register.Genesisflow.FirstHitPercent1, x, true);
+                        Ok = WriteRegisterSafe(meterctl.Meter, "Percentage", Register.Genesisflow.FirstHitPercent1, percentage, true);
                         if (CheckAbort(Ok, meterctl))
                             return Ok;
                         // Paths 2 and 3 get the same level only when NumberOfPaths reaches them.
                         // Any higher path count still writes just three registers.
                         if (pp.Setting.NumberOfPaths > 1)
                         {
-                            Ok = WriteRegisterSafe(meterctl.Meter, "Percentage", Register.Genesisflow.FirstHitPercent2, x, true);
+                            Ok = WriteRegisterSafe(meterctl.Meter, "Percentage", Register.Genesisflow.FirstHitPercent2, percentage, true);
                             if (CheckAbort(Ok, meterctl))
                                 return Ok;
                         }
 
                         if (pp.Setting.NumberOfPaths > 2)
                         {
-                            Ok = WriteRegisterSafe(meterctl.Meter, "Percentage", Register.Genesisflow.FirstHitPercent3, x, true);
+                            Ok = WriteRegisterSafe(meterctl.Meter, "Percentage", Register.Genesisflow.FirstHitPercent3, percentage, true);
                             if (CheckAbort(Ok, meterctl))
                                 return Ok;
                         }
@@ -128,77 +127,71 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         for (int d = 0; d < 5; d++)
                             Thread.Sleep(200);
 
-                        Ok = RecordData(pp, meterctl, Ok, x);
+                        Ok = RecordData(pp, meterctl, Ok, percentage);
 
                         // Check for empty group
-                        bool GroupCheck = false;
-                        bool DataAfterGroupCheck = true;
+                        bool recollect = false;
 
                         // Only the list at index 1 is tested, and at most one recollect runs per
                         // level.
                         if (!meterctl.Meter.listOfTotalTimeOfFlightSPerPath.Get(1).Any())
                         {
                             pp.StatusLabel = string.Format("No Data for Path {0}. Start one recollect", 1);
-                            GroupCheck = true;
+                            recollect = true;
                         }
 
-                        if (GroupCheck)
+                        if (recollect)
                         {
-                            Ok = RecordData(pp, meterctl, Ok, x);
+                            Ok = RecordData(pp, meterctl, Ok, percentage);
                         }
 
                         // Calc mean
-                        pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilPercentageSweepFinished(pp.Setting.Culture) + " " + x.ToString(pp.Setting.Culture) + "/" + pp.Setting.AmpTestPercentageStop.ToString(pp.Setting.Culture) + "; 0s";
+                        pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilPercentageSweepFinished(pp.Setting.Culture) + " " + percentage.ToString(pp.Setting.Culture) + "/" + pp.Setting.AmpTestPercentageStop.ToString(pp.Setting.Culture) + "; 0s";
                         // A failed activity check, or a zero mean on some path, aborts.
                         if (CheckAbort(Ok, meterctl))
                             return Ok;
                         for (ushort i = 0; i < meterctl.Meter.listOfTotalTimeOfFlightSPerPath.GetPathCount(); i++)
                         {
-                            double TofMeankk = meterctl.Meter.listOfTotalTimeOfFlightSPerPath.Get(i).ToList().Mean();
+                            double meanTof = meterctl.Meter.listOfTotalTimeOfFlightSPerPath.Get(i).ToList().Mean();
 
-                            pp.DebugMessage(string.Format("Calculate mean value {0} at {1}; PATH{2}", TofMeankk, meterctl.Meter.Slot, (i + 1).ToString(pp.Setting.Culture)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
-                            if (TofMeankk == 0)
+                            pp.DebugMessage(string.Format("Calculate mean value {0} at {1}; PATH{2}", meanTof, meterctl.Meter.Slot, (i + 1).ToString(pp.Setting.Culture)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
+                            if (meanTof == 0)
                             {
-                                pp.DebugMessage(string.Format("Mean value is zero at {0}; PATH{1}; Value = {2}", meterctl.Meter.Slot, (i + 1).ToString(pp.Setting.Culture), Math.Round(TofMeankk, 4).ToString("000.0000", pp.Setting.Culture)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
-                                meterctl.Meter.calibrationResult.AddAdditionalLog($"PATH {i + 1}", Math.Round(TofMeankk, 4).ToString("000.0000", pp.Setting.Culture) ?? "");
+                                pp.DebugMessage(string.Format("Mean value is zero at {0}; PATH{1}; Value = {2}", meterctl.Meter.Slot, (i + 1).ToString(pp.Setting.Culture), Math.Round(meanTof, 4).ToString("000.0000", pp.Setting.Culture)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
+                                meterctl.Meter.calibrationResult.AddAdditionalLog($"PATH {i + 1}", Math.Round(meanTof, 4).ToString("000.0000", pp.Setting.Culture) ?? "");
                                 if (CheckAbort(false, meterctl))
                                     return false;
                             }
-                            pp.DebugMessage(string.Format("Mean value at {0}; PATH{1}; Value = {2}", meterctl.Meter.Slot, (i + 1).ToString(pp.Setting.Culture), Math.Round(TofMeankk, 4).ToString("000.0000", pp.Setting.Culture)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
-                            meterctl.Meter.calibrationResult.AddAdditionalLog($"Amp. Test Mean value PATH {i + 1}", $"at {x}={Math.Round(TofMeankk, 4).ToString("000.0000", pp.Setting.Culture)}");
+                            pp.DebugMessage(string.Format("Mean value at {0}; PATH{1}; Value = {2}", meterctl.Meter.Slot, (i + 1).ToString(pp.Setting.Culture), Math.Round(meanTof, 4).ToString("000.0000", pp.Setting.Culture)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
+                            meterctl.Meter.calibrationResult.AddAdditionalLog($"Amp. Test Mean value PATH {i + 1}", $"at {percentage}={Math.Round(meanTof, 4).ToString("000.0000", pp.Setting.Culture)}");
 
                             // Add mean value to list for optimal point calculation
-                            List<double> TofMeanX = TofMean.Get(i).ToList();
-                            TofMeanX.Add(TofMeankk);
-                            TofMean.Update(i, TofMeanX);
+                            List<double> pathMeans = TofMean.Get(i).ToList();
+                            pathMeans.Add(meanTof);
+                            TofMean.Update(i, pathMeans);
                         }
                         // End MeanCalc
                     }
                     // End Loop first hit level percentage sweep
 
-                    var Left = new MultiPathDataLogContainer<double>(pp.Setting.NumberOfPaths);
-                    var Right = new MultiPathDataLogContainer<double>(pp.Setting.NumberOfPaths);
-                    var b_CalcSecondRun = new MultiPathDataLogContainer<bool>(pp.Setting.NumberOfPaths);
+                    var distanceLeft = new MultiPathDataLogContainer<double>(pp.Setting.NumberOfPaths);
+                    var distanceRight = new MultiPathDataLogContainer<double>(pp.Setting.NumberOfPaths);
                     // Calc optimal point
                     pp.DebugMessage("Start calculating optimal points", meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
                     for (ushort j = 0; j < TofMean.GetPathCount(); j++)
                     {
-                        int OptimalPoint = 0;
-                        double StoreLeft = 0;
-                        double StoreRight = 0;
-                        // NotOk true means no usable interior level was found. XValue then holds 0
+                        // NotOk true means no usable interior level was found. optimalPoints then holds 0
                         // for this path.
-                        bool NotOk = CalculateOptimalPoint(pp, meterctl.Meter.Slot, TofMean.Get(j).ToList(), out StoreLeft, out StoreRight, out OptimalPoint);
+                        bool NotOk = CalculateOptimalPoint(pp, meterctl.Meter.Slot, TofMean.Get(j).ToList(), out double distanceLeftForPath, out double distanceRightForPath, out int OptimalPoint);
 
-                        XValue.Update(j, OptimalPoint);
-                        Left.Update(j, StoreLeft);
-                        Right.Update(j, StoreRight);
-                        b_CalcSecondRun.Update(j, NotOk);
+                        optimalPoints.Update(j, OptimalPoint);
+                        distanceLeft.Update(j, distanceLeftForPath);
+                        distanceRight.Update(j, distanceRightForPath);
 
                         if (NotOk == false)
                         {
-                            meterctl.Meter.calibrationResult.AddAdditionalLog($"Amp. Test OptimalPoint PATH {j + 1}", XValue.Get(j).ToString(pp.Setting.Culture));
-                            pp.DebugMessage(string.Format("Optimal point calculation successful PATH{0}; Value = {1}", (j + 1), XValue.Get(j).ToString(pp.Setting.Culture)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
+                            meterctl.Meter.calibrationResult.AddAdditionalLog($"Amp. Test OptimalPoint PATH {j + 1}", optimalPoints.Get(j).ToString(pp.Setting.Culture));
+                            pp.DebugMessage(string.Format("Optimal point calculation successful PATH{0}; Value = {1}", (j + 1), optimalPoints.Get(j).ToString(pp.Setting.Culture)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
                         }
                         if (NotOk == true)
                         {
@@ -211,37 +204,37 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
                     // Check optimal point(s)
                     pp.DebugMessage("Start optimal point values check", meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
-                    bool CheckOk = true;
+                    bool optimalPointsOk = true;
                     // Every path is checked and logged before the single abort decision, so one
                     // failing path fails the meter. The value must lie in PropMin..PropMax. A
                     // failed optimal-point calculation leaves it at 0.
-                    for (ushort i = 0; i < XValue.GetPathCount(); i++)
+                    for (ushort i = 0; i < optimalPoints.GetPathCount(); i++)
                     {
-                        if (CheckOptimalPoint(pp, XValue.Get(i), out DebugMessage, meterctl.Meter.Slot) == false)
-                            CheckOk = false;
+                        if (CheckOptimalPoint(pp, optimalPoints.Get(i), out checkMessage, meterctl.Meter.Slot) == false)
+                            optimalPointsOk = false;
 
-                        pp.DebugMessage(string.Format("{0}, PATH{1}", DebugMessage, (i + 1)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
+                        pp.DebugMessage(string.Format("{0}, PATH{1}", checkMessage, (i + 1)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
                     }
 
-                    if (CheckAbort(CheckOk, meterctl))
-                        return CheckOk;
+                    if (CheckAbort(optimalPointsOk, meterctl))
+                        return optimalPointsOk;
 
                     // Check distances
-                    bool CheckOk2 = true;
-                    for (ushort i = 0; i < Left.GetPathCount(); i++)
+                    bool distancesOk = true;
+                    for (ushort i = 0; i < distanceLeft.GetPathCount(); i++)
                     {
-                        if (CheckDistance(pp, Left.Get(i), Right.Get(i), out DebugMessage, meterctl.Meter.Slot) == false)
-                            CheckOk2 = false;
+                        if (CheckDistance(pp, distanceLeft.Get(i), distanceRight.Get(i), out checkMessage, meterctl.Meter.Slot) == false)
+                            distancesOk = false;
 
-                        pp.DebugMessage(string.Format("{0}, PATH{1}", DebugMessage, (i + 1)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
+                        pp.DebugMessage(string.Format("{0}, PATH{1}", checkMessage, (i + 1)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
                     }
 
-                    if (CheckAbort(CheckOk2, meterctl))
-                        return CheckOk2;
+                    if (CheckAbort(distancesOk, meterctl))
+                        return distancesOk;
 
                     pp.DebugMessage("Start writing to percentage registers", meterctl.Meter.Slot, "CC", meterctl.Meter.PcbId);
                     // Set new First Hit Level Percentage registers
-                    for (ushort i = 0; i < XValue.GetPathCount(); i++)
+                    for (ushort i = 0; i < optimalPoints.GetPathCount(); i++)
                     {
                         pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture);
 
@@ -264,7 +257,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                 RegisterName = Register.Genesisflow.FirstHitPercent1;
                                 break;
                         }
-                        Ok = WriteRegisterSafe(meterctl.Meter, "Percentage", RegisterName, XValue.Get(i), true);
+                        Ok = WriteRegisterSafe(meterctl.Meter, "Percentage", RegisterName, optimalPoints.Get(i), true);
                         if (CheckAbort(Ok, meterctl))
                             return Ok;
                     }
@@ -321,7 +314,6 @@ namespace CordonelPreadjustmentUi.Processes.Actions
             //Start new log file
             meterctl.Meter.logAmpTest = true;
             pp.DebugMessage("Start collecting data", meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
-            MultiPathDataLogContainer<int> sickAbortCheck = new MultiPathDataLogContainer<int>(pp.Setting.NumberOfPaths);
 
             // The one-second sleep runs only when Time is a multiple of
             // AmpTestActivityCheckInverval. So recording lasts about AmpTestTofRecordingTime /
@@ -349,19 +341,17 @@ namespace CordonelPreadjustmentUi.Processes.Actions
         // Optimal value calculation
         private bool CalculateOptimalPoint(ProcessProgress pp, int Slot, List<double> TofAvg, out double left, out double right, out int xAtOptimalPoint)
         {
-            List<double> nearestDistanceLeftValues = new List<double>();
-            List<double> nearestDistanceRightValues = new List<double>();
             List<double> overAllDistanceResult = new List<double>();
             xAtOptimalPoint = 0;
-            bool Ok = true;
+            bool failed = true;
             left = 0;
             right = 0;
 
             // TofAvg index k holds level AmpTestPercentageStart + k, one mean per sweep step, so
             // PropMin..PropMax must lie inside the sweep or ElementAt throws. The distance lists
             // hold level PropMin + k at index k.
-            nearestDistanceLeftValues = CalculateNearestDistanceLeft(pp, TofAvg, out left);
-            nearestDistanceRightValues = CalculateNearestDistanceRight(pp, TofAvg, out right);
+            List<double> nearestDistanceLeftValues = CalculateNearestDistanceLeft(pp, TofAvg, out left);
+            List<double> nearestDistanceRightValues = CalculateNearestDistanceRight(pp, TofAvg, out right);
 
             for (ushort i = 0; i < nearestDistanceLeftValues.Count(); i++)
             {
@@ -387,11 +377,11 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         // Left gives 3, 2, 1, 1, 0 and right gives 0, 1, 2, 1, 2. The minima are
                         // 0, 1, 1, 1, 0, so index 1 wins and the level is PropMin + 1.
                         xAtOptimalPoint = i + pp.Setting.AmpTestFirstHitLevelPropMin;
-                        Ok = false;
+                        failed = false;
                     }
                 }
             }
-            return Ok;
+            return failed;
         }
 
         // Calculate point on the left to the next distance
@@ -399,27 +389,27 @@ namespace CordonelPreadjustmentUi.Processes.Actions
         {
             List<double> result = new List<double>();
 
-            double StoreVal = 0;
-            bool NoNextValue = false;
+            double distance = 0;
+            bool jumpFound = false;
             left = 0;
 
             for (int i = pp.Setting.AmpTestFirstHitLevelPropMin; i <= pp.Setting.AmpTestFirstHitLevelPropMax; i++)
             {
-                NoNextValue = false;
+                jumpFound = false;
 
                 for (int j = i; j <= pp.Setting.AmpTestFirstHitLevelPropMax; j++)
                 {
                     if (((TofAvg.ElementAt(j - pp.Setting.AmpTestPercentageStart)) - (TofAvg.ElementAt(i - pp.Setting.AmpTestPercentageStart)) > pp.Setting.AmpTestTriggerValue))
                     {
-                        StoreVal = j - i;
-                        NoNextValue = true;
+                        distance = j - i;
+                        jumpFound = true;
                         break;
                     }
                 }
-                if (NoNextValue == false)
-                    StoreVal = pp.Setting.AmpTestFirstHitLevelPropMax - i;
+                if (jumpFound == false)
+                    distance = pp.Setting.AmpTestFirstHitLevelPropMax - i;
 
-                result.Add(StoreVal);
+                result.Add(distance);
             }
 
             for (short i = 0; i < (short)result.Count(); i++)
@@ -436,27 +426,27 @@ namespace CordonelPreadjustmentUi.Processes.Actions
         {
             List<double> result = new List<double>();
 
-            double StoreVal = 0;
-            bool NoNextValue = false;
+            double distance = 0;
+            bool jumpFound = false;
             right = 0;
 
             for (int i = pp.Setting.AmpTestFirstHitLevelPropMax; i >= pp.Setting.AmpTestFirstHitLevelPropMin; i--)
             {
-                NoNextValue = false;
+                jumpFound = false;
 
                 for (int j = i; j >= pp.Setting.AmpTestFirstHitLevelPropMin; j--)
                 {
                     if (((TofAvg.ElementAt(j - pp.Setting.AmpTestPercentageStart)) - (TofAvg.ElementAt(i - pp.Setting.AmpTestPercentageStart)) < -pp.Setting.AmpTestTriggerValue))
                     {
-                        StoreVal = i - j;
-                        NoNextValue = true;
+                        distance = i - j;
+                        jumpFound = true;
                         break;
                     }
                 }
-                if (NoNextValue == false)
-                    StoreVal = i - pp.Setting.AmpTestFirstHitLevelPropMin;
+                if (jumpFound == false)
+                    distance = i - pp.Setting.AmpTestFirstHitLevelPropMin;
 
-                result.Add(StoreVal);
+                result.Add(distance);
             }
 
             // The list was built from PropMax downward. Reversing it puts index 0 at PropMin, so
@@ -473,33 +463,29 @@ namespace CordonelPreadjustmentUi.Processes.Actions
         // Check optimal point value
         private bool CheckOptimalPoint(ProcessProgress pp, int optimalPoint, out string debugMessage, int Slot)
         {
-            bool res = true;
             debugMessage = string.Format("Optimal point check successful at {0}", Slot);
 
             // Check for Maximum
             if (optimalPoint > pp.Setting.AmpTestFirstHitLevelPropMax)
             {
                 debugMessage = string.Format("Optimal point maximum check failed at {0}", Slot);
-                res = false;
-                return res;
+                return false;
             }
 
             // Check for Minimum
             else if (optimalPoint < pp.Setting.AmpTestFirstHitLevelPropMin)
             {
                 debugMessage = string.Format("Optimal point minimum check failed at {0}", Slot);
-                res = false;
-                return res;
+                return false;
             }
-            return res;
+            return true;
         }
 
         // Check distance settings
         private bool CheckDistance(ProcessProgress pp, double left, double right, out string debugMessage, int Slot)
         {
-            bool res = true;
             debugMessage = string.Format("Distance check successful at {0} Left {1} right {2}", Slot, left, right);
-            return res;
+            return true;
         }
 
     }

@@ -80,7 +80,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                             result = WriteRegisterSafe(meterctl.Meter, "LED mode", Register.Genesisflow.LedMode, (byte)6, true);
                             if (CheckAbort(result, meterctl) == true) { return result; }
 
-                            result = WriteRegisterSafe(meterctl.Meter, "Store calibration", Register.Genesisflow.StoreCalibration, (int)1, false);
+                            result = WriteRegisterSafe(meterctl.Meter, "Store calibration", Register.Genesisflow.StoreCalibration, 1, false);
                             if (CheckAbort(result, meterctl) == true) { return result; }
 
                             pp.DebugMessage("Read out", meterctl.Slot, "CC");
@@ -183,31 +183,31 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
                         Int32 statusCode = 0;
 
-                        string tmp = "";
+                        string meanValueText = "";
 
                         // Removes the "at" markers from the stored amplitude text and joins its
                         // lines with ";", so each value goes to the server as a single line.
                         // Missing keys are left out.
-                        if (meterctl.Meter.calibrationResult.AdditionalLogInfos.TryGetValue("Amp. Test Mean value PATH 1", out tmp))
+                        if (meterctl.Meter.calibrationResult.AdditionalLogInfos.TryGetValue("Amp. Test Mean value PATH 1", out meanValueText))
                         {
-                            tmp = tmp.Replace(" at ", "").Replace("at ", "");
-                            tmp = tmp.Replace(Environment.NewLine, ";");
-                            meterctl.Meter.calibrationResult.AdditionalLogInfos["Amp. Test Mean value PATH 1"] = tmp;
+                            meanValueText = meanValueText.Replace(" at ", "").Replace("at ", "");
+                            meanValueText = meanValueText.Replace(Environment.NewLine, ";");
+                            meterctl.Meter.calibrationResult.AdditionalLogInfos["Amp. Test Mean value PATH 1"] = meanValueText;
                         }
 
-                        if (meterctl.Meter.calibrationResult.AdditionalLogInfos.TryGetValue("Amp. Test Mean value PATH 2", out tmp))
+                        if (meterctl.Meter.calibrationResult.AdditionalLogInfos.TryGetValue("Amp. Test Mean value PATH 2", out meanValueText))
                         {
-                            tmp = tmp.Replace(" at ", "").Replace("at ", "");
-                            tmp = tmp.Replace(Environment.NewLine, ";");
-                            meterctl.Meter.calibrationResult.AdditionalLogInfos["Amp. Test Mean value PATH 2"] = tmp;
+                            meanValueText = meanValueText.Replace(" at ", "").Replace("at ", "");
+                            meanValueText = meanValueText.Replace(Environment.NewLine, ";");
+                            meterctl.Meter.calibrationResult.AdditionalLogInfos["Amp. Test Mean value PATH 2"] = meanValueText;
                         }
 
-                        if (meterctl.Meter.calibrationResult.AdditionalLogInfos.TryGetValue("Amp. Test Mean value PATH 3", out tmp))
+                        if (meterctl.Meter.calibrationResult.AdditionalLogInfos.TryGetValue("Amp. Test Mean value PATH 3", out meanValueText))
                         {
-                            tmp = tmp.Replace(" at ", "").Replace("at ", "");
-                            tmp = tmp.Replace(Environment.NewLine, ";");
+                            meanValueText = meanValueText.Replace(" at ", "").Replace("at ", "");
+                            meanValueText = meanValueText.Replace(Environment.NewLine, ";");
                             // Only the PATH 3 value is also trimmed.
-                            meterctl.Meter.calibrationResult.AdditionalLogInfos["Amp. Test Mean value PATH 3"] = tmp.Trim();
+                            meterctl.Meter.calibrationResult.AdditionalLogInfos["Amp. Test Mean value PATH 3"] = meanValueText.Trim();
                         }
 
                         // Succesfull reflects whether the meter had failed before the upload, not
@@ -221,9 +221,9 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         if (!ret)
                         {
                             meterctl.Meter.WriteLog(string.Format("Could not store CalibrationResults on server CODE {0}EX:{1} ", statusCode, exServer));
-                            foreach (KeyValuePair<string, string> dict in meterctl.Meter.calibrationResult.AdditionalLogInfos)
+                            foreach (KeyValuePair<string, string> entry in meterctl.Meter.calibrationResult.AdditionalLogInfos)
                             {
-                                meterctl.Meter.WriteLog("AdditionalLogInfos " + dict.Key + " -> " + dict.Value + "  ");
+                                meterctl.Meter.WriteLog("AdditionalLogInfos " + entry.Key + " -> " + entry.Value + "  ");
                             }
                             // Throwing sends the failed upload through the common catch, so it is
                             // logged and marked exactly like a register error.

@@ -24,7 +24,6 @@ namespace CordonelPreadjustmentUi.Processes.Actions
         }
         private List<Task> doWorkProcess(CordonelPreadjustmentUi.Processes.Itinerary.ProcessProgress pp)
         {
-            var MetersToProcess = MeterStateCtls.Where(e => e.IsEnabled).ToList();
             var result = new List<Task>();
 
             // Asks the operator to flush, then waits up to five minutes for confirmation, checking
@@ -34,10 +33,10 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                 pp.DebugMessage(@"Performing " + ProcessName + @" procedure");
                 pp.RequestFlush(pp.Setting.MeterSize);
                 // Task that waits until Flush has been completed, runs for five minutes
-                DateTimeOffset t = DateTimeOffset.UtcNow.AddMinutes(5);
+                DateTimeOffset deadline = DateTimeOffset.UtcNow.AddMinutes(5);
                 while (!pp.FlushDone)
                 {
-                    if (t < DateTimeOffset.UtcNow)
+                    if (deadline < DateTimeOffset.UtcNow)
                     {
                         pp.DebugMessage(@"Flush time out!");
                         break;

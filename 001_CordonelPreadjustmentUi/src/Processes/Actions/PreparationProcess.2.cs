@@ -153,9 +153,9 @@ namespace CordonelPreadjustmentUi.Processes.Actions
             return listOfSettingTask;
         }
 
-        private static byte[] ReservandFill(byte[] b)
+        private static byte[] ReverseBytes(byte[] bytes)
         {
-            return b.Reverse().ToArray();
+            return bytes.Reverse().ToArray();
         }
     }
 }

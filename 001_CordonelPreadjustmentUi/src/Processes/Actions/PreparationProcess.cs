@@ -263,7 +263,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
                                 // Generische-Liste aus JSON auslesen
                                 // Convert from string to dictionary object
-                                var jsonObject = JsonConvert.DeserializeObject<Dictionary<string, uint>>(resultJsonString);
+                                var registerValues = JsonConvert.DeserializeObject<Dictionary<string, uint>>(resultJsonString);
 
                                 // The LED delay register is only written when the meter lists it.
                                 // Exceptions here are swallowed and preparation continues.
@@ -292,7 +292,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                 // Each key serves both as log name and as register name. Writes
                                 // follow the dictionary's order, and the first failure CheckAbort
                                 // reports skips the rest.
-                                foreach (var pair in jsonObject)
+                                foreach (var pair in registerValues)
                                 {
                                     success = this.WriteRegisterSafe<uint>(
                                                   meterctl.Meter,
@@ -320,11 +320,9 @@ namespace CordonelPreadjustmentUi.Processes.Actions
         /// Returns a new array in reverse order and leaves the input unchanged. Example: {1,2,3}
         /// becomes {3,2,1}.
         /// </summary>
-        private static byte[] ReservandFill(byte[] b)
+        private static byte[] ReverseBytes(byte[] bytes)
         {
-            // ReverseBytes
-            var temp = b.Reverse().ToArray();
-            return temp;
+            return bytes.Reverse().ToArray();
         }
 
         #endregion

@@ -25,7 +25,6 @@ namespace CordonelPreadjustmentUi.Processes.Actions
         /// </summary>
         private List<Task> doWorkProcess(CordonelPreadjustmentUi.Processes.Itinerary.ProcessProgress pp)
         {
-            List<Task> result;
             try
             {
                 var lstTasks = new List<Task>();
@@ -39,14 +38,12 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     pp.DebugMessage($"found {TempMeterStateCtls.Count} slots for temp meters");
                     return true;
                 })));
-                result = lstTasks;
+                return lstTasks;
             }
             catch (Exception e)
             {
                 throw new ApplicationException("PrepareTestProcess", e);
             }
-
-            return result;
         }
     }
 }

@@ -76,11 +76,11 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     //temp-flanges used?
                     if (pp.Setting.GetTempUseTempFlansh() || TempMeterStateCtls.Any(a => a.IsEnabled))
                     {
-                        foreach (var tempVar in TempMeterStateCtls)
+                        foreach (var tempMeterCtl in TempMeterStateCtls)
                         {
-                            if (tempVar.IsEnabled)
+                            if (tempMeterCtl.IsEnabled)
                             {
-                                var wm = tempVar.Meter as ZeroFlowGenesisMeter;
+                                var wm = tempMeterCtl.Meter as ZeroFlowGenesisMeter;
                                 // Uses the same write-1-then-read sequence as the meters under
                                 // test.
                                 wm.WriteRegister(PRESSURE_MEASURE, 1, true, false);
@@ -88,8 +88,8 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                 {
                                     wm.Login();
                                 }
-                                var valref = wm.ReadRegister(PRESSURE_MEASURE);
-                                int pressureRef = RegisterConverter.ByteArrayToValue<Int32>(valref);
+                                var referenceBytes = wm.ReadRegister(PRESSURE_MEASURE);
+                                int pressureRef = RegisterConverter.ByteArrayToValue<Int32>(referenceBytes);
 
                                 if (pressureRef < minPressureReferenzValue)
                                     minPressureReferenzValue = pressureRef;
@@ -117,8 +117,8 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     for (int i = 0; i < values.Length; i++)
                     {
                         meter.WriteRegister(PRESSURE_MEASURE, 1, true, false);
-                        var valarr = meter.ReadRegister(PRESSURE_MEASURE);
-                        int pressure = RegisterConverter.ByteArrayToValue<Int32>(valarr);
+                        var pressureBytes = meter.ReadRegister(PRESSURE_MEASURE);
+                        int pressure = RegisterConverter.ByteArrayToValue<Int32>(pressureBytes);
 
                         values[i] = pressure;
                         pp.DebugMessage($"Measure {i + 1}: {pressure}Pa", meterStateControl.Slot, "DC", meter.PcbId);
@@ -135,13 +135,13 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     // 100250 give 100183 Pa, which is 1.00183 bar.
                     var avgPressure = (int)values.Average();
                     // Both reference bounds are inclusive.
-                    var bitRangeOk = (minPressureReferenzValue <= avgPressure && avgPressure <= maxPressureReferenzValue);
+                    var pressureInRange = (minPressureReferenzValue <= avgPressure && avgPressure <= maxPressureReferenzValue);
                     float pressureBar = avgPressure / 100000f;
 
                     pp.DebugMessage($"Average pressure: {avgPressure}Pa", meterStateControl.Slot, "DC", meter.PcbId);
                     pp.DebugMessage($"Average pressure: {pressureBar}Bar", meterStateControl.Slot, "DC", meter.PcbId);
 
-                    var postSuccess = PostPressureTestResult(meter.PcbId, pressureBar, bitRangeOk, testDate);
+                    var postSuccess = PostPressureTestResult(meter.PcbId, pressureBar, pressureInRange, testDate);
 
                     // A failed post turns the meter into a fail even when its pressure was in
                     // range.
@@ -151,7 +151,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         return false;
                     }
 
-                    return bitRangeOk;
+                    return pressureInRange;
                 });
 
                 lstTasks.Add(task);
@@ -166,9 +166,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
             {
                 var url = $@"{Jaltelio.Common.CommonCore.Configuration.ServiceUrls.GetPressureSensorSpecificationURL}";
                 var result = LocalWebRequest.GetRequest(url);
-                var spec = JsonConvert.DeserializeObject<PressureTestSpecification>(result);
-
-                return spec;
+                return JsonConvert.DeserializeObject<PressureTestSpecification>(result);
             }
             catch (Exception)
             {
@@ -189,7 +187,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     pcbId = nonNullablePcbId;
                 }
 
-                var patchingObj = new
+                var resultBody = new
                 {
                     pcbId,
                     avgPressure,
@@ -197,7 +195,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     testDate
                 };
 
-                return LocalWebRequest.PostRequestAsync(url, null, patchingObj);
+                return LocalWebRequest.PostRequestAsync(url, null, resultBody);
             }
             catch (Exception)
             {

@@ -47,7 +47,6 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     string debugMessage = "";
 
                     // create a new container for the first hit level percentage
-                    MultiPathDataLogContainer<double> optimalPointUC = new MultiPathDataLogContainer<double>(pp.Setting.NumberOfPaths);
                     MultiPathDataLogContainer<int> optimalPointPath = new MultiPathDataLogContainer<int>(pp.Setting.NumberOfPaths);
                     MultiPathDataLogContainer<List<double>> MeanMultipathList = new MultiPathDataLogContainer<List<double>>(pp.Setting.NumberOfPaths);
                     // Path 0 must hold a list before the sweep appends to it via Get(0).
@@ -137,7 +136,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                             pp.DebugMessage(string.Format(format: "Mean value is zero at {0}; PATH{1}; Value = {2}", meterctl.Meter.Slot, (PathID + 1).ToString(pp.Setting.Culture), Math.Round(MeanVal, 4).ToString("000.0000", pp.Setting.Culture)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
                             meterctl.Meter.calibrationResult.AddAdditionalLog(($"PATH {PathID + 1}"), Math.Round(MeanVal, 4).ToString("000.0000", pp.Setting.Culture));
 
-                            if (CheckAbort(false, meterctl)) { return false; };
+                            if (CheckAbort(false, meterctl)) { return false; }
                         }
                         pp.DebugMessage(string.Format("Mean value at {0}; PATH{1}; Value = {2}", meterctl.Meter.Slot, (PathID + 1).ToString(pp.Setting.Culture), Math.Round(MeanVal, 4).ToString("000.0000", pp.Setting.Culture)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
                         meterctl.Meter.calibrationResult.AddAdditionalLog($"Amp. Test Mean value PATH {PathID + 1}", $"at {FirstHitLevelPercentage}={Math.Round(MeanVal, 4).ToString("000.0000", pp.Setting.Culture)}");
@@ -152,26 +151,23 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
                     MultiPathDataLogContainer<double> left = new MultiPathDataLogContainer<double>(pp.Setting.NumberOfPaths);
                     MultiPathDataLogContainer<double> right = new MultiPathDataLogContainer<double>(pp.Setting.NumberOfPaths);
-                    MultiPathDataLogContainer<bool> optimalPointSucessPath = new MultiPathDataLogContainer<bool>(pp.Setting.NumberOfPaths);
+                    MultiPathDataLogContainer<bool> optimalPointNotFoundPath = new MultiPathDataLogContainer<bool>(pp.Setting.NumberOfPaths);
 
 
                     pp.DebugMessage("Start calculating optimal points", meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
                     for (ushort PathID = 0; PathID < MeanMultipathList.GetPathCount(); PathID++)
                     {
-                        int xAtOptimalPoint = 0;
-                        double leftTmp = 0.0;
-                        double rightTmp = 0.0;
-                        bool check = CalculateOptimalPoint(pp, meterctl.Meter.Slot, MeanMultipathList.Get(PathID).ToList(), out leftTmp, out rightTmp, out xAtOptimalPoint);
+                        bool optimalPointNotFound = CalculateOptimalPoint(pp, meterctl.Meter.Slot, MeanMultipathList.Get(PathID).ToList(), out double leftTmp, out double rightTmp, out int xAtOptimalPoint);
                         optimalPointPath.Update(PathID, xAtOptimalPoint);
                         left.Update(PathID, leftTmp);
                         right.Update(PathID, rightTmp);
-                        optimalPointSucessPath.Update(PathID, check);
+                        optimalPointNotFoundPath.Update(PathID, optimalPointNotFound);
 
-                        // check being false means success (see CalculateOptimalPoint).
-                        if (!check)
+                        // optimalPointNotFound being false means success (see CalculateOptimalPoint).
+                        if (!optimalPointNotFound)
                         {
                             //Append to logfile
-                            meterctl.Meter.calibrationResult.AddAdditionalLog($"Amp. Test OptimalPoint PATH {PathID + 1}", $"{optimalPointPath.Get(PathID).ToString(pp.Setting.Culture)}");
+                            meterctl.Meter.calibrationResult.AddAdditionalLog($"Amp. Test OptimalPoint PATH {PathID + 1}", optimalPointPath.Get(PathID).ToString(pp.Setting.Culture));
                             pp.DebugMessage(String.Format("Optimal point calculation successful PATH{0}; Value = {1}", PathID + 1, optimalPointPath.Get(PathID).ToString(pp.Setting.Culture)), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
                         }
                         else
@@ -179,7 +175,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                             meterctl.Meter.calibrationResult.AddAdditionalLog($"Amp. Test OptimalPoint PATH {PathID + 1}", $"NaN");
                             pp.DebugMessage(String.Format("Optimal point calculation failed, PATH{0}", PathID + 1), meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
                             // abort if optimal point calculation was unsuccessful
-                            if (CheckAbort(!check, meterctl)) { return !check; }
+                            if (CheckAbort(!optimalPointNotFound, meterctl)) { return !optimalPointNotFound; }
                         }
                     }
 
@@ -224,8 +220,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     Ok = false;
                     // Only the optimal point of path 0 is written, and it goes to
                     // FirstHitPercent2, whereas the sweep used FirstHitPercent3.
-                    string reg = Register.Genesisflow.FirstHitPercent2;
-                    Ok = WriteRegisterSafe<int>(meterctl.Meter, "Percentage", reg, optimalPointPath.Get(0));
+                    Ok = WriteRegisterSafe<int>(meterctl.Meter, "Percentage", Register.Genesisflow.FirstHitPercent2, optimalPointPath.Get(0));
                     if (CheckAbort(Ok, meterctl)) { return Ok; }
                     //FirstHitUpdatePeriod
                     pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture);
@@ -273,8 +268,6 @@ namespace CordonelPreadjustmentUi.Processes.Actions
             meterctl.Meter.logAmpTest = true;
             pp.DebugMessage("Start collecting data", meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
 
-            var valueSamples = new MultiPathDataLogContainer<int>(pp.Setting.NumberOfPaths);
-
             // Sleeps 1 s only on every AmpTestActivityCheckInverval-th pass; for example,
             // recording time 10 and interval 2 wait 5 s in total. An interval of 0 throws
             // DivideByZeroException.
@@ -296,53 +289,51 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
         private bool CalculateOptimalPoint(ProcessProgress pp, int Slot, List<double> TofAvg, out double left, out double right, out int xAtOptimalPoint)
         {
-            List<double> lt = new List<double>();
-            List<double> rt = new List<double>();
-            List<double> resultList = new List<double>();
+            List<double> minDistances = new List<double>();
             xAtOptimalPoint = 0;
             // The result is inverted: true means no interior level beat zero and no optimal point
-            // was found, false means one was found. The caller reads !check as success.
-            bool erg = true;
+            // was found, false means one was found. The caller reads !optimalPointNotFound as success.
+            bool notFound = true;
             left = 0.0;
             right = 0.0;
 
             // Both lists cover AmpTestFirstHitLevelPropMin..PropMax with index 0 at PropMin, so
             // they pair up element by element below. TofAvg index 0 is AmpTestPercentageStart.
-            lt = CalculateNearestDistanceLeft(pp, TofAvg, out left);
-            rt = CalculateNearestDistanceRight(pp, TofAvg, out right);
+            List<double> nearestDistancesLeft = CalculateNearestDistanceLeft(pp, TofAvg, out left);
+            List<double> nearestDistancesRight = CalculateNearestDistanceRight(pp, TofAvg, out right);
 
             // compare both lists, and find the maximum of minimums
-            for (ushort ht = 0; ht < lt.Count(); ht++)
+            for (ushort i = 0; i < nearestDistancesLeft.Count(); i++)
             {
-                // rt has the same length as lt, since both span PropMin..PropMax.
-                double el1 = lt.ElementAt(ht);
-                double el2 = rt.ElementAt(ht);
+                // nearestDistancesRight has the same length as nearestDistancesLeft, since both span PropMin..PropMax.
+                double leftDistance = nearestDistancesLeft.ElementAt(i);
+                double rightDistance = nearestDistancesRight.ElementAt(i);
                 Thread.Sleep(10);
-                resultList.Add(Math.Min(el1, el2));
+                minDistances.Add(Math.Min(leftDistance, rightDistance));
             }
 
             // go through the result, and find the maximumused values
 
-            double val = 0.0;
+            double highestMinDistance = 0.0;
             // Picks the level whose nearest jump, up or down, is farthest away. Strict > keeps the
             // lowest percentage on a tie, and an all-zero list finds nothing.
-            for (short vl = 0; vl < resultList.Count(); vl++)
+            for (short levelIndex = 0; levelIndex < minDistances.Count(); levelIndex++)
             {
                 // The first and last index are never chosen. Both sides are boxed as short, which
                 // object.Equals needs, because a boxed short never equals a boxed int.
-                if (!object.Equals(vl, (short)0) && !object.Equals(vl, (short)(TofAvg.Count() - 1)))
+                if (!object.Equals(levelIndex, (short)0) && !object.Equals(levelIndex, (short)(TofAvg.Count() - 1)))
                 {
-                    if (resultList.ElementAt(vl) > val)
+                    if (minDistances.ElementAt(levelIndex) > highestMinDistance)
                     {
-                        val = resultList.ElementAt(vl);
+                        highestMinDistance = minDistances.ElementAt(levelIndex);
                         // Maps the index back to a percentage. For example, AmpTestFirstHitLevelPropMin
                         // 20 and index 5 give 25.
-                        xAtOptimalPoint = vl + pp.Setting.AmpTestFirstHitLevelPropMin;
-                        erg = false;
+                        xAtOptimalPoint = levelIndex + pp.Setting.AmpTestFirstHitLevelPropMin;
+                        notFound = false;
                     }
                 }
             }
-            return erg;
+            return notFound;
         }
 
         /// <summary>
@@ -439,40 +430,34 @@ namespace CordonelPreadjustmentUi.Processes.Actions
         /// </summary>
         private bool CheckOptimalPoint(ProcessProgress pp, int optimalPoint, out string debugMessage, int Slot)
         {
-            bool erg = true;
             debugMessage = $"Optimal point check successful at {Slot}";
             if (optimalPoint > pp.Setting.AmpTestFirstHitLevelPropMax)
             {
                 debugMessage = $"Optimal point maximum check failed at {Slot}";
-                erg = false;
-                return erg;
+                return false;
             }
             if (optimalPoint < pp.Setting.AmpTestFirstHitLevelPropMin)
             {
                 debugMessage = $"Optimal point minimum check failed at {Slot}";
-                erg = false;
-                return erg;
+                return false;
             }
-            return erg;
+            return true;
         }
 
         private bool CheckDistance(ProcessProgress pp, double left, double right, out string debugMessage, int Slot)
         {
-            bool erg = true;
             debugMessage = $"Distance check successful at {Slot}";
             if (left < pp.Setting.AmpTestFirstHitLevelPropMin)
             {
-                erg = false;
                 debugMessage = $"Distance check failed at {Slot}";
-                return erg;
+                return false;
             }
             if (right < pp.Setting.AmpTestFirstHitLevelPropMin)
             {
-                erg = false;
                 debugMessage = $"Distance check failed at {Slot}";
-                return erg;
+                return false;
             }
-            return erg;
+            return true;
         }
     }
 }

@@ -15,7 +15,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
     /// <summary>
     /// For each enabled meter, this step sets the sample rate and LED mode and stores the
     /// calibration. It then reads the calibration back into calibrationResult, tidies the
-    /// amplifier-test log texts and uploads the result.
+    /// amplitude-test log texts and uploads the result.
     /// </summary>
     public class SPCompletionProcess : BaseProcess
     {
@@ -54,9 +54,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         pp.DebugMessage($"Performing {ProcessName} procedure", null, "APP");
                         try
                         {
-                            bool wr_ok;
-                            wr_ok = false;
-                            wr_ok = WriteRegisterSafe(meterctl.Meter, "Samplerate", Register.Genesisflow.SampleRate, (int)10);
+                            bool wr_ok = WriteRegisterSafe(meterctl.Meter, "Samplerate", Register.Genesisflow.SampleRate, 10);
                             // Returning here leaves the task before the catch and the Failed,
                             // return-note and progress steps at the end. Those steps run only when
                             // the task reaches the catch or finishes normally.
@@ -68,97 +66,97 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                 return wr_ok;
                             // The read-back below comes after this store step, so it reports the
                             // values held once storing has been requested.
-                            wr_ok = WriteRegisterSafe(meterctl.Meter, "Store calibration", Register.Genesisflow.StoreCalibration, (int)0x01, false);
+                            wr_ok = WriteRegisterSafe(meterctl.Meter, "Store calibration", Register.Genesisflow.StoreCalibration, 0x01, false);
                             if (CheckAbort(wr_ok, meterctl))
                                 return wr_ok;
                             pp.DebugMessage($"Read out", meterctl.Slot, "CC");
 
 
 
-                            byte[] array;
-                            var wr_ok_list = new List<bool>();
-                            wr_ok_list.Add(ReadRegister(meterctl.Meter, "MeterSize", Register.Genesisflow.MeterSize, out array));
-                            meterctl.Meter.calibrationResult.MeterSize = RegisterConverter.ByteArrayToValue<ushort>(array);
-                            wr_ok_list.Add(ReadRegister(meterctl.Meter, "CalFactor1", Register.Genesisflow.CalFactor1, out array));
-                            meterctl.Meter.calibrationResult.CalFactor1 = RegisterConverter.ByteArrayToValue<uint>(array);
-                            wr_ok_list.Add(ReadRegister(meterctl.Meter, "CalFactor2", Register.Genesisflow.CalFactor2, out array));
-                            meterctl.Meter.calibrationResult.CalFactor2 = RegisterConverter.ByteArrayToValue<uint>(array);
-                            wr_ok_list.Add(ReadRegister(meterctl.Meter, "CalFactor3", Register.Genesisflow.CalFactor3, out array));
-                            meterctl.Meter.calibrationResult.CalFactor3 = RegisterConverter.ByteArrayToValue<uint>(array);
-                            wr_ok_list.Add(ReadRegister(meterctl.Meter, "ZeroOffset1", Register.Genesisflow.ZeroOffset1, out array));
-                            meterctl.Meter.calibrationResult.ZeroOffset1 = RegisterConverter.ByteArrayToValue<int>(array);
-                            wr_ok_list.Add(ReadRegister(meterctl.Meter, "ZeroOffset2", Register.Genesisflow.ZeroOffset2, out array));
-                            meterctl.Meter.calibrationResult.ZeroOffset2 = RegisterConverter.ByteArrayToValue<int>(array);
-                            wr_ok_list.Add(ReadRegister(meterctl.Meter, "ZeroOffset3", Register.Genesisflow.ZeroOffset3, out array));
-                            meterctl.Meter.calibrationResult.ZeroOffset3 = RegisterConverter.ByteArrayToValue<int>(array);
+                            byte[] registerBytes;
+                            var readResults = new List<bool>();
+                            readResults.Add(ReadRegister(meterctl.Meter, "MeterSize", Register.Genesisflow.MeterSize, out registerBytes));
+                            meterctl.Meter.calibrationResult.MeterSize = RegisterConverter.ByteArrayToValue<ushort>(registerBytes);
+                            readResults.Add(ReadRegister(meterctl.Meter, "CalFactor1", Register.Genesisflow.CalFactor1, out registerBytes));
+                            meterctl.Meter.calibrationResult.CalFactor1 = RegisterConverter.ByteArrayToValue<uint>(registerBytes);
+                            readResults.Add(ReadRegister(meterctl.Meter, "CalFactor2", Register.Genesisflow.CalFactor2, out registerBytes));
+                            meterctl.Meter.calibrationResult.CalFactor2 = RegisterConverter.ByteArrayToValue<uint>(registerBytes);
+                            readResults.Add(ReadRegister(meterctl.Meter, "CalFactor3", Register.Genesisflow.CalFactor3, out registerBytes));
+                            meterctl.Meter.calibrationResult.CalFactor3 = RegisterConverter.ByteArrayToValue<uint>(registerBytes);
+                            readResults.Add(ReadRegister(meterctl.Meter, "ZeroOffset1", Register.Genesisflow.ZeroOffset1, out registerBytes));
+                            meterctl.Meter.calibrationResult.ZeroOffset1 = RegisterConverter.ByteArrayToValue<int>(registerBytes);
+                            readResults.Add(ReadRegister(meterctl.Meter, "ZeroOffset2", Register.Genesisflow.ZeroOffset2, out registerBytes));
+                            meterctl.Meter.calibrationResult.ZeroOffset2 = RegisterConverter.ByteArrayToValue<int>(registerBytes);
+                            readResults.Add(ReadRegister(meterctl.Meter, "ZeroOffset3", Register.Genesisflow.ZeroOffset3, out registerBytes));
+                            meterctl.Meter.calibrationResult.ZeroOffset3 = RegisterConverter.ByteArrayToValue<int>(registerBytes);
 
-                            wr_ok_list.Add(ReadRegister(meterctl.Meter, "FirstHitUpdatePeriod", Register.Genesisflow.FirstHitUpdatePeriod, out array));
-                            meterctl.Meter.calibrationResult.FirstHitUpdatePeriod  =  RegisterConverter.ByteArrayToValue<ushort>(array);
-                            wr_ok_list.Add(ReadRegister(meterctl.Meter, "FirstHitShift", Register.Genesisflow.FirstHitShift, out array));
-                            meterctl.Meter.calibrationResult.FirstHitShift = RegisterConverter.ByteArrayToValue<ushort>(array);
-                            wr_ok_list.Add(ReadRegister(meterctl.Meter, "FirstHitPercent1", Register.Genesisflow.FirstHitPercent1, out array));
-                            meterctl.Meter.calibrationResult.FirstHitPercent1 = RegisterConverter.ByteArrayToValue<ushort>(array);
-                            wr_ok_list.Add(ReadRegister(meterctl.Meter, "FirstHitPercent2", Register.Genesisflow.FirstHitPercent2, out array));
-                            meterctl.Meter.calibrationResult.FirstHitPercent2 = RegisterConverter.ByteArrayToValue<ushort>(array);
-                            wr_ok_list.Add(ReadRegister(meterctl.Meter, "FirstHitPercent3", Register.Genesisflow.FirstHitPercent3, out array));
-                            meterctl.Meter.calibrationResult.FirstHitPercent3 = RegisterConverter.ByteArrayToValue<ushort>(array);
+                            readResults.Add(ReadRegister(meterctl.Meter, "FirstHitUpdatePeriod", Register.Genesisflow.FirstHitUpdatePeriod, out registerBytes));
+                            meterctl.Meter.calibrationResult.FirstHitUpdatePeriod  =  RegisterConverter.ByteArrayToValue<ushort>(registerBytes);
+                            readResults.Add(ReadRegister(meterctl.Meter, "FirstHitShift", Register.Genesisflow.FirstHitShift, out registerBytes));
+                            meterctl.Meter.calibrationResult.FirstHitShift = RegisterConverter.ByteArrayToValue<ushort>(registerBytes);
+                            readResults.Add(ReadRegister(meterctl.Meter, "FirstHitPercent1", Register.Genesisflow.FirstHitPercent1, out registerBytes));
+                            meterctl.Meter.calibrationResult.FirstHitPercent1 = RegisterConverter.ByteArrayToValue<ushort>(registerBytes);
+                            readResults.Add(ReadRegister(meterctl.Meter, "FirstHitPercent2", Register.Genesisflow.FirstHitPercent2, out registerBytes));
+                            meterctl.Meter.calibrationResult.FirstHitPercent2 = RegisterConverter.ByteArrayToValue<ushort>(registerBytes);
+                            readResults.Add(ReadRegister(meterctl.Meter, "FirstHitPercent3", Register.Genesisflow.FirstHitPercent3, out registerBytes));
+                            meterctl.Meter.calibrationResult.FirstHitPercent3 = RegisterConverter.ByteArrayToValue<ushort>(registerBytes);
 
-                            wr_ok_list.Add(ReadRegister(meterctl.Meter, "ToFTempOffset1", Register.Genesisflow.ToFTempOffset1, out array));
-                            meterctl.Meter.calibrationResult.ToFTempOffset1 = RegisterConverter.ByteArrayToValue<int>(array);
-                            wr_ok_list.Add(ReadRegister(meterctl.Meter, "ToFTempOffset2", Register.Genesisflow.ToFTempOffset2, out array));
-                            meterctl.Meter.calibrationResult.ToFTempOffset2 = RegisterConverter.ByteArrayToValue<int>(array);
-                            wr_ok_list.Add(ReadRegister(meterctl.Meter, "ToFTempOffset3", Register.Genesisflow.ToFTempOffset3, out array));
-                            meterctl.Meter.calibrationResult.ToFTempOffset3 = RegisterConverter.ByteArrayToValue<int>(array);
+                            readResults.Add(ReadRegister(meterctl.Meter, "ToFTempOffset1", Register.Genesisflow.ToFTempOffset1, out registerBytes));
+                            meterctl.Meter.calibrationResult.ToFTempOffset1 = RegisterConverter.ByteArrayToValue<int>(registerBytes);
+                            readResults.Add(ReadRegister(meterctl.Meter, "ToFTempOffset2", Register.Genesisflow.ToFTempOffset2, out registerBytes));
+                            meterctl.Meter.calibrationResult.ToFTempOffset2 = RegisterConverter.ByteArrayToValue<int>(registerBytes);
+                            readResults.Add(ReadRegister(meterctl.Meter, "ToFTempOffset3", Register.Genesisflow.ToFTempOffset3, out registerBytes));
+                            meterctl.Meter.calibrationResult.ToFTempOffset3 = RegisterConverter.ByteArrayToValue<int>(registerBytes);
 
-                            // All fourteen reads are attempted before any result is checked, so
+                            // All fifteen reads are attempted before any result is checked, so
                             // one failed read does not stop the rest. If none failed, wr_ok keeps
                             // the true from the store step.
-                            if (wr_ok_list.Any(a => !a))
+                            if (readResults.Any(a => !a))
                             {
                                 wr_ok = false;
                             }
                             if (CheckAbort(wr_ok, meterctl))
                                 return wr_ok;
 
-                            // code and ex are passed by ref, which requires them to be assigned
+                            // code and uploadException are passed by ref, which requires them to be assigned
                             // first. The request fills them in when it fails.
-                            var ex = new Exception();
+                            var uploadException = new Exception();
                             int code = 0;
-                            var errInfo = "";
+                            var meanValueText = "";
 
                             // Newlines become ";" so each value stays on one log line. The same
                             // cleanup is repeated for PATH 2 and PATH 3, and only PATH 3 is
                             // trimmed afterwards.
-                            if (meterctl.Meter.calibrationResult.AdditionalLogInfos.TryGetValue("Amp. Test Mean value PATH 1", out errInfo))
+                            if (meterctl.Meter.calibrationResult.AdditionalLogInfos.TryGetValue("Amp. Test Mean value PATH 1", out meanValueText))
                             {
-                                errInfo = errInfo.Replace(" at ", "").Replace("at ", "");
-                                errInfo = errInfo.Replace(Environment.NewLine, ";");
-                                meterctl.Meter.calibrationResult.AdditionalLogInfos["Amp. Test Mean value PATH 1"] = errInfo;
+                                meanValueText = meanValueText.Replace(" at ", "").Replace("at ", "");
+                                meanValueText = meanValueText.Replace(Environment.NewLine, ";");
+                                meterctl.Meter.calibrationResult.AdditionalLogInfos["Amp. Test Mean value PATH 1"] = meanValueText;
                             }
-                            if (meterctl.Meter.calibrationResult.AdditionalLogInfos.TryGetValue("Amp. Test Mean value PATH 2", out errInfo))
+                            if (meterctl.Meter.calibrationResult.AdditionalLogInfos.TryGetValue("Amp. Test Mean value PATH 2", out meanValueText))
                             {
-                                errInfo = errInfo.Replace(" at ", "").Replace("at ", "");
-                                errInfo = errInfo.Replace(Environment.NewLine, ";");
-                                meterctl.Meter.calibrationResult.AdditionalLogInfos["Amp. Test Mean value PATH 2"] = errInfo;
+                                meanValueText = meanValueText.Replace(" at ", "").Replace("at ", "");
+                                meanValueText = meanValueText.Replace(Environment.NewLine, ";");
+                                meterctl.Meter.calibrationResult.AdditionalLogInfos["Amp. Test Mean value PATH 2"] = meanValueText;
                             }
-                            if (meterctl.Meter.calibrationResult.AdditionalLogInfos.TryGetValue("Amp. Test Mean value PATH 3", out errInfo))
+                            if (meterctl.Meter.calibrationResult.AdditionalLogInfos.TryGetValue("Amp. Test Mean value PATH 3", out meanValueText))
                             {
-                                errInfo = errInfo.Replace(" at ", "").Replace("at ", "");
-                                errInfo = errInfo.Replace(Environment.NewLine, ";");
-                                meterctl.Meter.calibrationResult.AdditionalLogInfos["Amp. Test Mean value PATH 3"] = errInfo.Trim();
+                                meanValueText = meanValueText.Replace(" at ", "").Replace("at ", "");
+                                meanValueText = meanValueText.Replace(Environment.NewLine, ";");
+                                meterctl.Meter.calibrationResult.AdditionalLogInfos["Amp. Test Mean value PATH 3"] = meanValueText.Trim();
                             }
 
                             // The PcbId goes in the query string, and the result object is the
                             // request payload. The call blocks until it returns its bool.
-                            bool res = Jaltelio.Common.Logic.SoftwareAccessHelper.LocalWebRequest.PostRequestAsync(Jaltelio.Common.CommonCore.Configuration.ServiceUrls.PostGenesisCalibrationResultUrl() + $"?PcbId={meterctl.Meter.PcbId}",
-                                ref code, ref ex, 8000, meterctl.Meter.calibrationResult, null);
+                            bool uploaded = Jaltelio.Common.Logic.SoftwareAccessHelper.LocalWebRequest.PostRequestAsync(Jaltelio.Common.CommonCore.Configuration.ServiceUrls.PostGenesisCalibrationResultUrl() + $"?PcbId={meterctl.Meter.PcbId}",
+                                ref code, ref uploadException, 8000, meterctl.Meter.calibrationResult, null);
 
                             // A failed upload writes every AdditionalLogInfos entry to the meter
                             // log, so the results survive locally. It then throws, which lands in
                             // the catch below and marks the meter failed.
-                            if (!res)
+                            if (!uploaded)
                             {
-                                meterctl.Meter.WriteLog($"Could not store CalibrationResults on server CODE {code}EX:{ex} ");
+                                meterctl.Meter.WriteLog($"Could not store CalibrationResults on server CODE {code}EX:{uploadException} ");
                                 foreach (var kvp in meterctl.Meter.calibrationResult.AdditionalLogInfos)
                                 {
                                     meterctl.Meter.WriteLog("AdditionalLogInfos " + kvp.Key + " -> " + kvp.Value + "  ");

@@ -96,17 +96,16 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                             // readiness below needs the count on one path only.
                             pp.StatusLabel = $"{PreAdjustmentControl.PredefinedMessages.ZeroflowOffsetAqqFinished(pp.Setting.Culture)} {measData.Count}/{pp.Setting.OffsetTestNumberOfLines * 3}";
                             Thread.Sleep(1800);
-                            int PathSum = 2;
-                            int tmpCount = measData.Count(c => c.Channel == PathSum + 1);
-                            int lCount = lastCount.Get(0);
+                            int lineCount = measData.Count(c => c.Channel == Path + 1);
+                            int previousCount = lastCount.Get(0);
                             // A pass counts as stalled when the channel grew by zero or one line
                             // since the previous pass.
-                            if(tmpCount <= lCount + 1)
+                            if(lineCount <= previousCount + 1)
                             {
-                                pp.DebugMessage($"Warn! Receive no new lines on path {PathSum}", meterctl.Slot, "DC", meterctl.Meter.PcbId);
+                                pp.DebugMessage($"Warn! Receive no new lines on path {Path}", meterctl.Slot, "DC", meterctl.Meter.PcbId);
                                 timeouts--;
                             }
-                            lastCount.Update(0, tmpCount);
+                            lastCount.Update(0, lineCount);
                             if (timeouts <= 0)
                             {
                                 pp.DebugMessage($"Fatal timeout while collecting data. Please check LED singnal. Has {measData.Count} from {pp.Setting.OffsetTestNumberOfLines * 3}", meterctl.Slot, "DC", meterctl.Meter.PcbId);
@@ -118,7 +117,6 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                 return success;
                             }
 
-                            bool isReady = true;
                             List<CalibrationRecord> receivedDataOnPath = measData.Where(c => c.Channel == Path + 1).ToList();
                             // More invalid lines than 10% of the target fails the meter. For
                             // example, with 500 lines, 51 invalid lines fail it.
@@ -131,12 +129,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
                             // Ready once the path holds at least the target number of lines, valid
                             // and invalid together.
-                            if (receivedDataOnPath.Count < pp.Setting.OffsetTestNumberOfLines)
-                            {
-                                isReady = false;
-                            }
-
-                            if (isReady)
+                            if (receivedDataOnPath.Count >= pp.Setting.OffsetTestNumberOfLines)
                             {
                                 success = true;
                                 tryCollectData = false;
@@ -188,15 +181,15 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         meanAverageAplitudesNegative.Update(Path, averageAplitudesNegative);
                         meanDeltaTimeOfFlight.Update(Path, deltaTimeOfFlight);
 
-                        bool amplitudeTestoK = true;
-                        bool fluctustionsTestoK = true;
+                        bool badDataTestOk = true;
+                        bool amplitudeTestOk = true;
                         bool deltaTofTestoK = true;
 
                         pp.DebugMessage($"Bad data at PATH{Path + 1}:{badData.Get(Path).Count()}", meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
-                        // A bad-data count above the limit clears amplitudeTestoK.
+                        // A bad-data count above the limit clears badDataTestOk.
                         if (badData.Get(Path).Count() > pp.Setting.OffsetTestBadDataLimit)
                         {
-                            amplitudeTestoK = false;
+                            badDataTestOk = false;
                             pp.DebugMessage($"Bad datacheck failed!", meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
                         }
                         pp.DebugMessage($"Average positive amplitude, PATH{Path + 1}:  {Math.Round(meanAverageAplitudesPositive.Get(Path), 2).ToString("000.00")}mV", meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
@@ -208,7 +201,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         // bounds included.
                         if (meanAverageAplitudesPositive.Get(Path) > pp.Setting.OffsetTestUpperVoltageLimitMV || meanAverageAplitudesPositive.Get(Path) < pp.Setting.OffsetTestLowerVoltageLimitMV || meanAverageAplitudesNegative.Get(Path) < pp.Setting.OffsetTestLowerVoltageLimitMV || meanAverageAplitudesNegative.Get(Path) > pp.Setting.OffsetTestUpperVoltageLimitMV)
                         {
-                            fluctustionsTestoK = false;
+                            amplitudeTestOk = false;
                             pp.DebugMessage($"Amplitude check failed!", meterctl.Meter.Slot, "APP", meterctl.Meter.PcbId);
                         }
                         // The raw mean is in seconds; the picosecond figure multiplies it by 10^12.
@@ -224,7 +217,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
                         // Failed checks stop only meters with more than one path. A single-path
                         // meter still gets its offset written.
-                        if (!amplitudeTestoK || !fluctustionsTestoK || !deltaTofTestoK)
+                        if (!badDataTestOk || !amplitudeTestOk || !deltaTofTestoK)
                         {
                             pp.DebugMessage($"Skip offset test at least one test is failed", meterctl.Meter.Slot, "APP", meterctl.Meter.PcbId);
                             if (pp.Setting.NumberOfPaths != 1)
@@ -246,7 +239,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         // Scaled by 2^40 and truncated toward zero. For example, a raw mean of
                         // 1e-10 gives 109.95, which is written as 109, and -1e-10 gives -109.
                         int meanZeroOffset = (int)(meanDeltaTimeOfFlight.Get(Path) * Math.Pow(2, 40));
-                        pp.StatusLabel = $"{PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture)}";
+                        pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture) ?? "";
                         string reg = string.Empty;
                         // Path indexes 0 to 2 map to ZeroOffset1 to ZeroOffset3. Any other index
                         // falls back to ZeroOffset1.

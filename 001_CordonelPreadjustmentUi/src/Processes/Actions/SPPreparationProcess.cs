@@ -148,13 +148,13 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
                     // The programming data is fetched once per meter for the configured size. Each
                     // key is a register name and each value is written as uint.
-                    var creResult = LocalWebRequest.GetRequest($"{ServiceUrls.GenesisFinalCheckServiceUrl()}GetMetersizeProgrammingData?MeterSize={pp.Setting.MeterSize.GetHashCode()}", 2000, null, false);
-                    var testDict = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, uint>>(creResult);
+                    var programmingDataJson = LocalWebRequest.GetRequest($"{ServiceUrls.GenesisFinalCheckServiceUrl()}GetMetersizeProgrammingData?MeterSize={pp.Setting.MeterSize.GetHashCode()}", 2000, null, false);
+                    var programmingData = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, uint>>(programmingDataJson);
                     // Writes run in dictionary order, and the first failure stops the rest. With
                     // an empty dictionary, the result of the TriggerActive write is returned.
-                    foreach (var item in testDict)
+                    foreach (var registerValue in programmingData)
                     {
-                        success = meterctl.Meter.WriteRegisterUnsafe<uint>(item.Key, item.Value);
+                        success = meterctl.Meter.WriteRegisterUnsafe<uint>(registerValue.Key, registerValue.Value);
                         if (CheckAbort(success, meterctl))
                         {
                             return success;
@@ -168,11 +168,11 @@ namespace CordonelPreadjustmentUi.Processes.Actions
             return taskList;
         }
         /// <summary>
-        /// Returns the bytes in reverse order as a new array, leaving b unchanged.
+        /// Returns the bytes in reverse order as a new array, leaving bytes unchanged.
         /// </summary>
-        private static byte[] ReservandFill(byte[] b)
+        private static byte[] ReverseBytes(byte[] bytes)
         {
-            return b.Reverse().ToArray();
+            return bytes.Reverse().ToArray();
         }
     }
 }

@@ -69,21 +69,21 @@ namespace CordonelPreadjustmentUi.Processes.Actions
             {
                 tempOkFromFlange = false;
                 decimal acc = 0;
-                int ctr = 0;
-                var flange1 = TempMeterStateCtls.Where(a => a.IsEnabled).ToList();
-                foreach (var t in flange1)
+                int validFlangeCount = 0;
+                var enabledFlanges = TempMeterStateCtls.Where(a => a.IsEnabled).ToList();
+                foreach (var t in enabledFlanges)
                 {
-                    var x = t.GetTemperature();
+                    var flangeTemperature = t.GetTemperature();
                     // A reading of 5 or below, or exactly 25, is not counted, so one bad flange
                     // does not stop the others from being averaged.
-                    if (x > 5 && x != 25)
+                    if (flangeTemperature > 5 && flangeTemperature != 25)
                     {
                         acc += t.GetTemperature();
-                        ctr++;
+                        validFlangeCount++;
                         tempOkFromFlange = true;
                     }
                 }
-                if (ctr == 0)
+                if (validFlangeCount == 0)
                 {
                     MessageBox.Show("Fehler beim auslesen der TemperaturFlansche. Bitte per Hand eingeben");
                     tempOkFromFlange = false;
@@ -93,7 +93,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                 {
                     // Example: flange readings of 20.0 and 21.0 give 20.5, which is set on every
                     // meter being processed.
-                    acc = acc / ctr;
+                    acc = acc / validFlangeCount;
                     foreach (var m in MetersToProcess)
                     {
                         m.SetTemperature(acc, true);
@@ -115,7 +115,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                 foreach (var tempMeterStateCtl in TempMeterStateCtls)
                 {
                     tempMeterStateCtl.SetTemperature(0, true);
-                    tempMeterStateCtl.OnTempretureChangedHandler += new EventHandler<EventArgsDecimal>((sender, d) =>
+                    tempMeterStateCtl.OnTempretureChangedHandler += (sender, d) =>
                     {
 
                         decimal acc = 0;
@@ -126,17 +126,16 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                         var flanges = TempMeterStateCtls.Where(a => a.IsEnabled).ToList();
                         if (flanges.Count == 0)
                             flanges = TempMeterStateCtls;
-                        foreach (var tempMeterStateCtl2 in flanges)
+                        foreach (var flange in flanges)
                         {
-                            acc += tempMeterStateCtl2.GetTemperature();
+                            acc += flange.GetTemperature();
                         }
                         acc = acc / flanges.Count;
                         foreach (var m in MetersToProcess)
                         {
                             m.SetTemperature(acc, true);
                         }
-                    }
-                        );
+                    };
                 }
             }
 
@@ -178,102 +177,100 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     t.DisableTemperatureinput(true);
                 }
                 
-                foreach(var putTempIntoMeter in MetersToProcess){
+                foreach(var meterctl in MetersToProcess){
                     lstTempResultsCalib.Add(new Task<bool>((() =>
                     {
                         // Read Temperature
-                        var userTempInput = putTempIntoMeter.GetTemperature();
+                        var userTempInput = meterctl.GetTemperature();
                         // These values count as "no real temperature entered", so the meter fails
                         // without any register being written.
                         if (userTempInput == 25 || userTempInput == 1.0m || userTempInput == 0)
                         {
                             //Fehler
-                            pp.DebugMessage(@"Temperature check failed - default", putTempIntoMeter.Meter.Slot, "APP", putTempIntoMeter.Meter.PcbId);
+                            pp.DebugMessage(@"Temperature check failed - default", meterctl.Meter.Slot, "APP", meterctl.Meter.PcbId);
                             return false;
                         }
                         // Reference scaled by 4096 before writing. Example: 21.5 °C gives 88064.
                         uint calibTemp = (uint)((userTempInput * 4096));
-                        bool doTemperaturCalib = false;
                         // Write to Register
                         pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitUntilRegisterWriteFinished(pp.Setting.Culture);
-                        doTemperaturCalib = WriteRegisterSafe<uint>(putTempIntoMeter.Meter, "Temperature calibration", Register.Genesisflow.ToFTempCalibrate, calibTemp);
-                        if (CheckAbort(doTemperaturCalib, putTempIntoMeter))
+                        bool success = WriteRegisterSafe<uint>(meterctl.Meter, "Temperature calibration", Register.Genesisflow.ToFTempCalibrate, calibTemp);
+                        if (CheckAbort(success, meterctl))
                         {
-                            return doTemperaturCalib;
+                            return success;
                         }
 
-                        putTempIntoMeter.Meter.calibrationResult.AddAdditionalLog("Temperature calibration Register", calibTemp.ToString());
-                        putTempIntoMeter.Meter.calibrationResult.AddAdditionalLog("Temperature calibration Origin", userTempInput.ToString());
+                        meterctl.Meter.calibrationResult.AddAdditionalLog("Temperature calibration Register", calibTemp.ToString());
+                        meterctl.Meter.calibrationResult.AddAdditionalLog("Temperature calibration Origin", userTempInput.ToString());
 
 
-                        putTempIntoMeter.Meter.listOfTotalTimeOfFlightSPerPath.Update(null, new List<double>());
+                        meterctl.Meter.listOfTotalTimeOfFlightSPerPath.Update(null, new List<double>());
 
                         // Records are cleared before the activity loop and again after it, so the
                         // average below covers only the last one-second window.
-                        putTempIntoMeter.Meter.CurrentRecords.Clear();
-                        putTempIntoMeter.Meter.logAmpTest = true;    //Enable logging
+                        meterctl.Meter.CurrentRecords.Clear();
+                        meterctl.Meter.logAmpTest = true;    //Enable logging
 
-                        const int alwaysResting = 10;
+                        const int activityCheckSeconds = 10;
                         // About ten seconds of activity checks, one per second. Any failed check
                         // ends this meter's task.
-                        for (var z = 0; z < alwaysResting; z++)
+                        for (var z = 0; z < activityCheckSeconds; z++)
                         {
-                            doTemperaturCalib = ActivityCheck(pp, putTempIntoMeter.Meter.listOfTotalTimeOfFlightSPerPath, z);
-                            if (CheckAbort(doTemperaturCalib, putTempIntoMeter))
+                            success = ActivityCheck(pp, meterctl.Meter.listOfTotalTimeOfFlightSPerPath, z);
+                            if (CheckAbort(success, meterctl))
                             {
-                                pp.DebugMessage("Activity check failed", putTempIntoMeter.Meter.Slot, "DC", putTempIntoMeter.Meter.PcbId);
-                                return doTemperaturCalib;
+                                pp.DebugMessage("Activity check failed", meterctl.Meter.Slot, "DC", meterctl.Meter.PcbId);
+                                return success;
                             }
 
                             pp.StatusLabel = PreAdjustmentControl.PredefinedMessages.WaitSeconds(z, pp.Setting.Culture) ?? "";
                             Thread.Sleep(1000); // wait a second
                         }
-                        putTempIntoMeter.Meter.CurrentRecords.Clear();
-                        putTempIntoMeter.Meter.logAmpTest = true;    //Enable logging   
+                        meterctl.Meter.CurrentRecords.Clear();
+                        meterctl.Meter.logAmpTest = true;    //Enable logging   
                         System.Threading.Thread.Sleep(1000);
 
-                        List<CalibrationRecord> rec = putTempIntoMeter.Meter.CurrentRecords.ToList();
-                        if (rec.Any())
+                        List<CalibrationRecord> records = meterctl.Meter.CurrentRecords.ToList();
+                        if (records.Any())
                         {
                             // Example: reference 21.50 and meter 21.90 differ by 0.40, so with a
                             // limit of 0.3 the check fails.
-                            decimal meterTemp = (decimal)rec.Average(a => a.TemperatureDegC);
+                            decimal meterTemp = (decimal)records.Average(a => a.TemperatureDegC);
                             System.Text.StringBuilder output = new System.Text.StringBuilder();
 
-                            output.AppendLine(string.Format("Ref. temp = {0}°C vs. Meter temp = {1}°C   at {2}", Math.Round(userTempInput, 2).ToString("00.00", pp.Setting.Culture), meterTemp, putTempIntoMeter.Meter.Slot));
+                            output.AppendLine(string.Format("Ref. temp = {0}°C vs. Meter temp = {1}°C   at {2}", Math.Round(userTempInput, 2).ToString("00.00", pp.Setting.Culture), meterTemp, meterctl.Meter.Slot));
 
                             if (Math.Abs(userTempInput - meterTemp) > (decimal)pp.Setting.TempDeviationLimit)
                             {
                                 // Temperature offset measurement failed
                                 // Offset is to big.
-                                pp.DebugMessage("Temperature check failed", putTempIntoMeter.Meter.Slot, "APP", putTempIntoMeter.Meter.PcbId);
-                                doTemperaturCalib = false;
+                                pp.DebugMessage("Temperature check failed", meterctl.Meter.Slot, "APP", meterctl.Meter.PcbId);
+                                success = false;
                             }
-                            if (CheckAbort(doTemperaturCalib, putTempIntoMeter))
+                            if (CheckAbort(success, meterctl))
                             {
-                                return doTemperaturCalib;
+                                return success;
                             }
 
-                            pp.DebugMessage("Temperature check OK", putTempIntoMeter.Meter.Slot, "APP", putTempIntoMeter.Meter.PcbId);
-                            // Get new Temp3 Value
-                            byte[] Temp3 = null;
-                            doTemperaturCalib = ReadRegister(putTempIntoMeter.Meter, "TOF offset3", Register.Genesisflow.ToFTempOffset3, out Temp3);
-                            if (CheckAbort(doTemperaturCalib, putTempIntoMeter))
+                            pp.DebugMessage("Temperature check OK", meterctl.Meter.Slot, "APP", meterctl.Meter.PcbId);
+                            // Get new TOF offset3 value
+                            success = ReadRegister(meterctl.Meter, "TOF offset3", Register.Genesisflow.ToFTempOffset3, out byte[] tofTempOffset3Bytes);
+                            if (CheckAbort(success, meterctl))
                             {
-                                return doTemperaturCalib;
+                                return success;
                             }
-                            if (Temp3 != null)
+                            if (tofTempOffset3Bytes != null)
                             {
-                                int Offset3 = BitConverter.ToInt32(Temp3, 0);
+                                int Offset3 = BitConverter.ToInt32(tofTempOffset3Bytes, 0);
                             }
                             // The temperature watch starts only after a passed check, using the
                             // configured limits.
-                            putTempIntoMeter.SetWatcher((decimal)pp.Setting.LowerTempLimit, (decimal)pp.Setting.UpperTempLimit, (decimal)pp.Setting.TempDeviationLimit);
-                            putTempIntoMeter.StartTempWatch(MeterStateControl.TempMode.Hand);
+                            meterctl.SetWatcher((decimal)pp.Setting.LowerTempLimit, (decimal)pp.Setting.UpperTempLimit, (decimal)pp.Setting.TempDeviationLimit);
+                            meterctl.StartTempWatch(MeterStateControl.TempMode.Hand);
                             return true;
                         }
 
-                        pp.DebugMessage("Temperature check failed - No Records", putTempIntoMeter.Meter.Slot, "APP", putTempIntoMeter.Meter.PcbId);
+                        pp.DebugMessage("Temperature check failed - No Records", meterctl.Meter.Slot, "APP", meterctl.Meter.PcbId);
                         return false;
 
                     })));
@@ -299,9 +296,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     if (lstTempResultsCalib[i].IsFaulted || !lstTempResultsCalib[i].Result)
                         CheckAbort(false, MetersToProcess[i]);
                 }
-                bool result = true;
-
-                return result;
+                return true;
             })));
 
             return lstTempResults;

@@ -75,7 +75,6 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
             // Check TempFlansh 
             var flanschUsed = false;
-            var tempFlanschHasValue = false;
             if (pp.Setting.GetTempUseTempFlansh()
                 || this.TempMeterStateCtls.Any(a => a.IsEnabled))
             {
@@ -177,9 +176,9 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                     tempMeterStateCtl.OnTempretureChangedHandler += delegate (object sender, EventArgsDecimal d)
                     {
                         decimal sumOfTemperatures = 0;
-                        foreach (var sumTemps in this.TempMeterStateCtls)
+                        foreach (var tempCtl in this.TempMeterStateCtls)
                         {                       
-                            sumOfTemperatures += sumTemps.GetTemperature();
+                            sumOfTemperatures += tempCtl.GetTemperature();
                         }
 
                         // Example: controls at 20, 22 and 24 give 22.
@@ -219,12 +218,12 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                 disableTct.DisableTemperatureinput(true);
                             }
 
-                            foreach (var disableTctString in this.TempMeterStateCtls)
+                            foreach (var tempMeterCtl in this.TempMeterStateCtls)
                             {
-                                disableTctString.DisableTemperatureinput(true);
+                                tempMeterCtl.DisableTemperatureinput(true);
                             }
 
-                            foreach (var putTempIntoMeter in MetersToProcess)
+                            foreach (var meterctl in MetersToProcess)
                             {
                                 // Separate Task 
                                 putTempSubTasks.Add(
@@ -233,73 +232,72 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                             {
                                                 // 25, 1 and 0 count as an unset default. Such a
                                                 // meter fails without any register write.
-                                                var t = putTempIntoMeter.GetTemperature();
+                                                var referenceTemp = meterctl.GetTemperature();
                                                 // Wenn keine Temperatur dann ist der ausgewählte RadioButton der default wert
-                                                if (t == 25 || t == 1 || t == 0)
+                                                if (referenceTemp == 25 || referenceTemp == 1 || referenceTemp == 0)
                                                 {
                                                     pp.DebugMessage(
                                                         "Temperature check failed - default",
-                                                        putTempIntoMeter.Meter.Slot,
+                                                        meterctl.Meter.Slot,
                                                         "APP",
-                                                        putTempIntoMeter.Meter.PcbId);
+                                                        meterctl.Meter.PcbId);
                                                     return false;
                                                 }
 
                                                 // TempFloat to U16 
-                                                var t16 = (uint)(t * 4096);
-                                                var success = false;
+                                                var tempRegisterValue = (uint)(referenceTemp * 4096);
 
                                                 pp.StatusLabel =
                                                     PredefinedMessages.WaitUntilRegisterWriteFinished(
                                                         pp.Setting.Culture);
 
-                                                success = this.WriteRegisterSafe(
-                                                    putTempIntoMeter.Meter,
+                                                var success = this.WriteRegisterSafe(
+                                                    meterctl.Meter,
                                                     "Temperature calibration",
                                                     Register.Genesisflow.ToFTempCalibrate,
-                                                    t16,
+                                                    tempRegisterValue,
                                                     false);
                                                 // When CheckAbort reports an abort, the sub-task
                                                 // ends with the write result.
-                                                if (this.CheckAbort(success, putTempIntoMeter))
+                                                if (this.CheckAbort(success, meterctl))
                                                 {
                                                     return success;
                                                 }
 
-                                                putTempIntoMeter.Meter.calibrationResult
+                                                meterctl.Meter.calibrationResult
                                                     .AddAdditionalLog(
                                                         "Temperature calibration Register",
-                                                        t16.ToString());
-                                                putTempIntoMeter.Meter.calibrationResult.AddAdditionalLog(
+                                                        tempRegisterValue.ToString());
+                                                meterctl.Meter.calibrationResult.AddAdditionalLog(
                                                     "Temperature calibration Origin",
-                                                    t.ToString());
+                                                    referenceTemp.ToString());
 
                                                 // Zeit zum Erfassung 10s danach neue Daten holen
-                                                putTempIntoMeter.Meter.listOfTotalTimeOfFlightSPerPath
+                                                meterctl.Meter.listOfTotalTimeOfFlightSPerPath
                                                     .Update(null, new List<double>());
 
                                                 // Records are cleared so the later mean only covers
                                                 // data measured after the calibration write.
-                                                putTempIntoMeter.Meter.CurrentRecords.Clear();
+                                                meterctl.Meter.CurrentRecords.Clear();
 
                                                 // Temperatur ohne Fluss, also ohne AGC.
                                                 // Deshalb bei ToF-Check ampLogging enablen.
-                                                putTempIntoMeter.Meter.logAmpTest = true;
+                                                meterctl.Meter.logAmpTest = true;
                                                 // Ten activity checks one second apart, with the
                                                 // iteration index passed as the timeout count.
-                                                for (var timeout = 0; timeout < 10; timeout++)
+                                                for (var second = 0; second < 10; second++)
                                                 {
                                                     success = this.ActivityCheck(
                                                         pp,
-                                                        putTempIntoMeter.Meter.listOfTotalTimeOfFlightSPerPath,
-                                                        timeout);
-                                                    if (this.CheckAbort(success, putTempIntoMeter))
+                                                        meterctl.Meter.listOfTotalTimeOfFlightSPerPath,
+                                                        second);
+                                                    if (this.CheckAbort(success, meterctl))
                                                     {
                                                         pp.DebugMessage(
                                                             "Activity check failed",
-                                                            putTempIntoMeter.Meter.Slot,
+                                                            meterctl.Meter.Slot,
                                                             "DC",
-                                                            putTempIntoMeter.Meter.PcbId);
+                                                            meterctl.Meter.PcbId);
                                                         return success;
                                                     }
 
@@ -307,24 +305,24 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                                     // never receives null.
                                                     pp.StatusLabel =
                                                         PredefinedMessages.WaitSeconds(
-                                                            timeout,
+                                                            second,
                                                             pp.Setting.Culture) ?? "";
                                                     Thread.Sleep(1000);
                                                 }
 
                                                 // Record-List leeren
-                                                putTempIntoMeter.Meter.CurrentRecords.Clear();
+                                                meterctl.Meter.CurrentRecords.Clear();
 
                                                 // Temperatur ohne Fluss, also ohne AGC.
                                                 // Deshalb bei ToF-Check ampLogging enablen.
-                                                putTempIntoMeter.Meter.logAmpTest = true;
+                                                meterctl.Meter.logAmpTest = true;
 
                                                 // 1s warten, anschließend CalibrationRecords holen.
                                                 Thread.Sleep(1000);
 
                                                 // Liste von CalibrationRecords
                                                 var tempRecords =
-                                                    putTempIntoMeter.Meter.CurrentRecords.ToList();
+                                                    meterctl.Meter.CurrentRecords.ToList();
 
                                                 // Mittelwert bilden der MeterTemperatur
                                                 if (tempRecords.Any())
@@ -334,37 +332,30 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                                         (decimal)tempRecords.Average(
                                                             a => a.TemperatureDegC);
 
-                                                    // The text built here is not written anywhere within
-                                                    // this method.
-                                                    var tempVerificationSb = new StringBuilder();
-
-                                                    tempVerificationSb.AppendLine(
-                                                        $"Ref. temp = {Math.Round(t, 2).ToString("00.00", pp.Setting.Culture)}°C vs. Meter temp = {meanTemp}°C   at {putTempIntoMeter.Meter.Slot}");
-
                                                     // Example: reference 21.50, meter mean 21.82, limit
                                                     // 0.5 gives a deviation of 0.32, which passes.
-                                                    if (Math.Abs(t - meanTemp) > (decimal)pp.Setting.TempDeviationLimit)
+                                                    if (Math.Abs(referenceTemp - meanTemp) > (decimal)pp.Setting.TempDeviationLimit)
                                                     {
                                                         pp.DebugMessage(
                                                             "Temperature check failed",
-                                                            putTempIntoMeter.Meter.Slot,
+                                                            meterctl.Meter.Slot,
                                                             "APP",
-                                                            putTempIntoMeter.Meter.PcbId);
+                                                            meterctl.Meter.PcbId);
                                                         // success may still be true from the activity loop.
                                                         // It is only cleared on a deviation.
                                                         success = false;
                                                     }
 
-                                                    if (this.CheckAbort(success, putTempIntoMeter))
+                                                    if (this.CheckAbort(success, meterctl))
                                                     {
                                                         return success;
                                                     }
 
                                                     pp.DebugMessage(
                                                         "Temperature check OK",
-                                                        putTempIntoMeter.Meter.Slot,
+                                                        meterctl.Meter.Slot,
                                                         "APP",
-                                                        putTempIntoMeter.Meter.PcbId);
+                                                        meterctl.Meter.PcbId);
 
                                                     // OffsetWert einlesen
                                                     if (pp.Setting.NumberOfPaths > 0)
@@ -372,11 +363,11 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                                         // Offsets are read once per configured path. A
                                                         // failed read ends the sub-task through CheckAbort.
                                                         success = this.ReadRegister(
-                                                            putTempIntoMeter.Meter,
+                                                            meterctl.Meter,
                                                             "TOF offset1",
                                                             Register.Genesisflow.ToFTempOffset1,
                                                             out var r1);
-                                                        if (this.CheckAbort(success, putTempIntoMeter))
+                                                        if (this.CheckAbort(success, meterctl))
                                                         {
                                                             return success;
                                                         }
@@ -390,11 +381,11 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                                     if (pp.Setting.NumberOfPaths > 1)
                                                     {
                                                         success = this.ReadRegister(
-                                                            putTempIntoMeter.Meter,
+                                                            meterctl.Meter,
                                                             "TOF offset2",
                                                             Register.Genesisflow.ToFTempOffset2,
                                                             out var r2);
-                                                        if (this.CheckAbort(success, putTempIntoMeter))
+                                                        if (this.CheckAbort(success, meterctl))
                                                         {
                                                             return success;
                                                         }
@@ -408,12 +399,12 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                                     if (pp.Setting.NumberOfPaths > 2)
                                                     {
                                                         success = this.ReadRegister(
-                                                            putTempIntoMeter.Meter,
+                                                            meterctl.Meter,
                                                             "TOF offset3",
                                                             Register.Genesisflow.ToFTempOffset3,
                                                             out var r3);
 
-                                                        if (this.CheckAbort(success, putTempIntoMeter))
+                                                        if (this.CheckAbort(success, meterctl))
                                                         {
                                                             return success;
                                                         }
@@ -426,13 +417,13 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
                                                     // Limits are set before the watch starts, so the
                                                     // watch evaluates against the current settings.
-                                                    putTempIntoMeter.SetWatcher(
+                                                    meterctl.SetWatcher(
                                                         (decimal)pp.Setting.LowerTempLimit,
                                                         (decimal)pp.Setting.UpperTempLimit,
                                                         (decimal)pp.Setting.TempDeviationLimit);
 
                                                     // Eval TemperaturData
-                                                    putTempIntoMeter.StartTempWatch(
+                                                    meterctl.StartTempWatch(
                                                         MeterStateControl.TempMode.Hand);
 
                                                     return true;
@@ -440,9 +431,9 @@ namespace CordonelPreadjustmentUi.Processes.Actions
 
                                                 pp.DebugMessage(
                                                     "Temperature check failed - No Records",
-                                                    putTempIntoMeter.Meter.Slot,
+                                                    meterctl.Meter.Slot,
                                                     "APP",
-                                                    putTempIntoMeter.Meter.PcbId);
+                                                    meterctl.Meter.PcbId);
                                                 // With no records after the wait, the meter fails
                                                 // without a deviation check.
                                                 return false; // No records
@@ -464,8 +455,7 @@ namespace CordonelPreadjustmentUi.Processes.Actions
                                 if (putTempSubTasks[i].IsFaulted || !putTempSubTasks[i].Result)
                                     this.CheckAbort(false, MetersToProcess[i]);
                             }
-                            var abort = true;
-                            return abort;
+                            return true;
                         },
                     CancellationToken.None)); // NG
 
