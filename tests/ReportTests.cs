@@ -52,7 +52,7 @@ namespace CordonelPreadjustmentUi.Tests
         public void ThePageBuildersEachAddTheirPages()
         {
             var report = new PdfDocument();
-            var logo = XImage.FromFile(Path.Combine(Bench.Root, "001_CordonelPreadjustmentUi", "src", "Properties", "Logo.png"));
+            var logo = XImage.FromFile(Path.Combine(Bench.Root, "CordonelPreadjustmentUi", "src", "Properties", "Logo.png"));
 
             GenerateReport.ReportPages.Logfile(string.Join("\n", Enumerable.Repeat("line", 130)), report, logo);
             Assert.Equal(3, report.PageCount);
