@@ -1,6 +1,5 @@
 using CordonelPreadjustmentUi.Helper.Extensions;
 using System;
-using System.Collections.Concurrent;
 
 namespace CordonelPreadjustmentUi.Helper
 {

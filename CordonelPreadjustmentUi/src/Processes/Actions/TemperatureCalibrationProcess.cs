@@ -3,7 +3,6 @@ namespace CordonelPreadjustmentUi.Processes.Actions
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using System.Text;
     using System.Threading;
     using System.Threading.Tasks;
     using System.Windows.Forms;
