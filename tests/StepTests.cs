@@ -83,7 +83,7 @@ namespace CordonelPreadjustmentUi.Tests
         [Fact]
         public void TheOffsetTestFailsTooManyBadRecordsAndOffsetsBeyondTheLimitInPicoseconds()
         {
-            var setting = new PreAdjustmentSettingsContainer(offsetTestSettlingTime: 0, offsetTestZeroflowOffsetTestNumberOfLines: 50, offsetTestOffsetLimitPS: 2, offsetTestBadDataLimit: 1000);
+            var setting = new PreAdjustmentSettingsContainer(offsetTestSettlingTime: 0, offsetTestZeroflowOffsetTestNumberOfLines: 100, offsetTestOffsetLimitPS: 2, offsetTestBadDataLimit: 1000);
             var meters = new[] { 2, 11 }.Select(s => _bench.Slot(s)).ToList();
             meters.ForEach(m => { m.Meter.Login(); m.Meter.StartRecordData(); });
             var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
